@@ -113,6 +113,11 @@ namespace Dorbelia
             {
                 DorbeliaConfiguration.Azure_HubName = SharePointREST.Helpers.Settings.AzureHubName;
             }
+
+            if (!string.IsNullOrEmpty(SharePointREST.Helpers.Settings.Read("GeocodeUrl")))
+            {
+                DorbeliaConfiguration.GEOCODE_API_URL = SharePointREST.Helpers.Settings.Read("GeocodeUrl");
+            }
         }
 
         protected override void OnStart ()

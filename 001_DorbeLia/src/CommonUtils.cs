@@ -16,7 +16,7 @@ namespace Dorbelia
     {
         static readonly Regex EmailAddress = new Regex(@"^(?(\"")(\"".+?(?<!\\)\""@)|(([0-9a-z]((\.(?!\.))|[-!#\$%&'\*\+/=\?\^`\{\}\|~\w])*)(?<=[0-9a-z])@))(?(\[)(\[(\d{1,3}\.){3}\d{1,3}\])|(([0-9a-z][-\w]*[0-9a-z]*\.)+[a-z0-9][\-a-z0-9]{0,22}[a-z0-9]))$");
 
-        public static bool IsEmailAddress(string value)
+        public static bool IsEmailAddress(this string value)
         {
             if (string.IsNullOrEmpty(value))
                 return false;

@@ -1,5 +1,4 @@
 using System;
-using Dorbelia.Extensions;
 using Dorbelia.IoC;
 using Dorbelia.Translations;
 using Dorbelia.Utils;

@@ -1,4 +1,5 @@
 using Dorbelia.Api;
+using WebResponse = Dorbelia.Api.WebResponse;
 using Dorbelia.Translations;
 using SharePointREST.Client;
 using System.Net;

@@ -19,7 +19,7 @@ namespace Dorbelia {
             try {
                 // InvariantCulture keeps the decimal point in the coordinates; a comma-decimal
                 // culture would otherwise break the query string.
-                var geoCodeUrl = string.Format(CultureInfo.InvariantCulture, "https://maps.googleapis.com/maps/api/geocode/json?latlng={0},{1}&sensor=false&key=", coordinate.Latitude, coordinate.Longitude);
+                var geoCodeUrl = string.Format(CultureInfo.InvariantCulture, "{0}/maps/api/geocode/json?latlng={1},{2}&sensor=false&key=", DorbeliaConfiguration.GEOCODE_API_URL, coordinate.Latitude, coordinate.Longitude);
                 // Logged before the key is appended so the key stays out of the log.
                 global::Utils.Logger.WriteLine(geoCodeUrl);
                 var GeoCodeAPI = geoCodeUrl + DorbeliaConfiguration.GEOCODE_API_KEY;

@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Dorbelia.Api;
+using WebResponse = Dorbelia.Api.WebResponse;
 using Newtonsoft.Json.Linq;
 using SharePointRESTConsole.Utils;
 

@@ -33,11 +33,6 @@ namespace Dorbelia
         private BorderedButton CompleteProfileBtn;
         private Button NextBtn;
 
-        public UnifiedRegistrationScreen()
-        {
-            InitializeComponent();
-        }
-
         private void InitializeComponent()
         {
             Title = Translate("Registration");
@@ -202,7 +197,7 @@ namespace Dorbelia
             entry.SetValue(XEntry.ReturnTypeProperty, returnType);
             // OneWayToSource pushes typed text into the page's BindingContext at bindingPath but
             // never writes the context's value back into the entry.
-            entry.SetBinding(Entry.TextProperty, new Binding(bindingPath, BindingMode.OneWayToSource));
+            entry.SetBinding(Entry.TextProperty, new Xamarin.Forms.Binding(bindingPath, BindingMode.OneWayToSource));
             return entry;
         }
 

@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using Dorbelia.Configuration;
 using SharePointREST.Client;
 using SharePointREST.List;
 using Microsoft.CSharp.RuntimeBinder;

@@ -9,7 +9,6 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using Utils;
 using Dorbelia.Session;
-using Dorbelia.Api.Responses;
 using Newtonsoft.Json;
 using Dorbelia.Translations;
 using Newtonsoft.Json.Linq;
@@ -350,7 +349,7 @@ namespace Dorbelia.Api
 				PurchasedFrom = product.PurchasedFrom, ImagePath = product.ImagePath, ProductName = product.ProductName, PurchasedFromServicePartnerIDId = product.PurchasedFromServicePartnerIDId};
 			var itemToUpdate = JSONHelper.BuildListItem("CustomerAndProducts", j);
 
-			Utils.Logger.WriteLine("Delta => " + itemToUpdate);
+			global::Utils.Logger.WriteLine("Delta => " + itemToUpdate);
 
 
 			HttpResponseMessage res = await SharePointClient.UpdateItem("Customer And Products", product.Id.GetValueOrDefault().ToString(), itemToUpdate);

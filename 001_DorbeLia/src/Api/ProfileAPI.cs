@@ -17,7 +17,6 @@ using SharePointRESTConsole.Utils;
 using Dorbelia.Utils;
 using DorbeLia.Api;
 using DorbeLia.API;
-using Dorbelia.Model.dynamic;
 
 namespace Dorbelia.Api
 {

@@ -41,6 +41,8 @@ namespace Dorbelia.Config
 
         public static string GEOCODE_API_KEY = "<GEOCODE_API_KEY>";
 
+        public static string GEOCODE_API_URL = "https://maps.googleapis.com";
+
         public enum LaunchMode
         {
             UAT,

@@ -1,5 +1,4 @@
 using FFImageLoading.Work;
-using Dorbelia.ViewModels;
 using Newtonsoft.Json.Linq;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -490,7 +490,7 @@ namespace Dorbelia.DetailPanel
 
 		private void SetupManagementActions()
 		{
-			ActionLayout requestPriorityToggle()
+			View requestPriorityToggle()
 			{
 				var status = Complaint.CurrentStatus;
 				// The toggle appears only while the complaint is not yet high priority and is
@@ -526,7 +526,7 @@ namespace Dorbelia.DetailPanel
 				}
 				return null;
 			}
-			if (requestPriorityToggle() is ActionLayout priorityToggleButton) AddToPrimary(priorityToggleButton);
+			if (requestPriorityToggle() is View priorityToggleButton) AddToPrimary(priorityToggleButton);
 			if (telecloseButton() is ActionLayout telecloseActionButton) AddToPrimary(telecloseActionButton);
 
 			// The Regional Service Manager is detected by role name. Every other management user
@@ -576,7 +576,7 @@ namespace Dorbelia.DetailPanel
 
 		void SetupToggleButton()
 		{
-			ActionLayout autoAssignedButton()
+			View autoAssignedButton()
 			{
 				string status = Complaint.CurrentStatus;
 				// The self-assign toggle appears only for an escalated, Assigned complaint not
@@ -585,7 +585,7 @@ namespace Dorbelia.DetailPanel
 				{
 					if (Complaint.Escalated == true)
 					{
-						ActionLayout RSEButton = new ToggleActionLayout
+						ToggleActionLayout RSEButton = new ToggleActionLayout
 						{
 							Description = AppStrings.Assign_to_me,
 							StatusImage = "priority.png",
@@ -605,7 +605,7 @@ namespace Dorbelia.DetailPanel
 				return null;
 			}
 
-			if (autoAssignedButton() is ActionLayout autoAssignedButtons) AddToPrimary(autoAssignedButtons);
+			if (autoAssignedButton() is View autoAssignedButtons) AddToPrimary(autoAssignedButtons);
 		}
 
 		void toggleHide(bool enable)

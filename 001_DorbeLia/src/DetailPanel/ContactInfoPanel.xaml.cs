@@ -78,9 +78,9 @@ namespace Dorbelia.DetailPanel
 
             // Location counts only when both coordinates are present, they are not both exactly 0,
             // and the user is not Personnel. A single zero coordinate still counts.
-            hasLocation = complaint.Latitude != null && complaint.Longitude != null && !(complaint.Latitude == 0 && complaint.Longitude == 0) && SessionManager.CurrentUser.Role != UserRole.Personnel;
+            hasLocation = complaint.Latitude != null && complaint.Longitude != null && !(complaint.Latitude == 0 && complaint.Longitude == 0) && SessionManager.CurrentUser.Role != Session.Role.Personnel;
             LocateButton.IsVisible = hasLocation; 
-            EditButton.IsVisible = SessionManager.CurrentUser.Role != UserRole.Personnel && !status.Equals(ComplaintStatus.Resolved.Name)
+            EditButton.IsVisible = SessionManager.CurrentUser.Role != Session.Role.Personnel && !status.Equals(ComplaintStatus.Resolved.Name)
                 && !status.Equals(ComplaintStatus.Closed.Name);
             // This runs after the role and status rule, so access control can only hide the
             // button, never show it.

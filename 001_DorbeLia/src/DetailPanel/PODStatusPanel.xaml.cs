@@ -6,7 +6,6 @@ using Dorbelia.Api;
 using Dorbelia.CustomView;
 using Dorbelia.DetailPanel;
 using Dorbelia.Model;
-using Dorbelia.Permission;
 using Dorbelia.Translations;
 using Dorbelia.Utils;
 using Newtonsoft.Json;

@@ -54,7 +54,7 @@ namespace Dorbelia.DetailPanel
             var status = Complaint.CurrentStatus;
             // Edit is offered only to non-customer roles on complaints that are not Resolved or
             // Closed, and CanEditProduct can still hide it afterwards.
-            EditButton.IsVisible = Session.SessionManager.CurrentUser.Role != Api.Role.Customer
+            EditButton.IsVisible = Session.SessionManager.CurrentUser.Role != Session.Role.Customer
                                 && !status.Equals(Api.ComplaintStatus.Resolved.Name)
                                 && !status.Equals(Api.ComplaintStatus.Closed.Name);
 

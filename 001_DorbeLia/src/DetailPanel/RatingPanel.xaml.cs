@@ -35,7 +35,7 @@ namespace Dorbelia.DetailPanel
         {
             // Hide the whole panel when there is no service rating and the behaviour rating is
             // absent or the viewer is a customer, since customers never see that rating.
-            if (Complaint.ServiceEngineerRating == null && (Complaint.CustomerRating == null || Session.SessionManager.CurrentUser.Role == UserRole.Customer))
+            if (Complaint.ServiceEngineerRating == null && (Complaint.CustomerRating == null || Session.SessionManager.CurrentUser.Role == Session.Role.Customer))
             {
                 IsVisible = false;
                 return;
@@ -52,7 +52,7 @@ namespace Dorbelia.DetailPanel
             else
                 ServiceQualityLayout.IsVisible = false;
             // The behaviour section stays hidden for customers even when a rating exists.
-            if(Session.SessionManager.CurrentUser.Role!=UserRole.Customer)
+            if(Session.SessionManager.CurrentUser.Role!=Session.Role.Customer)
             {
                 if (Complaint.CustomerRating!=null && Complaint.CustomerRating>0)
                 {

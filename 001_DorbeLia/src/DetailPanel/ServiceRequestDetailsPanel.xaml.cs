@@ -53,7 +53,7 @@ namespace Dorbelia.DetailPanel
             // Consumers see a wrongly assigned or not accepted request as plain Assigned, and a
             // missing status also shows as Assigned. Label, colour and icon all use this display
             // status, not the raw one.
-            if (complaint.CurrentStatus == null || ((user.Role == UserRole.Consumer) &&
+            if (complaint.CurrentStatus == null || ((user.Role == Session.Role.Consumer) &&
                     (ComplaintStatus.WronglyAssigned.Name.Equals(complaint.CurrentStatus) ||
                      ComplaintStatus.NotAccepted.Name.Equals(complaint.CurrentStatus))))
                 displayStatus = ComplaintStatus.Assigned.Name;
@@ -76,7 +76,7 @@ namespace Dorbelia.DetailPanel
 			// Already escalated requests always show the flag; staff also see it while Created
 			// still allows escalation.
 			bool canEscalate = complaint.Escalated == true;
-            if (!canEscalate && user.Role != UserRole.Consumer)
+            if (!canEscalate && user.Role != Session.Role.Consumer)
                 canEscalate = complaint.Created.CanEscalate();
             EscalationFlagIcon.IsVisible = canEscalate;
             PriorityBadgeIcon.IsVisible = complaint.HighPriority == true;

@@ -4,7 +4,6 @@ using Xamarin.Forms.Xaml;
 using Dorbelia.Model;
 using Dorbelia.Translations;
 using Dorbelia.Api;
-using Dorbelia.Helpers;
 
 namespace Dorbelia.DetailPanel
 {

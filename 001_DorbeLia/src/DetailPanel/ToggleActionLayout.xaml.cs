@@ -30,7 +30,7 @@ namespace Dorbelia.DetailPanel
         /// Properties are plain fields with no change notification, so set them first and then call
         /// this; later changes show only after calling it again.
         /// </summary>
-        public void Build()
+        public ToggleActionLayout Build()
         {
             ActionLabel.Text = Description;
             IndicatorImageView.Source = StatusImage;
@@ -39,6 +39,7 @@ namespace Dorbelia.DetailPanel
             // so at most one of the two is visible. Both start hidden in the markup until this
             // runs.
             RefreshState();
+            return this;
         }
 
         private void RefreshState()

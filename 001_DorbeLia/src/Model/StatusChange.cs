@@ -1,5 +1,4 @@
 using Dorbelia.Api;
-using Dorbelia.Response;
 using Dorbelia.Translations;
 using Dorbelia.Utils;
 using Dorbelia.Utils.Extensions;
@@ -7,8 +6,6 @@ using Newtonsoft.Json;
 using SharePointREST.List;
 using System;
 using System.Linq;
-using static Dorbelia.Api.EstimateApproval;
-using static Dorbelia.Api.FlowController;
 
 namespace Dorbelia.Model
 {
@@ -302,7 +299,7 @@ namespace Dorbelia.Model
                         action = string.Format(AppStrings.ActionRequestTypeUpdated, parts[1], parts[2]);
                     }
                     break;
-                case nameof(FlowController.ActionType.ExpertiseReassign):
+                case Model.StatusAction.ExpertiseReassign:
                     {
                         if (parts == null || parts.Length != 3)
                             break;
@@ -312,7 +309,7 @@ namespace Dorbelia.Model
                         action = string.Format(AppStrings.ActionExpertiseSPReassigned, parts[2], parts[1]);
                         break;
                     }
-                case nameof(FlowController.ActionType.TeleClosure):
+                case Model.StatusAction.TeleClosure:
                     {
                         if (parts == null || parts.Length != 3)
                             break;
@@ -320,7 +317,7 @@ namespace Dorbelia.Model
                         action = string.Format(AppStrings.TeleClosureMessage, parts[1], parts[2]);
                         break;
                     }
-                case nameof(FlowController.ActionType.ExpertiseAutoModify):
+                case Model.StatusAction.ExpertiseAutoModified:
                     {
                         if (parts == null || parts.Length != 3)
                             break;
@@ -328,7 +325,7 @@ namespace Dorbelia.Model
                         action = string.Format(AppStrings.UsageTypeAutoModifiedTimelineMsg, parts[1], parts[2]);
                         break;
                     }
-                case nameof(FlowController.ActionType.DistributorAutoReassign):
+                case Model.StatusAction.DistributorAutoReAssign:
                     {
                         if (parts == null || parts.Length != 2)
                             break;
@@ -336,12 +333,12 @@ namespace Dorbelia.Model
                         action = string.Format(AppStrings.AutoReAssignedComplaintTimelineMsg, parts[1]);
                         break;
                     }                
-                case nameof(FlowController.ActionType.RSEAutoReassign):
+                case Model.StatusAction.RSEAutoReassign:
                     {
                         action = string.Format(AppStrings.AutoForwardComplaintTimelineMsg);
                         break;
                     }
-                case nameof(FlowController.ActionType.SEVisit):
+                case Model.StatusAction.SEVisit:
                     {
                         // Indexes parts[1] without a length check, so a bare "SEVisit" throws
                         // IndexOutOfRangeException.

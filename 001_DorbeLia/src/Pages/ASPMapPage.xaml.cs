@@ -61,7 +61,7 @@ namespace Dorbelia.Pages
         public int? SelectedDistributorId;
         private List<Distributor> Experts;
         private MapSpan span;
-        public ASPMapPage(Position position, LocationUtil.LOCATION_TYPE type, MachineType machineType, int? selectedId)
+        public ASPMapPage(Position position, LocationUtil.LOCATION_TYPE type, MachineType machineType, int? selectedId = null)
         {
             DistributorCache = DistributorCache.GetInstance();
             // The toggle is created before InitializeComponent, so IsListMode set later can update

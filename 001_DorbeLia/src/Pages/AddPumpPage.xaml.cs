@@ -8,7 +8,6 @@ using Acr.UserDialogs;
 using PCLStorage;
 using Dorbelia.Session;
 using static Dorbelia.Res.Dimen;
-using Dorbelia.Services;
 using Dorbelia.Api;
 using Dorbelia.Model;
 using Plugin.Permissions.Abstractions;

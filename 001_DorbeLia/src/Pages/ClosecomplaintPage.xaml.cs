@@ -1,12 +1,9 @@
 using System;
 using Acr.UserDialogs;
 using Dorbelia.Api;
-using Dorbelia.Api.Request;
 using Dorbelia.CustomView;
 using Dorbelia.Model;
 using Dorbelia.Res;
-using Dorbelia.Res.Local;
-using Dorbelia.ServiceModels;
 using Dorbelia.Translations;
 using Dorbelia.Utils;
 using Xamarin.Forms;

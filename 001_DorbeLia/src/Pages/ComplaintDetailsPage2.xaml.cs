@@ -22,7 +22,6 @@ using DorbeLia.API;
 
 namespace Dorbelia.Pages
 {
-	[XamlFilePath("Pages\\ComplaintDetailsPage2.xaml")]
 	public partial class ComplaintDetailsPage2 : ContentPage
 	{
 		public event EventHandler ChangeListener;

@@ -1,12 +1,8 @@
 using Dorbelia.Api;
-using Dorbelia.Controller;
 using Dorbelia.CustomView;
 using Dorbelia.Model;
-using Dorbelia.Resource;
-using Dorbelia.RSEModel;
 using Dorbelia.Session;
 using Dorbelia.Translations;
-using Dorbelia.UI.CommonView;
 using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Acr.UserDialogs;
 using DorbeLia.Api;
-using DorbeLia.Api.Model;
 using Dorbelia.Api;
 using Dorbelia.CustomView;
 using Dorbelia.Model;

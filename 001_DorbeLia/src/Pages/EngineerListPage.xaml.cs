@@ -5,7 +5,6 @@ using System.Linq;
 using Xamarin.Forms;
 using DorbeLia.Api;
 using System.Threading.Tasks;
-using Dorbelia.Pages.Engineer;
 using Acr.UserDialogs;
 using Dorbelia.UI;
 using Dorbelia.Translations;

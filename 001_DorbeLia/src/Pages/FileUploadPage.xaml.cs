@@ -1,7 +1,6 @@
 using Acr.UserDialogs;
 using FFImageLoading.Forms;
 using Dorbelia.Api;
-using Dorbelia.Api.Request;
 using Dorbelia.IoC;
 using Dorbelia.Model;
 using Dorbelia.Res;

@@ -4,14 +4,8 @@ using Xamarin.Forms.Xaml;
 
 namespace Dorbelia.Pages
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class IOSUpdatePage : ContentPage
     {
-        public IOSUpdatePage()
-        {
-            InitializeComponent();
-        }
-
         /// <summary>
         /// Bound by name from the XAML Clicked attribute.
         /// </summary>

@@ -39,13 +39,13 @@ namespace Dorbelia.Pages
                     Label = Name ?? string.Empty,
                     Address = Address,
                 };
-                MapView.AddPin(pin);
+                MapView.AddPin(pin, 0, null);
                 // Distributors are loaded only on Android, and the progress dialog wraps the call;
                 // the dialog would stay up if the call threw.
                 if (Device.RuntimePlatform == "Android")
                 {
                     var dialog = Utils.UIUtils.ShowProgressDialog(AppStrings.Loading);
-                    await DistributorAPI.GetDistributor();
+                    await DistributorAPI.GetAllDistributors();
                     dialog.Dispose();
                 }
                 // Refresh comes after the awaited load so the map draws both the pin and the

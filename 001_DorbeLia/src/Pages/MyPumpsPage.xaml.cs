@@ -207,7 +207,7 @@ namespace Dorbelia.Pages
                 var user = SessionManager.CurrentUser;
                 // Pumps are fetched only for a key account manager or when a complaint is given;
                 // otherwise the list is left unchanged and the state still goes to Completed.
-                if (user.Role == SessionRole.KeyAccountManager || Complaint != null)
+                if (user.Role == Session.Role.KeyAccountManager || Complaint != null)
                 {
                     var response = await ProductsApi.GetCustomerProducts(
                         Complaint != null ? Complaint.CustomerIdId.GetValueOrDefault().ToString() : user.ID,

@@ -2,7 +2,6 @@ using System;
 using Dorbelia.Api;
 using Dorbelia.Model;
 using Dorbelia.Res;
-using Dorbelia.Styles;
 using Dorbelia.Translations;
 using Dorbelia.Utils;
 using Xamarin.Forms;

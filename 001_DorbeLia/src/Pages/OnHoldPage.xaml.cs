@@ -3,8 +3,6 @@ using System.Threading.Tasks;
 using Dorbelia.Api;
 using Dorbelia.Model;
 using Dorbelia.Res;
-using Dorbelia.Shared;
-using Dorbelia.Shared.Common;
 using Dorbelia.Translations;
 using Dorbelia.Utils;
 using Xamarin.Forms;

@@ -1,6 +1,5 @@
 using Acr.UserDialogs;
 using Dorbelia.Api;
-using Dorbelia.Extensions;
 using Dorbelia.Model;
 using Dorbelia.Res;
 using Dorbelia.Translations;

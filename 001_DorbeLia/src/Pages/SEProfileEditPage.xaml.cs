@@ -5,7 +5,6 @@ using DorbeLia.Api;
 using Dorbelia.Session;
 using Dorbelia.Api;
 using Xamarin.Forms.Xaml;
-using Dorbelia.Extensions;
 using Acr.UserDialogs;
 using Dorbelia.Translations;
 using Dorbelia.CustomView;

@@ -12,7 +12,7 @@ using Dorbelia.Utils;
 using Dorbelia.UI;
 using SharePointREST.List;
 using SharePointREST.Client;
-using static Dorbelia.Pages.RSEPage;
+using Dorbelia.Pages.RSEPage;
 using Dorbelia.ViewModel;
 
 namespace Dorbelia.Pages

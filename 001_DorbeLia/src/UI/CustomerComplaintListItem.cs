@@ -66,7 +66,7 @@ namespace Dorbelia.UI
                 {
                     CustomerRatingbar.IsVisible = true;
                     CustomerRatingbar.RatingStarSize = 13;
-                    CustomerRatingbar.Rating = (double)complaint.ServiceEngineerRating;
+                    CustomerRatingbar.Rating = (int)complaint.ServiceEngineerRating;
                     // Disabled so the stored rating is read-only.
                     CustomerRatingbar.IsEnabled = false;
 

@@ -1,7 +1,6 @@
 using SharePointREST;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using Dorbelia.Services;
 using Dorbelia.Translations;
 using Dorbelia.Utils;
 using static Dorbelia.Utils.UIUtils;

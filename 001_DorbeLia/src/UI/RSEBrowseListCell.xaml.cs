@@ -3,7 +3,6 @@ namespace Dorbelia.UI
     using Xamarin.Forms;
     using Xamarin.Forms.Xaml;
 
-    [XamlFilePath("UI\\RSEBrowseListCell.xaml")]
     public partial class RSEBrowseListCell : ViewCell
     {
         public RSEBrowseListCell()

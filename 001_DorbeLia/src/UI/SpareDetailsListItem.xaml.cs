@@ -1,5 +1,4 @@
 using Dorbelia.Config;
-using Dorbelia.DataModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -1,6 +1,5 @@
 using Dorbelia.Model;
 using Dorbelia.Pages.RSEPage;
-using Dorbelia.Service;
 using Dorbelia.Translations;
 using Dorbelia.Utils;
 using SharePointREST.Client;

@@ -9,7 +9,6 @@ using Dorbelia.Utils;
 
 using Dorbelia.Translations;
 using SharePointOffline;
-using Dorbelia.DependencyInterfaces;
 
 namespace Dorbelia.Pages.Fragment
 {

@@ -12,7 +12,6 @@ using System.Collections.ObjectModel;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using DorbeLia.Web;
 using Dorbelia.Cache;
 using Dorbelia.Pages.Fragment;
 using Dorbelia.Api;

@@ -15,7 +15,6 @@ using Dorbelia.Pages.RSEPage;
 using Dorbelia.Model;
 using Dorbelia.Session;
 using Dorbelia.Cache;
-using Dorbelia.FILE;
 using Dorbelia.Utils;
 using Dorbelia.Res;
 using System.Collections.Generic;

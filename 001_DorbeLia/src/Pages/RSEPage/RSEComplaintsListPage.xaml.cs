@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using Dorbelia.Api;
-using Dorbelia.EventListeners;
 using Dorbelia.Model;
 using Dorbelia.Translations;
 using Dorbelia.UI;

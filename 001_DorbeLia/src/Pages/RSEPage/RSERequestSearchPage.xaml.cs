@@ -3,7 +3,6 @@ using System.Net.Http;
 using Dorbelia.Api;
 using Dorbelia.Model;
 using Dorbelia.Pages.Fragment;
-using Dorbelia.Rest.Request;
 using Dorbelia.UI;
 using Dorbelia.Utils;
 using Newtonsoft.Json;

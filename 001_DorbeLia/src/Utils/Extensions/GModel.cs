@@ -1,5 +1,4 @@
-using DorbeLia.Api;
-using Dorbelia.Language;
+using Dorbelia.Api;
 using Dorbelia.Model;
 using Dorbelia.Session;
 using Dorbelia.Translations;

@@ -30,6 +30,10 @@ namespace SharePointREST.Config
         {
             get => $"{Configuration.TenantUrl}/_forms/default.aspx?wa=wsignin1.0";
         }
+        public static string StsUrl
+        {
+            get => $"{Configuration.TenantUrl}/extSTS.srf";
+        }
 
         public static void PrintConfiguration()
         {

@@ -1,0 +1,9 @@
+namespace Dorbelia.Pages.RSEPage
+{
+    public enum BrowseRequestType
+    {
+        Customer,
+        Distributor,
+        CUSTOMER = Customer,
+    }
+}

@@ -1,0 +1,11 @@
+namespace Dorbelia.Cell
+{
+    public enum CellType
+    {
+        NORMAL,
+        RATED,
+        RESOLVED,
+        ACTIVE,
+        ESCALATED
+    }
+}

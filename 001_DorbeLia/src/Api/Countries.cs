@@ -1,0 +1,7 @@
+namespace Dorbelia.Utils
+{
+    public enum Countries
+    {
+        Bangladesh,Nepal,Maldives,Bhutan,India
+    }
+}

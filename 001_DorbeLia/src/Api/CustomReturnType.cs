@@ -1,0 +1,11 @@
+namespace Dorbelia.CustomView
+{
+    public enum CustomReturnType
+    {
+        Go,
+        Next,
+        Done,
+        Send,
+        Search,
+    }
+}

@@ -1,0 +1,9 @@
+namespace Dorbelia
+{
+    public enum HintAlignment
+    {
+        Left,
+        Center,
+        Right
+    }
+}

@@ -1,0 +1,8 @@
+namespace Dorbelia.IoC
+{
+    public interface IAndroidMethods
+    {
+        void OpenStore();
+        void CloseApp();
+    }
+}

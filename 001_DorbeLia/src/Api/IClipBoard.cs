@@ -1,0 +1,8 @@
+namespace Dorbelia.IoC
+{
+    public interface IClipBoard
+    {
+        void PutTextToClipBoard(string text);
+        string GetTextFromClipBoard();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dorbelia.Pages
+{
+    public enum NavAction
+    {
+        None, LogOut
+    }
+}

@@ -1,0 +1,9 @@
+namespace Dorbelia.Model
+{
+    public enum ServiceNature
+    {
+        Installation,
+        Warranty,
+        Beyond_Warranty
+    }
+}

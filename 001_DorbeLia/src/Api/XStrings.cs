@@ -1,0 +1,8 @@
+namespace Dorbelia.IoC
+{
+    public interface XStrings
+    {
+        string BuildName();
+        string BuildNameFull();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dorbelia.IoC
+{
+    public interface IIOSLifecycle
+    {
+        void OnResume();
+    }
+}

@@ -1,0 +1,8 @@
+namespace SharePointREST.List
+{
+    public enum VerificationStatus
+    {
+        Verified,
+        NotVerified
+    }
+}
