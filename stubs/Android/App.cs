@@ -372,6 +372,26 @@ namespace Android.OS
     }
 }
 
+namespace Android.Webkit
+{
+    public class MimeTypeMap : Java.Lang.Object
+    {
+        static readonly Dictionary<string, string> Types = new Dictionary<string, string>
+        {
+            { "pdf", "application/pdf" }, { "jpg", "image/jpeg" }, { "jpeg", "image/jpeg" }, { "png", "image/png" }, { "gif", "image/gif" },
+            { "txt", "text/plain" }, { "doc", "application/msword" }, { "docx", "application/vnd.openxmlformats-officedocument.wordprocessingml.document" },
+            { "xls", "application/vnd.ms-excel" }, { "xlsx", "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet" }, { "mp4", "video/mp4" }
+        };
+
+        public static MimeTypeMap Singleton { get; } = new MimeTypeMap();
+
+        public string GetMimeTypeFromExtension(string extension)
+        {
+            return Types.TryGetValue(extension ?? string.Empty, out var type) ? type : null;
+        }
+    }
+}
+
 namespace Android.Util
 {
     public static class Log

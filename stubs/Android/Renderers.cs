@@ -8,6 +8,8 @@ using Android.Gms.Maps;
 using Android.Gms.Maps.Model;
 using Xamarin.Forms.Maps;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(Map), typeof(Xamarin.Forms.Maps.Android.MapRenderer))]
+
 namespace Xamarin.Forms.Platform.Android
 {
     public interface IVisualElementRenderer

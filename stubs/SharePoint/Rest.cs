@@ -148,7 +148,7 @@ namespace SharePointStandIn
             var terms = orderby.Select(o => o.Split(' ', StringSplitOptions.RemoveEmptyEntries))
                 .Select(w => (col: site.Resolve(list, w[0]), desc: w.Length > 1 && w[1].Equals("desc", StringComparison.OrdinalIgnoreCase))).ToList();
             if (!terms.Any(x => x.col.Name == "Id" || x.col.Name == "ID"))
-                terms.Add((site.Resolve(list, "ID"), false));
+                terms.Add((site.Resolve(list, "ID"), terms.Count > 0 && terms[terms.Count - 1].desc));
             Func<object[], object[], int> cmp = (a, b) =>
             {
                 for (int i = 0; i < terms.Count; i++)

@@ -106,7 +106,7 @@ namespace SharePointStandIn
             {
                 r = Reply.Error(new SpError(500, e.GetType().Name + ": " + e.Message, "-1, System.Exception"));
             }
-            Print(req.Method + (method != req.Method ? "(" + method + ")" : "") + " " + req.Path.Value + req.QueryString.Value + " " + r.Status);
+            Print("[sp] " + req.Method + (method != req.Method ? "(" + method + ")" : "") + " " + req.Path.Value + req.QueryString.Value + " " + r.Status);
             ctx.Response.StatusCode = r.Status;
             if (r.ETag != null)
                 ctx.Response.Headers["ETag"] = r.ETag;
