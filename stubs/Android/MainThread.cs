@@ -58,7 +58,7 @@ namespace AndroidDevice
                 Post(action);
         }
 
-        public T Invoke<T>(Func<T> func)
+        public T Invoke<T>(Func<T> func, int timeoutMs = Timeout.Infinite)
         {
             if (IsCurrent)
                 return func();
@@ -75,6 +75,8 @@ namespace AndroidDevice
                 }
             }))
                 throw new InvalidOperationException("The app's process has ended.");
+            if (!done.Task.Wait(timeoutMs))
+                throw new TimeoutException("The app is not responding (its UI thread is busy).");
             return done.Task.GetAwaiter().GetResult();
         }
 

@@ -59,7 +59,6 @@ namespace AndroidDevice
         readonly ConditionalWeakTable<Element, IVisualElementRenderer> renderers = new ConditionalWeakTable<Element, IVisualElementRenderer>();
         readonly ConditionalWeakTable<object, object> attached = new ConditionalWeakTable<object, object>();
         List<Page> appeared = new List<Page>();
-        Page mainPage;
         VisualElement focused;
         int shownLines;
 
@@ -80,7 +79,14 @@ namespace AndroidDevice
         public IReadOnlyList<Item> Items => items.ToList();
 
         // The dialog on top, or null.
-        public Dialog Dialog => dialogs.LastOrDefault();
+        public Dialog Dialog
+        {
+            get
+            {
+                lock (gate)
+                    return dialogs.LastOrDefault();
+            }
+        }
 
         // The page the person sees (the drawer when it is open).
         public Page Page => phone.MainThread.Invoke(() => DisplayChain().LastOrDefault());
@@ -114,6 +120,12 @@ namespace AndroidDevice
                 Kind = "prompt", Title = args.Title, Message = args.Message, Accept = args.Accept, Cancel = args.Cancel,
                 Placeholder = args.Placeholder, InitialValue = args.InitialValue, Answer = args.SetResult
             }));
+            // A new main page replaces the whole screen, modal pages included.
+            application.PropertyChanged += (sender, e) =>
+            {
+                for (int i = e.PropertyName == nameof(Application.MainPage) ? application.NavigationProxy.ModalStack.Count : 0; i > 0; i--)
+                    application.NavigationProxy.PopModalAsync(false);
+            };
             phone.MainThread.AfterEach = Sync;
         }
 
@@ -132,9 +144,9 @@ namespace AndroidDevice
             string note;
             try
             {
-                note = phone.IsRunning ? phone.MainThread.Invoke(() => Execute(command.Trim())) : "the app is not running";
+                note = phone.IsRunning ? phone.MainThread.Invoke(() => Touch(command.Trim()), MaxWaitMs) : "the app is not running";
             }
-            catch (InvalidOperationException e)
+            catch (Exception e) when (e is InvalidOperationException || e is TimeoutException)
             {
                 note = e.Message;
             }
@@ -157,10 +169,11 @@ namespace AndroidDevice
             {
                 try
                 {
-                    text.Append(phone.MainThread.Invoke(Render));
+                    text.Append(phone.MainThread.Invoke(Render, MaxWaitMs));
                 }
-                catch (InvalidOperationException)
+                catch (Exception e) when (e is InvalidOperationException || e is TimeoutException)
                 {
+                    text.AppendLine("! " + e.Message);
                 }
             }
             return text.ToString();
@@ -230,12 +243,6 @@ namespace AndroidDevice
                 return;
             for (int pass = 0; pass < 5; pass++)
             {
-                if (Application.MainPage != mainPage)
-                {
-                    mainPage = Application.MainPage;
-                    while (mainPage != null && mainPage.Navigation.ModalStack.Count > 0)
-                        mainPage.Navigation.PopModalAsync(false);
-                }
                 var chain = ShownChain();
                 if (chain.SequenceEqual(appeared))
                     return;
@@ -254,6 +261,14 @@ namespace AndroidDevice
         {
             if (element == null)
                 return;
+            AttachOne(element);
+            foreach (var child in ((IElementController)element).LogicalChildren.ToList())
+                AttachTree(child);
+        }
+
+        // What the platform does for each element it shows: enables it and gives it its exported renderer.
+        void AttachOne(Element element)
+        {
             if (!attached.TryGetValue(element, out _))
             {
                 attached.Add(element, null);
@@ -273,8 +288,6 @@ namespace AndroidDevice
                     }
                 }
             }
-            foreach (var child in ((IElementController)element).LogicalChildren.ToList())
-                AttachTree(child);
         }
 
         IVisualElementRenderer RendererOf(Element element)
@@ -352,7 +365,7 @@ namespace AndroidDevice
                 return text.AppendLine("(nothing on the screen)").ToString();
             var nav = chain.OfType<NavigationPage>().LastOrDefault();
             text.AppendLine("==== " + (nav != null && nav.Navigation.NavigationStack.Count > 1 ? "< " : string.Empty)
-                + (string.IsNullOrEmpty(page.Title) ? string.Empty : page.Title + " ") + "[" + page.GetType().Name + "]" + (page.IsBusy ? " (busy)" : string.Empty) + " ====");
+                + (string.IsNullOrWhiteSpace(page.Title) ? string.Empty : page.Title.Trim() + " ") + "[" + page.GetType().Name + "]" + (page.IsBusy ? " (busy)" : string.Empty) + " ====");
             var toolbar = Toolbar(chain);
             if (toolbar.Count > 0)
                 text.AppendLine("toolbar: " + string.Join(" | ", toolbar.Select(ToolbarName)));
@@ -405,7 +418,7 @@ namespace AndroidDevice
         {
             if (element == null || element is VisualElement visual && !visual.IsVisible)
                 return;
-            AttachTree(element);
+            AttachOne(element);
             var view = element as View;
             bool tappable = view != null && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any();
             var native = RendererOf(element)?.View;
@@ -474,6 +487,7 @@ namespace AndroidDevice
                 var summary = children.Count == 0 ? ImageName(element.GetType().GetProperty("Source")?.GetValue(element) as ImageSource) : Summary(element);
                 Add(children.Count == 0 ? "image" : "tappable", summary + " [tap]", element, depth);
                 depth++;
+                inRow = true;
             }
             foreach (var child in children)
                 Walk(child, depth, inRow);
@@ -496,13 +510,13 @@ namespace AndroidDevice
             for (int i = 0; i < cells.Count; i++)
             {
                 var cell = cells[i];
+                var view = (cell as ViewCell)?.View;
                 if (!attached.TryGetValue(cell, out _))
                 {
                     attached.Add(cell, null);
+                    AttachTree(view);
                     cell.SendAppearing();
                 }
-                var view = (cell as ViewCell)?.View;
-                AttachTree(view);
                 string text;
                 switch (cell)
                 {
@@ -579,8 +593,8 @@ namespace AndroidDevice
                     return;
                 if (e is Label label && LabelText(label).Length > 0)
                     parts.Add(LabelText(label));
-                else if (e is Image image && image.GestureRecognizers.Count == 0 && image.Source is FileImageSource)
-                    parts.Add("<" + ImageName(image.Source) + ">");
+                else if (e is View view && view.GestureRecognizers.Count == 0 && view.GetType().GetProperty("Source")?.GetValue(view) is ImageSource source)
+                    parts.Add("<" + ImageName(source) + ">");
                 foreach (var child in Children(e))
                     Collect(child);
             }
@@ -605,6 +619,20 @@ namespace AndroidDevice
         }
 
         // ---- touches ----
+
+        // The app's own exception in a touch handler ends like any uncaught one on the UI thread.
+        string Touch(string command)
+        {
+            try
+            {
+                return Execute(command);
+            }
+            catch (Exception e)
+            {
+                MainThread.Crash(e);
+                return null;
+            }
+        }
 
         string Execute(string command)
         {
@@ -696,6 +724,12 @@ namespace AndroidDevice
             }
             if (dialog.Kind == "alert")
             {
+                if (dialog.Accept != null && !new[] { "yes", "no", dialog.Accept, dialog.Cancel }.Any(a => Same(a, answer)))
+                {
+                    lock (gate)
+                        dialogs.Add(dialog);
+                    return "answer yes or no";
+                }
                 dialog.Answer(answer);
                 return null;
             }

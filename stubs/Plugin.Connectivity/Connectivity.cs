@@ -10,8 +10,25 @@ namespace Plugin.Connectivity
         public static ConnectivityImplementation Current { get; } = new ConnectivityImplementation();
     }
 
+    public class ConnectivityChangedEventArgs : EventArgs
+    {
+        public ConnectivityChangedEventArgs(bool isConnected)
+        {
+            IsConnected = isConnected;
+        }
+
+        public bool IsConnected { get; }
+    }
+
     public class ConnectivityImplementation
     {
+        public ConnectivityImplementation()
+        {
+            NetworkChange.NetworkAvailabilityChanged += (sender, e) => ConnectivityChanged?.Invoke(this, new ConnectivityChangedEventArgs(IsConnected));
+        }
+
+        public event EventHandler<ConnectivityChangedEventArgs> ConnectivityChanged;
+
         public bool IsConnected
         {
             get

@@ -1,4 +1,4 @@
-// Stands in for the Xamarin.Forms.Maps Geocoder: asks the geocoding service at Geocoder.ServiceUrl (Google's JSON shape).
+// Stands in for the Xamarin.Forms.Maps Geocoder: asks the geocoding service at the device's "GeocodeUrl" setting (Google's JSON shape).
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
@@ -11,8 +11,8 @@ namespace Xamarin.Forms.Maps
     {
         static readonly HttpClient Http = new HttpClient();
 
-        // Set by the app's head, e.g. "https://localhost:PORT"; unset means no geocoding service.
-        public static string ServiceUrl { get; set; }
+        // The same setting MapsApi's address comes from, e.g. "https://localhost:PORT"; unset means no geocoding service.
+        public static string ServiceUrl => Plugin.Settings.CrossSettings.Current.GetValueOrDefault("GeocodeUrl", string.Empty);
 
         public async Task<IEnumerable<Position>> GetPositionsForAddressAsync(string address)
         {

@@ -8,7 +8,6 @@ using Dorbelia.Session;
 using Dorbelia.Translations;
 using Dorbelia.Utils.Extensions;
 using DorbeLia.API;
-using Expertise = DorbeLia.Api.Expertise;
 using DistributorAPI = DorbeLia.Api.DistributorAPI;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
