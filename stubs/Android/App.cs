@@ -272,8 +272,14 @@ namespace Android.Content
     public class ClipboardManager : Java.Lang.Object
     {
         internal static readonly ClipboardManager Device = new ClipboardManager();
+        ClipData clip;
 
-        public ClipData PrimaryClip { get; set; }
+        // Android confirms a copy on the screen.
+        public ClipData PrimaryClip
+        {
+            get { return clip; }
+            set { clip = value; Console.WriteLine("[clipboard] " + value?.GetItemAt(0).Text); }
+        }
     }
 }
 

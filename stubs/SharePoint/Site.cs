@@ -13,7 +13,7 @@ namespace SharePointStandIn
     {
         public string Title, Entity, File;
         public bool Library;
-        public JObject Fields;
+        public JObject Fields, Serial, Copy;
         public int NextId;
         public List<JObject> Items = new List<JObject>();
         public Dictionary<int, JObject> ById = new Dictionary<int, JObject>();
@@ -53,6 +53,8 @@ namespace SharePointStandIn
                 var d = (JObject)p.Value;
                 var list = new SpList { Title = p.Name, Entity = (string)d["entity"] ?? p.Name.Replace(" ", ""), Library = (bool?)d["library"] ?? false };
                 list.File = Path.Combine(dataDir, list.Folder + ".json");
+                list.Serial = d["serial"] as JObject;
+                list.Copy = d["copy"] as JObject;
                 Lists[list.Title] = list;
                 if (System.IO.File.Exists(list.File))
                 {
@@ -112,6 +114,14 @@ namespace SharePointStandIn
         {
             var it = new JObject { ["Id"] = list.NextId, ["Created"] = Now(), ["Modified"] = Now(), ["_etag"] = 1 };
             Apply(list, it, body);
+            // The site's workflow numbers new items in the fields named by "serial".
+            foreach (var s in list.Serial?.Properties() ?? Enumerable.Empty<JProperty>())
+                if (string.IsNullOrEmpty((string)it[s.Name]))
+                    it[s.Name] = string.Format(CultureInfo.InvariantCulture, (string)s.Value, list.NextId);
+            // The site's workflow fills the fields named by "copy" from the new item's fields they name.
+            foreach (var c in list.Copy?.Properties() ?? Enumerable.Empty<JProperty>())
+                if (it[(string)c.Value] is JToken v)
+                    it[c.Name] = v.DeepClone();
             list.NextId++;
             Add(list, it);
             return it;

@@ -566,7 +566,7 @@ namespace DorbeLia.Api
 		}
 
 		/// <summary>
-		/// Verified when the SAP list has this mobile number; input that is not all digits gives
+		/// Verified (free) when the SAP list lacks this mobile number; input that is not all digits gives
 		/// ServerError with no request sent.
 		/// </summary>
 		public static async Task<WebResponse> QueryMobileOnSAP(string mobile)
@@ -583,7 +583,7 @@ namespace DorbeLia.Api
 			{
 				var sapEntryList = response.Data as List<SAPEntry>;
 				response.VerificationStatus = sapEntryList.Count == 0 ? 
-					VerificationStatus.NotVerified : VerificationStatus.Verified;
+					VerificationStatus.Verified : VerificationStatus.NotVerified;
 			}
 			else
 			{
@@ -593,7 +593,7 @@ namespace DorbeLia.Api
 		}
 
 		/// <summary>
-		/// Verified when at least one SAP entry has this exact email.
+		/// Verified (free) when no SAP entry has this exact email.
 		/// </summary>
 		public static async Task<WebResponse> QueryEmailOnSAP(string email)
 		{
@@ -604,7 +604,7 @@ namespace DorbeLia.Api
 			{
 				var sapEntryList = response.Data as List<SAPEntry>;
 				response.VerificationStatus = sapEntryList.Count == 0 ?
-                    VerificationStatus.NotVerified : VerificationStatus.Verified;
+                    VerificationStatus.Verified : VerificationStatus.NotVerified;
 			}
 			else
 			{

@@ -96,7 +96,7 @@ namespace DorbeLia.Api
             if (response.IsSuccess)
             {
                 var list = response.Data as List<ServiceEngineer>;
-                response.VerificationStatus = (list.Count == 0) ? VerificationStatus.New : VerificationStatus.Exist;
+                response.VerificationStatus = (list.Count == 0) ? VerificationStatus.Verified : VerificationStatus.NotVerified;
             }
             else
             {
@@ -111,7 +111,7 @@ namespace DorbeLia.Api
             if (response.IsSuccess)
             {
                 var list = response.Data as List<ServiceEngineer>;
-                response.VerificationStatus = (list.Count == 0) ? VerificationStatus.New : VerificationStatus.Exist;
+                response.VerificationStatus = (list.Count == 0) ? VerificationStatus.Verified : VerificationStatus.NotVerified;
             }
             else
             {

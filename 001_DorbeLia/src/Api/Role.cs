@@ -14,6 +14,6 @@ namespace Dorbelia.Session
         Regional_Service_Manager,
         Management,
         Team_Support,
-        None, SuperAdmin, Principal, MKT, FOC, HO, BO, PE, PM, AE, Personnel, Consumer, KeyAccountManager
+        None, SuperAdmin, Principal, MKT, FOC, HO, BO, PE, PM, AE, Personnel, Consumer
     }
 }

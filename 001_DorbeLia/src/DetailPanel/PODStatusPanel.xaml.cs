@@ -55,9 +55,9 @@ namespace Dorbelia.DetailPanel
                     PODPicker.Items.Add(status);
                 }
             }
-            if (Complaint.Segment != null)
+            if (Complaint.PODStatus != null)
             {
-                var pod = PODStatus.ResolveDisplayName(Complaint.Segment);
+                var pod = PODStatus.ResolveDisplayName(Complaint.PODStatus);
                 if (pod != null)
                 {
                     // If the display name is not in the list, IndexOf gives -1, which clears the

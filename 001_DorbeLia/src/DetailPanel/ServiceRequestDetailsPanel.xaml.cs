@@ -87,7 +87,7 @@ namespace Dorbelia.DetailPanel
 
         }
 
-        private void OnTapOnIdLabel(object sender, GestureRecognizer e)
+        private void OnTapOnIdLabel(object sender, EventArgs e)
         {
             DependencyService.Get<IClipBoard>().PutTextToClipBoard(ServiceRE.Text);
         }

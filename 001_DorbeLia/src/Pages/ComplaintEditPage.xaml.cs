@@ -182,9 +182,9 @@ namespace Dorbelia.Pages
             // Audit data for the edit: who made it, when in UTC, and in which role.
             dynamic time = new
             {
-                current = SessionManager.CurrentUser.ID,
-                utcTime = DateTime.UtcNow,
-                role = UserRoles.MyRole()
+                UpdatedPersonID = SessionManager.CurrentUser.ID,
+                UpdatedDate = DateTime.UtcNow,
+                UpdatedBy = UserRoles.MyRole()
             };
             WebResponse complaintResponse = await ComplaintAPI.EditComplaintDetails(Complaint.Id, time, fields);
 

@@ -205,9 +205,9 @@ namespace Dorbelia.Pages
                 // before reloading.
                 UserSelectedItem = null;
                 var user = SessionManager.CurrentUser;
-                // Pumps are fetched only for a key account manager or when a complaint is given;
+                // Pumps are fetched for the customer (from the menu) or when a complaint is given;
                 // otherwise the list is left unchanged and the state still goes to Completed.
-                if (user.Role == Session.Role.KeyAccountManager || Complaint != null)
+                if (user.Role == Session.Role.Customer || Complaint != null)
                 {
                     var response = await ProductsApi.GetCustomerProducts(
                         Complaint != null ? Complaint.CustomerIdId.GetValueOrDefault().ToString() : user.ID,

@@ -12,6 +12,7 @@ using Xamarin.Forms.Xaml;
 
 namespace Dorbelia.Pages
 {
+    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class QuotePage : ContentPage
     {
         /// <summary>

@@ -92,7 +92,7 @@ namespace Dorbelia.UI
             }
         }
 
-        void OnTapOnIdLabel(object sender, GestureRecognizer e)
+        void OnTapOnIdLabel(object sender, EventArgs e)
         {
             DependencyService.Get<IClipBoard>().PutTextToClipBoard(serviceId.Text);
         }

@@ -44,14 +44,8 @@ namespace SharePointREST.Client
 
         List<ExpandableItem> Expansions = new List<ExpandableItem>();
 
-        public bool Reverse
-        {
-            get
-            {
-                var first = OrderBy?.FirstOrDefault()?.Trim();
-                return first != null && first.EndsWith(" desc", StringComparison.OrdinalIgnoreCase);
-            }
-        }
+        // No caller sets it: the app's batched queries (BatchForward, Force...) walk their windows forward.
+        public bool Reverse { get; set; }
 
         public string BatchSegment
         {
