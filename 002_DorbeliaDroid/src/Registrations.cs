@@ -19,3 +19,4 @@ using Xamarin.Forms;
 [assembly: ExportRenderer(typeof(BorderedButton), typeof(BorderedButtonRenderer))]
 [assembly: ExportRenderer(typeof(ImageButton), typeof(XImageButtonRenderer))]
 [assembly: ExportRenderer(typeof(Dorbelia.DistributorMap), typeof(AndroidMapRenderer))]
+[assembly: ExportRenderer(typeof(Dorbelia.TapToPinMap), typeof(TapToPinMapRenderer))]

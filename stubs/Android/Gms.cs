@@ -118,6 +118,8 @@ namespace Android.Gms.Maps
 
         public event EventHandler<InfoWindowClickEventArgs> InfoWindowClick;
 
+        public event EventHandler<MapClickEventArgs> MapClick;
+
         public Marker AddMarker(MarkerOptions options)
         {
             var marker = new Marker("m" + nextId++, options);
@@ -134,6 +136,22 @@ namespace Android.Gms.Maps
         public void ClickInfoWindow(Marker marker)
         {
             InfoWindowClick?.Invoke(this, new InfoWindowClickEventArgs(marker));
+        }
+
+        // The person taps the map at a point.
+        public void Click(LatLng point)
+        {
+            MapClick?.Invoke(this, new MapClickEventArgs(point));
+        }
+
+        public class MapClickEventArgs : EventArgs
+        {
+            public MapClickEventArgs(LatLng point)
+            {
+                Point = point;
+            }
+
+            public LatLng Point { get; }
         }
 
         public class InfoWindowClickEventArgs : EventArgs

@@ -245,9 +245,14 @@ namespace Xamarin.Forms.Maps.Android
                 SetNativeControl(new MapView(Context));
                 NativeMap = Control.Map;
                 NativeMap.InfoWindowClick += OnInfoWindowClick;
+                OnMapReady(NativeMap);
             }
             ((INotifyCollectionChanged)e.NewElement.Pins).CollectionChanged += OnPinsChanged;
             OnPinsChanged(null, null);
+        }
+
+        protected virtual void OnMapReady(GoogleMap map)
+        {
         }
 
         void OnPinsChanged(object sender, NotifyCollectionChangedEventArgs e)

@@ -180,7 +180,7 @@ namespace AndroidDevice
         }
 
         public static string Help =>
-            "tap N | row N | type N text | done N | pick N option | toggle N | toolbar NAME | back | drawer\n" +
+            "tap N | tap N lat,lng (map) | row N | type N text | done N | pick N option | toggle N | toolbar NAME | back | drawer\n" +
             "answer yes|no|text|option | cancel | gps lat,lng|off | wait | screen | quit\n";
 
         internal string TakeLines()
@@ -557,7 +557,7 @@ namespace AndroidDevice
                 }
                 return;
             }
-            Add("map", googleMap.Markers.Count + " markers", map, depth);
+            Add("map", googleMap.Markers.Count + " markers", map, depth).Map = googleMap;
             foreach (var marker in googleMap.Markers)
             {
                 var hue = marker.Icon.Hue == BitmapDescriptorFactory.HueBlue ? "blue" : marker.Icon.Hue == BitmapDescriptorFactory.HueGreen ? "green" : marker.Icon.Hue == BitmapDescriptorFactory.HueRed ? "red" : marker.Icon.Hue.ToString(CultureInfo.InvariantCulture);
@@ -693,6 +693,9 @@ namespace AndroidDevice
             switch (verb)
             {
                 case "tap":
+                    if (item.Kind == "map" && item.Map != null)
+                        return TapMap(item.Map, text);
+                    return Tap(item);
                 case "row":
                     return Tap(item);
                 case "type":
@@ -756,6 +759,15 @@ namespace AndroidDevice
                 if (Same(options[i], answer))
                     return i;
             return int.TryParse(answer, out var n) && n >= 1 && n <= options.Count ? n - 1 : -1;
+        }
+
+        static string TapMap(GoogleMap map, string text)
+        {
+            var point = Plugin.Geolocator.GeolocatorImplementation.Parse(text);
+            if (point == null)
+                return "tap a map at a point: tap N lat,lng";
+            map.Click(new LatLng(point.Latitude, point.Longitude));
+            return null;
         }
 
         string Tap(Item item)

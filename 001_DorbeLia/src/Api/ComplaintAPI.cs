@@ -453,7 +453,7 @@ namespace DorbeLia.API
         {
             WebResponse response = new WebResponse();
             string bJson = null;
-            // A customer's score goes to ServiceEngineerRating, anyone else's to RSERating. Both
+            // A customer's score goes to ServiceEngineerRating, anyone else's to CustomerRating. Both
             // overwrite CustomerFeedback.
             if (isCustomerLogin)
             {
@@ -471,7 +471,7 @@ namespace DorbeLia.API
             else {
                 var cr = new
                 {
-                    RSERating = rating,
+                    CustomerRating = rating,
                     CustomerFeedback = comments,
                     RatingGiven = true,
                     UpdatedPersonID = SessionManager.CurrentUser.ID,
@@ -533,12 +533,16 @@ namespace DorbeLia.API
 			complaint.UpdatedPersonID = user.ID;
             complaint.UpdatedDate = DateTime.UtcNow;
             complaint.UpdatedBy = UserRoles.MyRole();
-            // Id and Created are stripped because SharePoint rejects writes to those system
-            // fields. Every other serialised property is sent, so unset properties overwrite
+            // Id, Created and the expanded lookups are stripped because SharePoint rejects writes
+            // to them. Every other serialised property is sent, so unset properties overwrite
             // stored values.
             var jprop = JSONHelper.BuildSPObject(ListNames.Camplaints, complaint);
             jprop.Remove("Id");
             jprop.Remove("Created");
+            jprop.Remove("RSEID");
+            jprop.Remove("CustomerId");
+            jprop.Remove("DistributorID");
+            jprop.Remove("ServiceEngineerId");
             var json = JsonConvert.SerializeObject(jprop);
             Utils.Logger.WriteLine("Delta => " + json);
 			var pres = await SharePointREST.Client.SharePointClient.UpdateItem(ListNames.Camplaints,complaint.Id.ToString(),json);

@@ -175,7 +175,7 @@ namespace Dorbelia.Pages.Fragment
 
         public async Task ForceLoad(SPQuery query = null)
         {
-            State = PageState.NeedRefresh;
+            State = PageState.Loading;
             // Clearing keeps the same collection instance bound as ItemsSource, so later pages
             // append to what the list already shows.
             Complaints?.Clear();
