@@ -126,7 +126,7 @@ namespace Dorbelia.Tests
             {
                 app.SignIn("9000000002", "distributor1");
                 Rows.Open(app, "My engineers");
-                app.Tap("phone.png");
+                app.Do("tap " + (app.Find("Manoj", "row") + 2));
                 Assert.Contains("[intent] VIEW tel:9000000003", app.Screen.Lines);
             }
         }

@@ -18,7 +18,7 @@ namespace Dorbelia.Tests
     /// <summary>Rows the customer and request-list tests seed in the SharePoint stand-in, and remove again.</summary>
     sealed class Seed : IDisposable
     {
-        public const string Password = "pump1234";
+        public const string Password = "customer1", PasswordHash = "e2ea3c6b50c654e7c809c252b97d94386fb283fc";
         static int counter;
         readonly List<Tuple<string, int>> created = new List<Tuple<string, int>>();
 
@@ -44,7 +44,7 @@ namespace Dorbelia.Tests
             var mobile = "97" + (DateTime.UtcNow.Ticks % 1000000).ToString("D6") + (++counter % 100).ToString("D2");
             id = (int)Post("Customer", new
             {
-                First_Name = "Kiran", LastName = "Test", MobileNumber = mobile, CountryName = "India", Password = PasswordUtils.getEncryptedPassword(Password),
+                First_Name = "Kiran", LastName = "Test", MobileNumber = mobile, CountryName = "India", Password = PasswordHash,
                 Email = mobile + "@example.com", AddressLine1 = "5 Hosur Road", AddressLine2 = "Koramangala", City = "Bengaluru", State = "Karnataka",
                 Pincode = "560034", Latitude = 12.9352, Longitude = 77.6245, Is_Active = true
             })["Id"];
@@ -96,14 +96,6 @@ namespace Dorbelia.Tests
         {
             app.Do("drawer");
             app.Tap(entry, "row");
-        }
-
-        /// <summary>Taps the create-request icon of the pump row holding the text.</summary>
-        static void CreateFromPump(AppSession app, string pump)
-        {
-            var items = app.Screen.Items.ToList();
-            var row = items.FindIndex(i => i.Kind == "row" && i.Text.Contains(pump));
-            app.Do("tap " + items.Skip(row).First(i => i.Text.Contains("create_request.png")).Number);
         }
 
         const string TinyJpeg = "/9j/2wBDAAEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQH/wAALCAABAAEBAREA/8QAFAABAAAAAAAAAAAAAAAAAAAAAP/EABQQAQAAAAAAAAAAAAAAAAAAAAD/2gAIAQEAAD8AP//Z";
@@ -168,7 +160,7 @@ namespace Dorbelia.Tests
                 {
                     app.SignIn(mobile, Seed.Password);
                     OpenMenu(app, "My pumps");
-                    CreateFromPump(app, "MAP-1");
+                    TapAfter(app, "MAP-1", "image");
                     Assert.Contains(string.Format(AppStrings.ProximityLabelText, 20), app.Tap("btn_location_normal.png"));
                     app.Do("toolbar View as map");
                     app.Tap("Sree Pumps (green) @12.9716,77.5946", "marker");
@@ -198,7 +190,7 @@ namespace Dorbelia.Tests
                     app.Do("done " + app.Find("[Search]"));
                     Assert.DoesNotContain(app.Screen.Items, i => i.Text.Contains("OW-7"));
 
-                    CreateFromPump(app, "PB-3");
+                    TapAfter(app, "PB-3", "image");
                     Assert.IsType<CreateComplaintScreen>(app.Screen.Page);
                     app.Find("PB-3", "label");
                 }
@@ -362,6 +354,7 @@ namespace Dorbelia.Tests
                 using (var app = new AppSession(sp))
                 {
                     app.SignIn("9000000002", "distributor1");
+                    app.Tap("Unassigned", "tappable");
                     app.Tap((string)request["ComplaintID"], "row");
                     TapAfter(app, AppStrings.Product_Info, "button");
                     Assert.IsType<MyPumpsPage>(app.Screen.Page);
@@ -391,6 +384,7 @@ namespace Dorbelia.Tests
                 using (var app = new AppSession(sp))
                 {
                     app.SignIn("9000000002", "distributor1");
+                    app.Tap("Unassigned", "tappable");
                     app.Tap((string)request["ComplaintID"], "row");
                     TapAfter(app, AppStrings.Product_Info, "button");
                     Assert.IsType<AddPumpPage>(app.Screen.Page);
@@ -423,12 +417,12 @@ namespace Dorbelia.Tests
                 {
                     app.SignIn(mobile, Seed.Password);
                     OpenMenu(app, "My pumps");
-                    CreateFromPump(app, "NEAR-30");
+                    TapAfter(app, "NEAR-30", "image");
                     Assert.Contains(string.Format(AppStrings.ProximityLabelText, 40), app.Tap("btn_location_normal.png"));
                     app.Do("back");
                     app.Do("back");
 
-                    CreateFromPump(app, "FAR-700");
+                    TapAfter(app, "FAR-700", "image");
                     var far = app.Tap("btn_location_normal.png");
                     Assert.Contains("[toast] " + AppStrings.ToastNoPartnersFound, far);
                     Assert.DoesNotContain(app.Screen.Items, i => i.Text.StartsWith(AppStrings.ProximityLabelText.Split('{')[0]));

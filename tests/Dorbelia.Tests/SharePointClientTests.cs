@@ -142,7 +142,7 @@ namespace Dorbelia.Tests
             try
             {
                 var forward = await Walk(new SPQuery { Filter = $"Email eq '{tag}'", Batching = BatchTraversal.Force, Top = 2 });
-                var reverse = await Walk(new SPQuery { Filter = $"Email eq '{tag}'", Batching = BatchTraversal.BatchForward, OrderBy = new[] { "Id desc" }, Top = 2 });
+                var reverse = await Walk(new SPQuery { Filter = $"Email eq '{tag}'", Batching = BatchTraversal.BatchForward, OrderBy = new[] { "Id desc" }, Top = 2, Reverse = true });
 
                 Assert.Equal(new[] { new[] { 1, 2 }, new[] { 3 }, new[] { 4, 5 }, new[] { 6 }, new[] { 7 } }, forward);
                 Assert.Equal(new[] { new[] { 7, 6 }, new[] { 5 }, new[] { 4, 3 }, new[] { 2 }, new[] { 1 } }, reverse);
