@@ -32,6 +32,7 @@ namespace Xamarin.Forms
         {
             Context = activity;
             Device.PlatformServices = new AndroidPlatformServices(MainThread.Current);
+            Ticker.SetDefault(null);
             Device.Info = new AndroidDeviceInfo();
             Device.SetIdiom(TargetIdiom.Phone);
             Device.SetFlowDirection(FlowDirection.LeftToRight);
