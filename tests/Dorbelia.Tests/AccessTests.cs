@@ -25,7 +25,9 @@ namespace Dorbelia.Tests
             this.sp = sp;
         }
 
-        static string Hash(string password) => PasswordUtils.getEncryptedPassword(password);
+        // The SHA1 hex the site's Password columns hold (PasswordUtils on Android).
+        static string Hash(string password) =>
+            string.Concat(System.Security.Cryptography.SHA1.HashData(System.Text.Encoding.UTF8.GetBytes(password)).Select(b => b.ToString("x2")));
 
         static int Post(string list, object fields)
         {
@@ -109,7 +111,7 @@ namespace Dorbelia.Tests
                     app.Type("[Password]", "newpass1");
                     app.Type("[Retype password]", "newpass1");
                     app.Tap("Submit", "button");
-                    Assert.Contains("[toast] " + AppStrings.Server_Error, app.Screen.Lines);
+                    Assert.Contains(app.Screen.Items, i => i.Text == AppStrings.OTP_verfication_fail);
                     Assert.Equal(Hash("oldpass1"), (string)Rows("Customer", "Id eq " + id)[0]["Password"]);
                     app.Type("[OTP]", otp);
                     app.Tap("Submit", "button");

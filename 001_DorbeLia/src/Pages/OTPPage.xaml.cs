@@ -154,7 +154,7 @@ namespace Dorbelia.Pages
 			{
 				// Wrong and expired codes are shown under the code field. Any other failure is
 				// shown as a server-error toast.
-				if (response.VerificationStatus == VerificationStatus.NotVerified)
+				if (response.VerificationStatus == VerificationStatus.NotVerified || response.VerificationStatus == VerificationStatus.Mismatch)
 				{
 					OTPTicker.IsVisible = true;
 					OTPTicker.Text = AppStrings.OTP_verfication_fail;

@@ -81,6 +81,7 @@ namespace Dorbelia.Session
             // ReadAsDistributorProfile parse it back with int.Parse, so the ID must stay numeric.
             user.ID = management.Id + "";
             user.Regions = management.RegionIDId;
+            user.RegionID = management.RegionIDId?.Length > 0 ? management.RegionIDId[0] : (int?)null;
             user.FirstName = management.First_Name;
             user.LastName = management.LastName;
             user.MobileNumber = management.MobileNumber;
