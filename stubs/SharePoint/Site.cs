@@ -163,31 +163,12 @@ namespace SharePointStandIn
                     type = (string)list.Fields[name];
                 }
                 if (type == null)
-                {
-                    name = p.Name;
-                    type = Infer(p.Value);
-                    list.Fields[name] = type;
-                    Log("[sp] new field " + list.Title + "." + name + " (" + type + ")");
-                }
+                    throw new SpError(400, "The property '" + p.Name + "' does not exist on type 'SP.Data." + list.Title.Replace(" ", "") + "ListItem'. Make sure to only use property names that are defined by the type.");
                 if (type.StartsWith("lookup:"))
                     it[name + "Id"] = Convert(p.Value, "number", p.Name, true);
                 else
                     it[name] = Convert(p.Value, type, p.Name, false);
             }
-        }
-
-        static string Infer(JToken v)
-        {
-            switch (v.Type)
-            {
-                case JTokenType.Boolean: return "bool";
-                case JTokenType.Integer:
-                case JTokenType.Float: return "number";
-                case JTokenType.Array:
-                case JTokenType.Object: return "multi";
-                case JTokenType.String: return NormDate((string)v) != null && ((string)v).Length >= 19 && ((string)v)[10] == 'T' ? "date" : "text";
-            }
-            return "text";
         }
 
         public static string NormDate(string s) =>
