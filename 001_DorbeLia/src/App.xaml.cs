@@ -39,15 +39,17 @@ namespace Dorbelia
             }
             else
             {
-                // A remembered user skips the login; otherwise login is shown again, this time
-                // without a navigation wrapper.
+                // A remembered user skips the login; otherwise login is shown again in its
+                // navigation wrapper, so Register and Forgot password can push.
                 if (SessionManager.RememberMe)
                 {
                     MainPage = new LandingPage();
                 }
                 else
                 {
-                    MainPage = new LoginPage();
+                    LoginPage loginPage = new LoginPage();
+                    NavigationPage.SetHasNavigationBar(loginPage, false);
+                    MainPage = new NavigationPage(loginPage) { BarBackgroundColor = (Color)Application.Current.Resources["BarBackroundColor"], BarTextColor = Color.White };
                 }
             }
         }

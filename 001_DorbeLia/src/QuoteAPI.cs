@@ -48,7 +48,7 @@ namespace Dorbelia {
         /// </summary>
         public static async Task<WebResponse> UpdatePurchaseDetailStatus(PurchaseDetails purchaseDetails, string status ,string complaintOldStatus) {
             var response = new WebResponse();
-            dynamic obj = new { Status = status};
+            dynamic obj = new { PurchaseApprovalStatus = status};
             var item = JSONHelper.BuildListItem("PurchaseDetails", obj);
             global::Utils.Logger.WriteLine("Delta => " + item);
 

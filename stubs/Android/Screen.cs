@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
+using System.Threading.Tasks;
 using Android.Gms.Maps;
 using Android.Gms.Maps.Model;
 using CompoundButton = Android.Widget.CompoundButton;
@@ -126,7 +127,29 @@ namespace AndroidDevice
                 for (int i = e.PropertyName == nameof(Application.MainPage) ? application.NavigationProxy.ModalStack.Count : 0; i > 0; i--)
                     application.NavigationProxy.PopModalAsync(false);
             };
+            application.NavigationProxy.Inner = new GlobalNavigation();
             phone.MainThread.AfterEach = Sync;
+        }
+
+        // The platform behind pages outside a NavigationPage: it keeps the modal stack and, like Android's, refuses stack navigation.
+        sealed class GlobalNavigation : INavigation
+        {
+            readonly List<Page> modals = new List<Page>();
+            static Exception Refused(string what) => new InvalidOperationException(what + " is not supported globally on Android, please use a NavigationPage.");
+            public IReadOnlyList<Page> ModalStack => modals;
+            public IReadOnlyList<Page> NavigationStack => new List<Page>();
+            public Task PushModalAsync(Page page) => PushModalAsync(page, true);
+            public Task PushModalAsync(Page page, bool animated) { modals.Add(page); return Task.CompletedTask; }
+            public Task<Page> PopModalAsync() => PopModalAsync(true);
+            public Task<Page> PopModalAsync(bool animated) { var page = modals.Last(); modals.Remove(page); return Task.FromResult(page); }
+            public Task PushAsync(Page page) => throw Refused("PushAsync");
+            public Task PushAsync(Page page, bool animated) => throw Refused("PushAsync");
+            public Task<Page> PopAsync() => throw Refused("PopAsync");
+            public Task<Page> PopAsync(bool animated) => throw Refused("PopAsync");
+            public Task PopToRootAsync() => throw Refused("PopToRootAsync");
+            public Task PopToRootAsync(bool animated) => throw Refused("PopToRootAsync");
+            public void InsertPageBefore(Page page, Page before) => throw Refused("InsertPageBefore");
+            public void RemovePage(Page page) => throw Refused("RemovePage");
         }
 
         internal void Unload()

@@ -156,7 +156,10 @@ namespace SharePointStandIn
             {
                 if (p.Name == "__metadata" || p.Name.StartsWith("odata.") || ReadOnly.Contains(p.Name))
                     continue;
-                string name = p.Name == "Title" ? "Title" : FieldName(list, p.Name), type = name == "Title" ? "text" : name == null ? null : (string)list.Fields[name];
+                // Written names are exact, and a lookup is set only through <Name>Id, as SharePoint Online takes them.
+                string name = p.Name, type = name == "Title" ? "text" : (string)list.Fields[name];
+                if (type != null && type.StartsWith("lookup:"))
+                    type = null;
                 if (type == null && p.Name.EndsWith("Id") && ((string)list.Fields[p.Name.Substring(0, p.Name.Length - 2)] ?? "").StartsWith("lookup:"))
                 {
                     name = p.Name.Substring(0, p.Name.Length - 2);

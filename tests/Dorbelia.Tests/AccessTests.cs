@@ -95,6 +95,27 @@ namespace Dorbelia.Tests
         }
 
         [Fact]
+        public void Without_remember_me_a_restart_shows_the_sign_in_page_and_Register_opens_from_it()
+        {
+            using (var app = new AppSession(sp))
+            {
+                app.Do("toggle " + app.Find("on", "switch"));
+                app.SignIn("9000000002", "distributor1");
+                Assert.IsType<ComplaintsListPage>(app.Screen.Page);
+                app.Phone.Dispose();
+                SessionManager.CurrentUser = null;
+                using (var phone = new Phone())
+                {
+                    phone.Start(typeof(SplashActivity).Assembly);
+                    Assert.IsType<LoginPage>(phone.Screen.Page);
+                    phone.Screen.Print();
+                    phone.Screen.Do("tap " + phone.Screen.Items.First(i => i.Text.StartsWith("Register")).Number);
+                    Assert.IsType<UnifiedRegistrationScreen>(phone.Screen.Page);
+                }
+            }
+        }
+
+        [Fact]
         public void Forgot_password_writes_a_code_refuses_a_wrong_one_and_saves_the_new_password()
         {
             int id = Customer("9000000407", "oldpass1");
@@ -108,8 +129,8 @@ namespace Dorbelia.Tests
                     Assert.IsType<OTPPage>(app.Screen.Page);
                     var otp = (string)Assert.Single(Rows("Password Reset Request", "MobileNumber eq '9000000407'"))["OTP"];
                     app.Type("[OTP]", otp == "1234" ? "4321" : "1234");
-                    app.Type("[Password]", "newpass1");
                     app.Type("[Retype password]", "newpass1");
+                    app.Type("[Password]", "newpass1");
                     app.Tap("Submit", "button");
                     Assert.Contains(app.Screen.Items, i => i.Text == AppStrings.OTP_verfication_fail);
                     Assert.Equal(Hash("oldpass1"), (string)Rows("Customer", "Id eq " + id)[0]["Password"]);

@@ -63,10 +63,15 @@ namespace Dorbelia.Tests
                     app.Do("answer " + photo);
                     var row = Rows.Get("Service Engineer", "Id eq " + id);
                     Assert.Equal(("12 Lake Road", "570002", false), ((string)row["AddressLine1"], (string)row["Pincode"], (bool)row["IsAvailable"]));
-                    var url = (string)row["ProfilePhotoURL"];
+                    var url = (string)row["ProfilePicture"];
                     Assert.StartsWith(sp.Server.BaseUrl + "/sites/" + sp.Server.SiteName + "/Lists/UserProfilePictures/se" + id + "-", url);
                     Assert.Equal(id.ToString(), (string)Rows.Get("User Profile Pictures", "FileLeafRef eq '" + Path.GetFileName(url) + "'")["UserName"]);
                     app.Find(AppStrings.Unavailable, "button");
+                }
+                using (var app = new AppSession(sp))
+                {
+                    app.SignIn("9000000024", "secret1");
+                    Assert.Equal((string)Rows.Get("Service Engineer", "Id eq " + id)["ProfilePicture"], Dorbelia.Session.SessionManager.CurrentUser.ProfileUrl);
                 }
             }
             finally
@@ -301,7 +306,7 @@ namespace Dorbelia.Tests
                 {
                     app.SignIn("9000000026", "secret1");
                     app.Screen.WaitIdle();
-                    Assert.Equal(1, (int)Rows.Get("Distributors", "Id eq " + id)["ReportingFK"]);
+                    Assert.Equal(1, (int)Rows.Get("Distributors", "Id eq " + id)["ReportingToId"]);
                 }
             }
             finally

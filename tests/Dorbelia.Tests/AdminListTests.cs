@@ -64,7 +64,7 @@ namespace Dorbelia.Tests
                 {
                     app.SignIn("9000000002", "distributor1");
                     Rows.Open(app, "My engineers");
-                    app.Do("toolbar 1");
+                    app.Do("toolbar " + AppStrings.Search);
                     app.Type("[Search]", "tar");
                     Assert.DoesNotContain(app.Screen.Items, i => i.Text.Contains("Manoj"));
                     app.Tap("Deactivate", "button");
@@ -145,6 +145,32 @@ namespace Dorbelia.Tests
                 app.SignIn("9000000004", "rse12345");
                 Rows.Open(app, "Service partners");
                 Assert.Contains("Ravi Kumar (Sree Pumps) | 8000000002 | D1001", app.Screen.Items.Where(i => i.Kind == "row").Select(i => i.Text));
+            }
+        }
+
+        [Fact]
+        public void Regional_manager_sees_the_active_partners_of_every_RSE_of_the_region()
+        {
+            int rse = Rows.Post("RSE", "RSE", new { RSEName = "Second RSE", First_Name = "Second", LastName = "RSE", MobileNumber = "9000000031", CountryName = "India", RegionIDId = 1, Is_Active = true });
+            int active = Rows.Post("Distributors", "Distributors", new { DistributorName = "Open Pumps", ContactPersonFirstName = "Om", ContactPersonLastName = "Test", ContactNumber = "8000000031", RSEIDId = rse, Is_Active = true });
+            int inactive = Rows.Post("Distributors", "Distributors", new { DistributorName = "Shut Pumps", ContactPersonFirstName = "Sam", ContactPersonLastName = "Test", ContactNumber = "8000000032", RSEIDId = rse, Is_Active = false });
+            try
+            {
+                using (var app = new AppSession(sp))
+                {
+                    app.SignIn("9000000008", "rsm12345");
+                    Rows.Open(app, "Service partners");
+                    var rows = app.Screen.Items.Where(i => i.Kind == "row").Select(i => i.Text).ToList();
+                    Assert.Contains(rows, r => r.Contains("Sree Pumps"));
+                    Assert.Contains(rows, r => r.Contains("Open Pumps"));
+                    Assert.DoesNotContain(rows, r => r.Contains("Shut Pumps"));
+                }
+            }
+            finally
+            {
+                Rows.Delete("Distributors", inactive);
+                Rows.Delete("Distributors", active);
+                Rows.Delete("RSE", rse);
             }
         }
 

@@ -51,13 +51,13 @@ namespace Dorbelia.Tests
             return mobile;
         }
 
-        public JObject Pump(int customer, string code, string number, double latitude = 0, double longitude = 0)
+        public JObject Pump(int customer, string code, string number, double latitude = 0, double longitude = 0, int? seller = null)
         {
             var product = Get("Products", "ProductCode eq '" + code + "'");
             return Post("Customer And Products", new
             {
                 CustomerIdId = customer, ProductIdId = (int)product["Id"], ProductName = (string)product["Title"], IdentificationType = "Serial No",
-                IdentificationNumber = number, InvoiceNo = "INV-" + number, Latitude = latitude, Longitude = longitude
+                IdentificationNumber = number, InvoiceNo = "INV-" + number, Latitude = latitude, Longitude = longitude, PurchasedFromServicePartnerIDId = seller
             });
         }
 
@@ -264,6 +264,7 @@ namespace Dorbelia.Tests
                     var amc = Seed.Get("AMC", "CustomerIdId eq " + customer);
                     seed.Track("AMC", (int)amc["Id"]);
                     Assert.Equal(2, (int)amc["Quantity"]);
+                    Assert.Equal("1300410", (string)Seed.Get("Products", "Id eq " + amc["ProductIdId"])["ProductCode"]);
                     Assert.Equal("Yearly service", (string)amc["Description"]);
                     Assert.True((bool)Seed.Get("Customer", "Id eq " + customer)["IsAMCActive"]);
                     Assert.IsType<AMCRequestListPage>(app.Screen.Page);
@@ -378,7 +379,7 @@ namespace Dorbelia.Tests
             using (var seed = new Seed())
             {
                 seed.Customer(out int customer);
-                var pump = seed.Pump(customer, "1100215", "ED-1");
+                var pump = seed.Pump(customer, "1100215", "ED-1", seller: 1);
                 seed.Pump(customer, "1100215", "ED-2");
                 var request = seed.Request(customer, pump: pump);
                 using (var app = new AppSession(sp))
@@ -399,7 +400,7 @@ namespace Dorbelia.Tests
                     app.Do("cancel");
 
                     var edited = Seed.Get("Customer And Products", "Id eq " + pump["Id"]);
-                    Assert.Equal("ED-1 INV-EDIT", edited["IdentificationNumber"] + " " + edited["InvoiceNo"]);
+                    Assert.Equal("ED-1 INV-EDIT 1", edited["IdentificationNumber"] + " " + edited["InvoiceNo"] + " " + edited["PurchasedFromServicePartnerIDId"]);
                     Assert.Equal((int)pump["Id"], (int)Seed.Get("Complaint", "Id eq " + request["Id"])["CustomerAndProductIdId"]);
                 }
             }

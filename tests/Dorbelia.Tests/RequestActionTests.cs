@@ -99,6 +99,8 @@ namespace Dorbelia.Tests
                 }
                 var row = Row(request);
                 Assert.Equal(("Resolved", "Replaced the impeller\nImpeller SP-1001"), ((string)row["CurrentStatus"], (string)row["UpdatedRemarks"]));
+                Assert.NotNull((DateTime?)row["Resolved_Date"]);
+                Assert.Equal("In Progress", (string)WorkingRequestTests.Logged(request, "DistResolved")["OldStatus"]);
             }
         }
 
@@ -134,6 +136,7 @@ namespace Dorbelia.Tests
                 }
                 var row = Row(request);
                 Assert.Equal(("Closed", "Solved on the phone"), ((string)row["CurrentStatus"], (string)row["UpdatedRemarks"]));
+                WorkingRequestTests.Logged(request, "TeleClosure\u1D25Vikram Iyer\u1D25Regional Service Engineer");
             }
         }
 
@@ -152,6 +155,7 @@ namespace Dorbelia.Tests
                 }
                 var row = Row(request);
                 Assert.Equal(("Closed", "Regional Service Manager"), ((string)row["CurrentStatus"], (string)row["UpdatedBy"]));
+                Assert.Equal("Resolved", (string)WorkingRequestTests.Logged(request, "RSMClose")["OldStatus"]);
             }
         }
 
@@ -169,6 +173,7 @@ namespace Dorbelia.Tests
                 var entry = Seed.Get("HighPriority", "ComplaintItemIDId eq " + request["Id"]);
                 seed.Track("HighPriority", (int)entry["Id"]);
                 Assert.Equal(("Management", 1), ((string)entry["HighPriorityEscalatedByRole"], (int)entry["HighPriorityEscalatedById"]));
+                WorkingRequestTests.Logged(request, "HighPriority");
             }
         }
 
@@ -184,6 +189,7 @@ namespace Dorbelia.Tests
                 }
                 var row = Row(request);
                 Assert.Equal(("Assigned", "Regional Service Engineer", "1"), ((string)row["CurrentStatus"], (string)row["AssignedToRole"], (string)row["AssignedToId"]));
+                WorkingRequestTests.Logged(request, "RSEAssignToSelf");
             }
         }
 
@@ -205,7 +211,7 @@ namespace Dorbelia.Tests
                     app.Do("cancel");
                 }
                 var row = Row(request);
-                Assert.Equal(("Resolved", 2, AppStrings.Feedback_not_solved + " - Still trips"), ((string)row["CurrentStatus"], (int)row["ServiceEngineerRating"], (string)row["CustomerFeedback"]));
+                Assert.Equal(("Resolved", 2, AppStrings.Feedback_not_solved + " - Still trips"), ((string)row["CurrentStatus"], (int)row["ServiceEngineerRating"], (string)row["ServiceEngineerRatingComments"]));
             }
         }
 
@@ -240,9 +246,10 @@ namespace Dorbelia.Tests
                     app.Do("cancel");
                     Assert.IsType<ComplaintDetailsPage2>(app.Screen.Page);
                     Assert.DoesNotContain(app.Screen.Items, i => i.Text == "(" + AppStrings.Rate + ")");
+                    app.Find("Helpful and available", "label");
                 }
                 var row = Row(request);
-                Assert.Equal((4, "Helpful and available", "Resolved"), ((int)row["CustomerRating"], (string)row["CustomerFeedback"], (string)row["CurrentStatus"]));
+                Assert.Equal((4, "Helpful and available", "Resolved"), ((int)row["CustomerRating"], (string)row["CustomerRatingComments"], (string)row["CurrentStatus"]));
             }
         }
 
@@ -273,6 +280,29 @@ namespace Dorbelia.Tests
                 seed.Track("Purchase Details", (int)quote["Id"]);
                 Assert.Equal(("Impeller and labour", "1500.50", "QT-101", "Pending", 1),
                     ((string)quote["SparesDetails"], (string)quote["SparesCost"], (string)quote["BillingReferenceNumber"], (string)quote["PurchaseApprovalStatus"], (int)quote["CustomerIdId"]));
+            }
+        }
+
+        [Fact]
+        public void Distributor_gives_the_customers_answer_to_a_sent_quote_and_work_goes_on()
+        {
+            using (var seed = new Seed())
+            {
+                var request = Request(seed, "Confirmation", extra: new { SparesRequired = true });
+                var quote = seed.Post("Purchase Details", new
+                {
+                    ComplaintItemIDId = (int)request["Id"], SparesDetails = "Impeller and labour", SparesCost = "1500.50", PurchaseApprovalStatus = "Pending", CustomerIdId = 1
+                });
+                using (var app = Open(sp, Distributor, request))
+                {
+                    app.Find("₹1500.50", "label");
+                    app.Do("pick " + app.Find(AppStrings.SelectResponse, "picker") + " " + AppStrings.QuoteReject);
+                    app.Find(AppStrings.QuoteRejectedStatus, "label");
+                    Assert.DoesNotContain(app.Screen.Items, i => i.Kind == "picker" && i.Text.Contains(AppStrings.SelectResponse));
+                }
+                Assert.Equal("Rejected", (string)Seed.Get("Purchase Details", "Id eq " + quote["Id"])["PurchaseApprovalStatus"]);
+                Assert.Equal("In Progress", (string)Row(request)["CurrentStatus"]);
+                Assert.Equal("Confirmation", (string)WorkingRequestTests.Logged(request, "QuoteReject")["OldStatus"]);
             }
         }
 
@@ -343,7 +373,7 @@ namespace Dorbelia.Tests
                 }
                 var document = Seed.Get("Complaint Documents", "ComplaintItemIDId eq " + request["Id"]);
                 seed.Track("Complaint Documents", (int)document["Id"]);
-                Assert.Equal(("invoice.pdf", "Purchase invoice", "Distributor"), ((string)document["UploadedFileName"], (string)document["GF_Comments"], (string)document["UploadedPersonRole"]));
+                Assert.Equal(("invoice.pdf", "Purchase invoice", "Distributor", 1), ((string)document["UploadedFileName"], (string)document["GF_Comments"], (string)document["UploadedPersonRole"], (int)document["DistributorIdId"]));
                 Assert.True((bool)Row(request)["IsDocumentUploaded"]);
             }
         }

@@ -62,6 +62,31 @@ namespace Dorbelia.Tests
         }
 
         [Fact]
+        public void RSE_dashboard_counts_escalated_requests_and_the_tile_lists_them_through_to_the_details()
+        {
+            using (var seed = new Seed())
+            {
+                seed.Customer(out int customer);
+                var escalated = seed.Post("Complaint", new
+                {
+                    CustomerIdId = customer, DistributorIDId = 1, RSEIDId = 1, RegionIDId = 1, CurrentStatus = "Assigned", AssignedToRole = "Distributor", AssignedToId = "1",
+                    ServiceNature = "Warranty", ProductCategory = "Domestic (Residential)", Escalated = true, ContactPersonName = "Kiran Test"
+                });
+                using (var app = new AppSession(sp))
+                {
+                    app.SignIn("9000000004", "rse12345");
+                    Assert.IsType<Pages.Mgmt.SummaryPage>(app.Screen.Page);
+                    int count = int.Parse(app.Screen.Items.First(i => i.Text.Contains(AppStrings.EscalatedIssues)).Text.Split('|')[0]);
+                    app.Tap(AppStrings.EscalatedIssues, "tappable");
+                    Assert.IsType<XComplaintListPage>(app.Screen.Page);
+                    Assert.Equal(count, app.Screen.Items.Count(i => i.Kind == "row"));
+                    app.Tap(Id(escalated), "row");
+                    Assert.IsType<ComplaintDetailsPage2>(app.Screen.Page);
+                }
+            }
+        }
+
+        [Fact]
         public void History_lists_resolved_and_closed_requests_and_only_closed_ones_for_the_RSE()
         {
             using (var seed = new Seed())

@@ -134,18 +134,22 @@ namespace Dorbelia.Tests
             {
                 ids.Add((int)(await Create("Password Reset Request", "PasswordResetRequest", new { Email = tag }))["Id"]);
             }
-            Assert.Equal(Enumerable.Range(1, 7), ids);
+            Assert.Equal(Enumerable.Range(ids[0], 7), ids);
+            await BatchHelper.GetLastId("Password Reset Request", force: true);
 
             int size = BatchHelper.BATCH_SIZE, offset = BatchHelper.BATCH_OFFSET;
             BatchHelper.BATCH_SIZE = 3;
             BatchHelper.BATCH_OFFSET = 2;
+            // Windows of 3 ids counted from id 1 going forward and from the list's last id going back, each read 2 rows a page.
+            int[][] Windows(IEnumerable<int> order, Func<int, int> window) =>
+                order.GroupBy(window).SelectMany(w => w.Select((id, i) => (id, i)).GroupBy(x => x.i / 2, x => x.id)).Select(p => p.ToArray()).ToArray();
             try
             {
                 var forward = await Walk(new SPQuery { Filter = $"Email eq '{tag}'", Batching = BatchTraversal.Force, Top = 2 });
                 var reverse = await Walk(new SPQuery { Filter = $"Email eq '{tag}'", Batching = BatchTraversal.BatchForward, OrderBy = new[] { "Id desc" }, Top = 2, Reverse = true });
 
-                Assert.Equal(new[] { new[] { 1, 2 }, new[] { 3 }, new[] { 4, 5 }, new[] { 6 }, new[] { 7 } }, forward);
-                Assert.Equal(new[] { new[] { 7, 6 }, new[] { 5 }, new[] { 4, 3 }, new[] { 2 }, new[] { 1 } }, reverse);
+                Assert.Equal(Windows(ids, id => (id - 1) / 3), forward);
+                Assert.Equal(Windows(Enumerable.Reverse(ids), id => (ids[6] - id) / 3), reverse);
             }
             finally
             {
@@ -157,16 +161,16 @@ namespace Dorbelia.Tests
         [Fact]
         public async Task CreateUpdateDeleteRefusesStaleEtag()
         {
-            var created = await Create("Purchase Details", "PurchaseDetails", new { Status = "Open" });
+            var created = await Create("Purchase Details", "PurchaseDetails", new { PurchaseApprovalStatus = "Pending" });
             string id = (string)created["Id"], etag = (string)created["odata.etag"];
             Assert.False(String.IsNullOrEmpty(etag));
 
-            var update = "{\"__metadata\":{\"type\":\"SP.Data.PurchaseDetailsListItem\"},\"Status\":\"Approved\"}";
+            var update = "{\"__metadata\":{\"type\":\"SP.Data.PurchaseDetailsListItem\"},\"PurchaseApprovalStatus\":\"Approved\"}";
             Assert.Equal(HttpStatusCode.NoContent, (await SharePointClient.UpdateItem("Purchase Details", id, update, etag)).StatusCode);
             Assert.Equal(HttpStatusCode.PreconditionFailed, (await SharePointClient.UpdateItem("Purchase Details", id, update.Replace("Approved", "Rejected"), etag)).StatusCode);
 
             var read = JObject.Parse(await (await SharePointClient.Get("Purchase Details", "Id eq " + id)).Content.ReadAsStringAsync());
-            Assert.Equal("Approved", (string)read["value"][0]["Status"]);
+            Assert.Equal("Approved", (string)read["value"][0]["PurchaseApprovalStatus"]);
 
             Assert.True((await SharePointClient.DeleteItem("Purchase Details", int.Parse(id), "*")).IsSuccessStatusCode);
             read = JObject.Parse(await (await SharePointClient.Get("Purchase Details", "Id eq " + id)).Content.ReadAsStringAsync());

@@ -18,8 +18,6 @@ namespace Dorbelia.Tests
     [Collection("SharePoint")]
     public class WorkFlowAPITests
     {
-        const string D = "\u1D25";
-
         public WorkFlowAPITests(SharePointFixture fixture)
         {
         }
@@ -55,12 +53,6 @@ namespace Dorbelia.Tests
         static async Task<Complaint> Read(int id) =>
             (await GenericListAPI.GetOne<Complaint>(ListNames.Camplaints, $"Id eq {id}")).Data as Complaint;
 
-        static Complaint Loaded(Complaint c)
-        {
-            c.OldStatus = c.CurrentStatus;
-            return c;
-        }
-
         static async Task<StatusChange> Logged(int id)
         {
             for (int i = 0; i < 100; i++)
@@ -86,68 +78,6 @@ namespace Dorbelia.Tests
             Assert.Equal("1", row.UpdatedPersonID);
         }
 
-        static void AssertStamped(Complaint c, string role)
-        {
-            Assert.Equal("1", c.UpdatedPersonID);
-            Assert.Equal(role, c.UpdatedBy);
-            Assert.True(DateTime.UtcNow - c.UpdatedDate.Value.ToUniversalTime() < TimeSpan.FromMinutes(5));
-        }
-
-        [Fact]
-        public async Task DistributorAssignsEngineer()
-        {
-            SignIn(Role.Distributor, "Ravi", "Kumar", "Sree Pumps");
-            int id = await NewComplaint(assignedTo: "Distributor");
-            var res = await WorkFlowAPI.AssignComplaint(id, "Assigned", 1, "Manoj Shetty", false);
-
-            Assert.True(res.IsSuccess);
-            var c = await Read(id);
-            Assert.Equal(("Assigned", "Service Engineer", "1", 1), (c.CurrentStatus, c.AssignedToRole, c.AssignedToId, c.ServiceEngineerIdId));
-            AssertStamped(c, "Distributor");
-            await AssertLogged(id, "Assigned", "Assigned", "DtAssign" + D + "Manoj Shetty" + D + "False", "Distributor");
-        }
-
-        [Fact]
-        public async Task RSEReassignsToDistributor()
-        {
-            SignIn(Role.RSE, "Vikram", "Iyer");
-            int id = await NewComplaint("Not-Accepted", "Regional Service Engineer");
-            var res = await WorkFlowAPI.ReAssignComplaintToDistributor(Loaded(await Read(id)), 1, "Ravi Kumar (Sree Pumps)");
-
-            Assert.True(res.IsSuccess);
-            var c = await Read(id);
-            Assert.Equal(("Assigned", "Distributor", "1", 1), (c.CurrentStatus, c.AssignedToRole, c.AssignedToId, c.DistributorIDId));
-            Assert.Null(c.ServiceEngineerIdId);
-            await AssertLogged(id, "Not-Accepted", "Assigned", "RSEAssign" + D + "Ravi Kumar (Sree Pumps)", "Regional Service Engineer");
-        }
-
-        [Fact]
-        public async Task EngineerForwardsBackToDistributor()
-        {
-            SignIn(Role.SE, "Manoj", "Shetty");
-            int id = await NewComplaint();
-            var res = await WorkFlowAPI.ForwardComplaint(id, "Assigned", "Not my area", false);
-
-            Assert.True(res.IsSuccess);
-            var c = await Read(id);
-            Assert.Equal(("Wrongly Assigned", "Distributor", "1", "Not my area"), (c.CurrentStatus, c.AssignedToRole, c.AssignedToId, c.UpdatedRemarks));
-            Assert.Equal(1, c.ServiceEngineerIdId);
-            await AssertLogged(id, "Assigned", "Wrongly Assigned", "SeFwd", "Service Engineer");
-        }
-
-        [Fact]
-        public async Task DistributorForwardsToRSE()
-        {
-            SignIn(Role.Distributor, "Ravi", "Kumar", "Sree Pumps");
-            int id = await NewComplaint(assignedTo: "Distributor");
-            var res = await WorkFlowAPI.ForwardComplaint(id, "Assigned", "Wrong product", false);
-
-            Assert.True(res.IsSuccess);
-            var c = await Read(id);
-            Assert.Equal(("Not-Accepted", "Regional Service Engineer", "1"), (c.CurrentStatus, c.AssignedToRole, c.AssignedToId));
-            await AssertLogged(id, "Assigned", "Not-Accepted", "DistFwd", "Distributor");
-        }
-
         [Fact]
         public async Task ForwardAfterAutoReassignGoesToRSE()
         {
@@ -159,154 +89,6 @@ namespace Dorbelia.Tests
             var c = await Read(id);
             Assert.Equal(("Assigned", "Regional Service Engineer"), (c.CurrentStatus, c.AssignedToRole));
             await AssertLogged(id, "Assigned", "Assigned", "RSEAutoReassign", "Distributor");
-        }
-
-        [Fact]
-        public async Task AutoReassignPicksNearestOtherPartner()
-        {
-            int far = await Post("Distributors", "Distributors", new { DistributorName = "Far Pumps", ContactPersonFirstName = "F", ContactPersonLastName = "P", RSEIDId = 1, Is_Active = true, Expertise = new { results = new[] { "Domestic (Residential)" } }, Latitude = 13.5, Longitude = 78.5 });
-            int near = await Post("Distributors", "Distributors", new { DistributorName = "Near Pumps", ContactPersonFirstName = "N", ContactPersonLastName = "P", RSEIDId = 1, Is_Active = true, Expertise = new { results = new[] { "Domestic (Residential)" } }, Latitude = 12.94, Longitude = 77.63 });
-            SignIn(Role.Distributor, "Ravi", "Kumar", "Sree Pumps");
-            int id = await NewComplaint(assignedTo: "Distributor");
-            var res = await WorkFlowAPI.AutoReAssignComplaint(Loaded(await Read(id)), "Reassign to nearby partner");
-
-            Assert.True(res.IsSuccess);
-            var c = await Read(id);
-            Assert.Equal(("Assigned", "Distributor", near.ToString(), near), (c.CurrentStatus, c.AssignedToRole, c.AssignedToId, c.DistributorIDId));
-            Assert.Null(c.ServiceEngineerIdId);
-            await AssertLogged(id, "Assigned", "Assigned", "DistributorAutoReassign" + D + "N P (Near Pumps)", "Distributor");
-        }
-
-        [Fact]
-        public async Task EngineerStartsWork()
-        {
-            SignIn(Role.SE, "Manoj", "Shetty");
-            int id = await NewComplaint();
-            var res = await WorkFlowAPI.ChangeComplaintStatus(id, "In Progress", "Assigned", true);
-
-            Assert.True(res.IsSuccess);
-            Assert.Equal("In Progress", (await Read(id)).CurrentStatus);
-            await AssertLogged(id, "Assigned", "In Progress", "SEStart", "Service Engineer");
-        }
-
-        [Fact]
-        public async Task EngineerHoldsForSpares()
-        {
-            SignIn(Role.SE, "Manoj", "Shetty");
-            int id = await NewComplaint("In Progress");
-            var res = await WorkFlowAPI.HoldComplaint(id, "In Progress", "Arranging Spare parts\nimpeller", true);
-
-            Assert.True(res.IsSuccess);
-            var c = await Read(id);
-            Assert.Equal(("On Hold", true, "Arranging Spare parts\nimpeller"), (c.CurrentStatus, c.OnHoldForSpares, c.UpdatedRemarks));
-            await AssertLogged(id, "In Progress", "On Hold", "SEHold", "Service Engineer");
-            Assert.Equal("Arranging Spare parts\nimpeller", (await Logged(id)).UpdatedRemarks);
-        }
-
-        [Fact]
-        public async Task DistributorReleasesHold()
-        {
-            SignIn(Role.Distributor, "Ravi", "Kumar", "Sree Pumps");
-            int id = await NewComplaint("On Hold");
-            var res = await WorkFlowAPI.UnHoldComplaint(Loaded(await Read(id)));
-
-            Assert.True(res.IsSuccess);
-            var c = await Read(id);
-            Assert.Equal(("Assigned", false), (c.CurrentStatus, c.OnHoldForSpares));
-            await AssertLogged(id, "On Hold", "Assigned", "DistUnhold", "Distributor");
-        }
-
-        [Fact]
-        public async Task EngineerResolves()
-        {
-            SignIn(Role.SE, "Manoj", "Shetty");
-            int id = await NewComplaint("In Progress");
-            var res = await WorkFlowAPI.ResolveComplaint(Loaded(await Read(id)), "Replaced seal", "Mechanical seal");
-
-            Assert.True(res.IsSuccess);
-            var c = await Read(id);
-            Assert.Equal(("Resolved", "Replaced seal\nMechanical seal"), (c.CurrentStatus, c.UpdatedRemarks));
-            Assert.NotNull(c.Resolved_Date);
-            await AssertLogged(id, "In Progress", "Resolved", "Resolved", "Service Engineer");
-        }
-
-        [Fact]
-        public async Task RegionalManagerCloses()
-        {
-            SignIn(Role.Regional_Service_Manager, "Meera", "Nair");
-            int id = await NewComplaint("Resolved");
-            var res = await WorkFlowAPI.CloseComplaint(id, "Resolved", "Customer satisfied");
-
-            Assert.True(res.IsSuccess);
-            var c = await Read(id);
-            Assert.Equal(("Closed", "Customer satisfied"), (c.CurrentStatus, c.UpdatedRemarks));
-            AssertStamped(c, "Regional Service Manager");
-            await AssertLogged(id, "Resolved", "Closed", "RSMClose", "Regional Service Manager");
-        }
-
-        [Fact]
-        public async Task RSETeleCloses()
-        {
-            SignIn(Role.RSE, "Vikram", "Iyer");
-            int id = await NewComplaint();
-            var res = await WorkFlowAPI.TeleClosureComplaint(id, "Assigned", "Solved on call");
-
-            Assert.True(res.IsSuccess);
-            Assert.Equal("Closed", (await Read(id)).CurrentStatus);
-            await AssertLogged(id, "Assigned", "Closed", "TeleClosure" + D + "Vikram Iyer" + D + "Regional Service Engineer", "Regional Service Engineer");
-        }
-
-        [Fact]
-        public async Task CustomerEscalates()
-        {
-            SignIn(Role.Customer, "Asha", "Rao");
-            int id = await NewComplaint();
-            var res = await WorkFlowAPI.EscalateComplaint(id, "Assigned");
-
-            Assert.True(res.IsSuccess);
-            var c = await Read(id);
-            Assert.Equal(("Assigned", true), (c.CurrentStatus, c.Escalated));
-            await AssertLogged(id, "Assigned", "Assigned", "Escalated", "Customer");
-        }
-
-        [Fact]
-        public async Task ManagementMarksHighPriority()
-        {
-            SignIn(Role.Management, "Meera", "Nair");
-            int id = await NewComplaint();
-            var res = await WorkFlowAPI.MarkAsPriority(Loaded(await Read(id)));
-
-            Assert.True(res.IsSuccess);
-            Assert.True((await Read(id)).HighPriority);
-            var entry = await GenericListAPI.GetOne<ComplaintPriority>(Table.HighPriority, $"ComplaintItemIDId eq {id}");
-            Assert.True(entry.IsSuccess);
-            Assert.Equal(("Management", 1), (((ComplaintPriority)entry.Data).HighPriorityEscalatedByRole, ((ComplaintPriority)entry.Data).HighPriorityEscalatedById));
-            await AssertLogged(id, "Assigned", "Assigned", "HighPriority", "Management");
-        }
-
-        [Fact]
-        public async Task RSEAssignsToSelf()
-        {
-            SignIn(Role.RSE, "Vikram", "Iyer");
-            int id = await NewComplaint(assignedTo: "Distributor");
-            var res = await WorkFlowAPI.RSEAssingedRequestToSelf(Loaded(await Read(id)));
-
-            Assert.True(res.IsSuccess);
-            var c = await Read(id);
-            Assert.Equal(("Assigned", "Regional Service Engineer", "1"), (c.CurrentStatus, c.AssignedToRole, c.AssignedToId));
-            await AssertLogged(id, "Assigned", "Assigned", "RSEAssignToSelf", "Regional Service Engineer");
-        }
-
-        [Fact]
-        public async Task QuoteSentAwaitsConfirmation()
-        {
-            SignIn(Role.SE, "Manoj", "Shetty");
-            int id = await NewComplaint("In Progress");
-            var res = await WorkFlowAPI.UpdateSpareRequestStatus(id);
-
-            Assert.True(res.IsSuccess);
-            var c = await Read(id);
-            Assert.Equal(("Confirmation", true), (c.CurrentStatus, c.SparesRequired));
         }
 
         [Fact]

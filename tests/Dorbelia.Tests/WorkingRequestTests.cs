@@ -53,7 +53,7 @@ namespace Dorbelia.Tests
         static JObject Row(JObject request) => Seed.Get("Complaint", "Id eq " + request["Id"]);
 
         /// <summary>The timeline entry the app logs in the background, once it is there.</summary>
-        static JObject Logged(JObject request, string action)
+        internal static JObject Logged(JObject request, string action)
         {
             for (int i = 0; i < 100; i++, Thread.Sleep(50))
             {
@@ -188,7 +188,7 @@ namespace Dorbelia.Tests
                     app.Tap(AppStrings.Assign, "button");
                     Assert.Equal(AppStrings.ToastRequestAssigned, app.Screen.Dialog.Message);
                     app.Do("cancel");
-                    Assert.IsType<ComplaintsListPage>(app.Screen.Page);
+                    Assert.IsType<Pages.Mgmt.SummaryPage>(app.Screen.Page);
                 }
                 var row = Row(request);
                 Assert.Equal(("Assigned", "Distributor", partner.ToString(), partner), ((string)row["CurrentStatus"], (string)row["AssignedToRole"], (string)row["AssignedToId"], (int)row["DistributorIDId"]));

@@ -62,7 +62,7 @@ namespace Dorbelia.Api
             // conversion.
             dynamic requiredObj = new
             {
-                ProductId = ProductId,
+                ProductIdId = ProductId,
                 Quantity = Quantity,
                 Description = Description,
                 CustomerIdId = SessionManager.CurrentUser.ID

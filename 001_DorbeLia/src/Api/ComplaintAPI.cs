@@ -211,7 +211,7 @@ namespace DorbeLia.API
                 {
                     docJson.Add("CustomerIdId", int.Parse(user.ID));
 				}
-				else if (user.Role == Role.ASP)
+				else if (user.Role == Role.ASP || user.Role == Role.Distributor)
 				{
 					docJson.Add("DistributorIdId", int.Parse(user.ID));
 				}
@@ -453,14 +453,14 @@ namespace DorbeLia.API
         {
             WebResponse response = new WebResponse();
             string bJson = null;
-            // A customer's score goes to ServiceEngineerRating, anyone else's to CustomerRating. Both
-            // overwrite CustomerFeedback.
+            // A customer's score goes to ServiceEngineerRating, anyone else's to CustomerRating, each
+            // with its own comments field.
             if (isCustomerLogin)
             {
                 var cr = new
                 {
                     ServiceEngineerRating = rating,
-                    CustomerFeedback = comments,
+                    ServiceEngineerRatingComments = comments,
                     RatingGiven = true,
                     UpdatedPersonID = SessionManager.CurrentUser.ID,
                     UpdatedDate = DateTime.UtcNow,
@@ -472,7 +472,7 @@ namespace DorbeLia.API
                 var cr = new
                 {
                     CustomerRating = rating,
-                    CustomerFeedback = comments,
+                    CustomerRatingComments = comments,
                     RatingGiven = true,
                     UpdatedPersonID = SessionManager.CurrentUser.ID,
                     UpdatedDate = DateTime.UtcNow,
@@ -516,7 +516,7 @@ namespace DorbeLia.API
         {
 			var docs = new
 				    {
-					    PODstatus = pod,
+					    PODStatus = pod,
 					    UpdatedPersonID = SessionManager.CurrentUser.ID,
 					    UpdatedDate = DateTime.UtcNow,
 					    UpdatedBy = UserRoles.MyRole()

@@ -132,7 +132,7 @@ namespace DorbeLia.Api
                         DISTRIBUTORS_TABLE,
                         new
                         {
-                            ReportingFK = sap.ReportingToId
+                            ReportingToId = sap.ReportingToId
                         });
 
 					// The server row is updated before the session copy, and the session is saved
@@ -533,10 +533,9 @@ namespace DorbeLia.Api
 					if(rseResponse.IsSuccess)
 					{
 						var rseIds = (rseResponse.Data as List<RSE>).Select(rse => rse.Id).ToArray();
-						// Is_Active is combined only with the first RSEIDId test because the
-						// or-terms are not in parentheses: ids 3 and 7 give "Is_Active ne 0 and
-						// RSEIDId eq '3' or RSEIDId eq '7'".
-						filter = $"Is_Active ne 0 and RSEIDId eq '" + string.Join("' or RSEIDId eq '", rseIds) + "'";
+						// The or-terms are parenthesised so Is_Active applies to every RSE: ids 3 and 7
+						// give "Is_Active ne 0 and (RSEIDId eq '3' or RSEIDId eq '7')".
+						filter = $"Is_Active ne 0 and (RSEIDId eq '" + string.Join("' or RSEIDId eq '", rseIds) + "')";
 					}
 					break;
 

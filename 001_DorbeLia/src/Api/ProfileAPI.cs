@@ -56,7 +56,7 @@ namespace Dorbelia.Api
                     {
                         // The profile stores the public URL, built from the same file name that
                         // was uploaded.
-                        ProfilePhotoURL = EndPoints.ProfileImageRoot + fileName
+                        ProfilePicture = EndPoints.ProfileImageRoot + fileName
                     });
                     webresponse.Code = profileResponse.IsSuccess ? 0 : 400;
                     if (profileResponse.IsSuccess)
@@ -149,7 +149,7 @@ namespace Dorbelia.Api
             //Do save availability
             response = await UpdateProfile((dynamic)new
             {
-                ISAvailable = isAvailable
+                IsAvailable = isAvailable
             });
             return response;
         }

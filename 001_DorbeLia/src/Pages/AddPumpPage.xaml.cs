@@ -131,6 +131,7 @@ namespace Dorbelia.Pages
                 }
                 InvoiceEntry.Text = CustomerProduct.InvoiceNo ?? "";
                 PurchasedFromEntry.Text = CustomerProduct.PurchasedFrom ?? "";
+                DistributorId = CustomerProduct.PurchasedFromServicePartnerIDId ?? 0; // seller kept on save
                 // Selecting the display name directly overrides the index set above, including
                 // when no identification number is stored.
                 IdTypePicker.SelectedItem = Api.IdentificationType.GetDisplayName(CustomerProduct.IdentificationType);

@@ -287,7 +287,7 @@ namespace Dorbelia.Pages
 
         private bool CanAddQuotePanel()
         {
-            return SessionManager.CurrentUser.Role == Role.ASP && Complaint.CurrentStatus.Equals(ComplaintStatus.QuoteRequested.Name);
+            return (SessionManager.CurrentUser.Role == Role.ASP || SessionManager.CurrentUser.Role == Role.Distributor) && Complaint.CurrentStatus.Equals(ComplaintStatus.QuoteRequested.Name);
         }
 
 		public async Task RefreshDetails(bool forceLoad = false)

@@ -24,7 +24,7 @@ namespace Dorbelia.Pages
             ToolbarItems.Add(new ToolbarItem
             {
                 Icon = "ic_search_white.png",
-                Text = AppStrings.Add_Engineer,
+                Text = AppStrings.Search,
                 Command = new Command(Click_SearchIcon),
             });
 

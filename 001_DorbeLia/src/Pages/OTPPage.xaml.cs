@@ -119,7 +119,7 @@ namespace Dorbelia.Pages
 			{
 				Validation = () =>
 				{
-					Password2Ticker.IsVisible = Password2.Length < 6 || !Password.Equals(Password2);
+					Password2Ticker.IsVisible = Password2.Length < 6 || !Password2.Equals(Password);
 					if (Password2Ticker.IsVisible)
 					{
 						Password2Ticker.Text = Password2.Length < 6 ? PasswordLengthError : AppStrings.Repeat_Password_Error;

@@ -215,6 +215,10 @@ namespace Dorbelia.Utils
             Page homePage = null;
             switch (SessionManager.CurrentUser.Role)
             {
+                case Role.RSE:
+                case Role.Regional_Service_Manager:
+                case Role.Management:
+                case Role.Team_Support:
                 case Role.MKT:
                 case Role.FOC:
                 case Role.HO:
@@ -233,6 +237,10 @@ namespace Dorbelia.Utils
             Type homePage = null;
             switch (SessionManager.CurrentUser.Role)
             {
+                case Role.RSE:
+                case Role.Regional_Service_Manager:
+                case Role.Management:
+                case Role.Team_Support:
                 case Role.MKT:
                 case Role.FOC:
                 case Role.HO:

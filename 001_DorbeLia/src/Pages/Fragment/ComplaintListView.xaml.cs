@@ -205,7 +205,7 @@ namespace Dorbelia.Pages.Fragment
 
         public async Task LoadOnDemand()
         {
-            // Loads only once until ForceLoad returns the state to NeedRefresh.
+            // Loads only once, from the NeedRefresh state the view starts in; ForceLoad reloads at once.
             if (State == PageState.NeedRefresh)
             {
                 State = PageState.Loading;

@@ -1,0 +1,12 @@
+using Xamarin.Forms;
+
+namespace Dorbelia
+{
+	public partial class UnifiedRegistrationScreen : ContentPage
+	{
+		public UnifiedRegistrationScreen ()
+		{
+			InitializeComponent ();
+		}
+	}
+}
