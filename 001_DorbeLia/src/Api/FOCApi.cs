@@ -150,8 +150,8 @@ namespace Dorbelia.Api
 			dynamic foc_spare = new
 			{
 				ComplaintId = complaint.Id,
-				FOCId = Foc.Id,
-				SpareId = SpareItem.Id,
+				FOCIdId = Foc.Id,
+				SpareIdId = SpareItem.Id,
 				Quantity = SpareItem.RequiredQuantitiy
 			};
 			var list_item = JSONHelper.BuildListItem("SparesFOCUsed", foc_spare);
