@@ -73,6 +73,16 @@ namespace Dorbelia.Tests
             app.Tap("Select", "button");
         }
 
+        /// <summary>Closes the app and starts it again on the same phone, as after a reboot.</summary>
+        static Phone Restart(AppSession app)
+        {
+            app.Phone.Dispose();
+            SessionManager.CurrentUser = null;
+            var phone = new Phone();
+            phone.Start(typeof(SplashActivity).Assembly);
+            return phone;
+        }
+
         [Fact]
         public void Sign_in_refuses_a_wrong_password_then_remember_me_opens_the_home_page_after_a_restart()
         {
@@ -83,11 +93,8 @@ namespace Dorbelia.Tests
                 Assert.IsType<LoginPage>(app.Screen.Page);
                 app.SignIn("9000000002", "distributor1");
                 Assert.IsType<ComplaintsListPage>(app.Screen.Page);
-                app.Phone.Dispose();
-                SessionManager.CurrentUser = null;
-                using (var phone = new Phone())
+                using (var phone = Restart(app))
                 {
-                    phone.Start(typeof(SplashActivity).Assembly);
                     Assert.IsType<ComplaintsListPage>(phone.Screen.Page);
                     Assert.Equal(Role.Distributor, SessionManager.CurrentUser.Role);
                 }
@@ -102,11 +109,8 @@ namespace Dorbelia.Tests
                 app.Do("toggle " + app.Find("on", "switch"));
                 app.SignIn("9000000002", "distributor1");
                 Assert.IsType<ComplaintsListPage>(app.Screen.Page);
-                app.Phone.Dispose();
-                SessionManager.CurrentUser = null;
-                using (var phone = new Phone())
+                using (var phone = Restart(app))
                 {
-                    phone.Start(typeof(SplashActivity).Assembly);
                     Assert.IsType<LoginPage>(phone.Screen.Page);
                     phone.Screen.Print();
                     phone.Screen.Do("tap " + phone.Screen.Items.First(i => i.Text.StartsWith("Register")).Number);
