@@ -24,9 +24,14 @@ namespace Dorbelia
 
         private void InitAppScreen()
         {
-            if (SessionManager.CurrentUser == null)
+            // A remembered user skips the login; anyone else gets the login page in its navigation
+            // wrapper, so Register and Forgot password can push.
+            if (SessionManager.CurrentUser != null && SessionManager.RememberMe)
             {
-
+                MainPage = new LandingPage();
+            }
+            else
+            {
                 LoginPage loginPage = new LoginPage();
                 // The wrapper supplies the bar colours, but its bar stays hidden on the login page
                 // itself.
@@ -36,21 +41,6 @@ namespace Dorbelia
                 navigationPage.BarBackgroundColor = (Color)Application.Current.Resources["BarBackroundColor"];
                 navigationPage.BarTextColor = Color.White;
                 MainPage = navigationPage;
-            }
-            else
-            {
-                // A remembered user skips the login; otherwise login is shown again in its
-                // navigation wrapper, so Register and Forgot password can push.
-                if (SessionManager.RememberMe)
-                {
-                    MainPage = new LandingPage();
-                }
-                else
-                {
-                    LoginPage loginPage = new LoginPage();
-                    NavigationPage.SetHasNavigationBar(loginPage, false);
-                    MainPage = new NavigationPage(loginPage) { BarBackgroundColor = (Color)Application.Current.Resources["BarBackroundColor"], BarTextColor = Color.White };
-                }
             }
         }
 
