@@ -64,6 +64,17 @@ namespace Dorbelia.Tests
 
         static void Pick(AppSession app, string picker, string option) => app.Do("pick " + app.Find(picker) + " " + option);
 
+        /// <summary>Starts a service partner's registration with its mobile, SAP ID and name, and goes Next.</summary>
+        static void RegisterAsPartner(AppSession app, string mobile, string sapId, string name)
+        {
+            app.Tap("Register");
+            Pick(app, "Customer", "Service partner");
+            app.Type("[Mobile number]", mobile);
+            app.Type("[Distributor ID]", sapId);
+            app.Type("[Distributor name]", name);
+            app.Tap("Next", "button");
+        }
+
         static void PickLocation(AppSession app, string point)
         {
             app.Tap("btn_location_normal.png");
@@ -194,12 +205,7 @@ namespace Dorbelia.Tests
             {
                 using (var app = new AppSession(sp))
                 {
-                    app.Tap("Register");
-                    Pick(app, "Customer", "Service partner");
-                    app.Type("[Mobile number]", "9000000405");
-                    app.Type("[Distributor ID]", "D1041");
-                    app.Type("[Distributor name]", "Kaveri Motors");
-                    app.Tap("Next", "button");
+                    RegisterAsPartner(app, "9000000405", "D1041", "Kaveri Motors");
                     Assert.IsType<DistributorRegistrationPage>(app.Screen.Page);
                     app.Find("[First name] Anil");
                     app.Type("[Address line 2]", "Devaraja Mohalla");
@@ -374,12 +380,7 @@ namespace Dorbelia.Tests
             {
                 using (var app = new AppSession(sp))
                 {
-                    app.Tap("Register");
-                    Pick(app, "Customer", "Service partner");
-                    app.Type("[Mobile number]", "9000000411");
-                    app.Type("[Distributor ID]", "D1001");
-                    app.Type("[Distributor name]", "Sree Pumps");
-                    app.Tap("Next", "button");
+                    RegisterAsPartner(app, "9000000411", "D1001", "Sree Pumps");
                     Assert.Equal(AppStrings.DistributorIDExists, app.Screen.Dialog.Message);
                     app.Do("answer ok");
                     app.Type("[Distributor ID]", "D1042");
