@@ -131,6 +131,26 @@ namespace Dorbelia.Tests
         }
 
         [Fact]
+        public void The_logo_opens_the_RSE_e_mail_sign_in_which_refuses_a_wrong_password_and_signs_in_the_tenant_account()
+        {
+            using (var app = new AppSession(sp))
+            {
+                app.Tap("login_logo.png");
+                Assert.IsType<RSELoginPage>(app.Screen.Page);
+                app.Type("[Email]", "vikram.iyer@example.com");
+                app.Type("[Password]", "rse00000");
+                app.Tap("Login", "button");
+                Assert.Contains("[toast] " + AppStrings.RSE_Invalid_Credentials, app.Screen.Lines);
+                Assert.Null(SessionManager.CurrentUser);
+                app.Type("[Password]", "rse12345");
+                app.Tap("Login", "button");
+                Assert.IsType<Pages.Mgmt.SummaryPage>(app.Screen.Page);
+                Assert.Equal(Role.RSE, SessionManager.CurrentUser.Role);
+                Assert.Contains("vikram.iyer@example.com", (string)JObject.Parse(File.ReadAllText(Path.Combine(app.DeviceDir, "settings.json")))["Profile"]);
+            }
+        }
+
+        [Fact]
         public void Forgot_password_writes_a_code_refuses_a_wrong_one_and_saves_the_new_password()
         {
             int id = Customer("9000000407", "oldpass1");
