@@ -146,7 +146,7 @@ namespace Dorbelia.Tests
                 app.Tap("Login", "button");
                 Assert.IsType<Pages.Mgmt.SummaryPage>(app.Screen.Page);
                 Assert.Equal(Role.RSE, SessionManager.CurrentUser.Role);
-                Assert.Contains("vikram.iyer@example.com", (string)JObject.Parse(File.ReadAllText(Path.Combine(app.DeviceDir, "settings.json")))["Profile"]);
+                Assert.Contains("vikram.iyer@example.com", app.Setting("Profile"));
             }
         }
 
@@ -260,7 +260,7 @@ namespace Dorbelia.Tests
                 app.Do("answer yes");
                 Assert.IsType<LoginPage>(app.Screen.Page);
                 Assert.Null(SessionManager.CurrentUser);
-                Assert.Equal("", (string)JObject.Parse(File.ReadAllText(Path.Combine(app.DeviceDir, "settings.json")))["Profile"]);
+                Assert.Equal("", app.Setting("Profile"));
             }
         }
 

@@ -282,7 +282,7 @@ namespace Dorbelia.Tests
                 app.SignIn("9000000003", "engineer1");
                 app.Screen.WaitIdle();
                 var token = File.ReadAllText(Path.Combine(app.DeviceDir, "firebase-token")).Trim();
-                var device = JObject.Parse((string)JObject.Parse(File.ReadAllText(Path.Combine(app.DeviceDir, "settings.json")))["DeviceProfile"]);
+                var device = JObject.Parse(app.Setting("DeviceProfile"));
                 var installation = JObject.Parse(File.ReadAllText(Path.Combine(sp.Server.DataDir, "hub.json")))[(string)device["InstallationId"]];
                 Assert.Equal(token, (string)installation["pushChannel"]);
                 var tag = (string)installation["tags"].Single();

@@ -44,6 +44,9 @@ namespace Dorbelia.Tests.Support
 
         public string Do(string command) => Screen.Do(command);
 
+        /// <summary>A value the app has stored in the device's settings.</summary>
+        public string Setting(string key) => (string)JObject.Parse(File.ReadAllText(Path.Combine(DeviceDir, "settings.json")))[key];
+
         /// <summary>The number of the first item on the screen whose text holds the given text.</summary>
         public int Find(string text, string kind = null)
         {
