@@ -227,12 +227,11 @@ namespace DorbeLia.API
                 // GetComplaintDocuments will not list it.
                 var patchRes = await SharePointREST.Client.SharePointClient.UpdateItem(ListNames.CampaintDocs, id ,cJson);
 				Utils.Logger.WriteLine("Upload result : " + patchRes?.StatusCode);
-				// patchRes is used with ?. above but not here, so a null result throws at this
-				// point.
-				if (patchRes.IsSuccessStatusCode)
+				// A null result is treated as a failed update.
+				if (patchRes != null && patchRes.IsSuccessStatusCode)
 				{
-                    // Step 3: flag the complaint as having documents. The result of this update is
-                    // ignored, so the method still returns success if it fails.
+                    // Step 3: flag the complaint as having documents. A failed flag update sets
+                    // Code 400.
                     var dJson = new
                     {
                         IsDocumentUploaded=true,
@@ -241,13 +240,20 @@ namespace DorbeLia.API
                         UpdatedBy = UserRoles.MyRole()
 					};
                     var ajson = JSONHelper.BuildListItem(ListNames.Camplaints, dJson);
-                    await SharePointREST.Client.SharePointClient.UpdateItem(ListNames.Camplaints, (complaint.Id).ToString(), ajson);
+                    var flagRes = await SharePointREST.Client.SharePointClient.UpdateItem(ListNames.Camplaints, (complaint.Id).ToString(), ajson);
+                    if (flagRes == null || !flagRes.IsSuccessStatusCode)
+                    {
+                        response.Code = 400;
+                    }
+				}
+				else
+				{
+					response.Code = 400;
 				}
 
 			}
 			else {
-                // Only an upload failure sets Code 400. A failed metadata or flag update still
-                // returns Code 0.
+                // An upload failure sets Code 400.
                 response.Code = 400;
                 Utils.Logger.WriteLine("Addres status "+uploadRes);
                 Utils.Logger.WriteLine("Addres reason "+uploadRes?.ReasonPhrase);
@@ -482,7 +488,7 @@ namespace DorbeLia.API
             }
             
 			var res = await SharePointREST.Client.SharePointClient.UpdateItem(ListNames.Camplaints,complaintId,bJson);
-			if(!res.IsSuccessStatusCode) {
+			if(res == null || !res.IsSuccessStatusCode) {
                 response.Code = 400;
             } else if(isCustomerLogin && rating>DorbeliaConfiguration.LOW_RATING_THRESHOLD) {
                 await Dorbelia.Api.WorkFlowAPI.CloseComplaint(int.Parse(complaintId), oldStatus, null);
@@ -503,7 +509,7 @@ namespace DorbeLia.API
             Utils.Logger.WriteLine("Delta => " + uJson);
 				
             var res = await SharePointREST.Client.SharePointClient.UpdateItem(ListNames.Camplaints,complaintId.ToString(),uJson);
-            return new WebResponse() { Code = res.IsSuccessStatusCode ? 0 : 400 };
+            return new WebResponse() { Code = (res != null && res.IsSuccessStatusCode) ? 0 : 400 };
         }
 
 		/// <summary>
@@ -523,7 +529,7 @@ namespace DorbeLia.API
 				    };
             string uJson = JSONHelper.BuildListItem(ListNames.Camplaints, docs);
             var res = await SharePointREST.Client.SharePointClient.UpdateItem(ListNames.Camplaints,id.ToString(),uJson);
-            return new WebResponse() { Code = res.IsSuccessStatusCode ? 0 : 400 };
+            return new WebResponse() { Code = (res != null && res.IsSuccessStatusCode) ? 0 : 400 };
         }
 
         public static async Task<WebResponse> UpdateComplaint(Complaint complaint)
@@ -546,7 +552,7 @@ namespace DorbeLia.API
             var json = JsonConvert.SerializeObject(jprop);
             Utils.Logger.WriteLine("Delta => " + json);
 			var pres = await SharePointREST.Client.SharePointClient.UpdateItem(ListNames.Camplaints,complaint.Id.ToString(),json);
-            if(!pres.IsSuccessStatusCode) {
+            if(pres == null || !pres.IsSuccessStatusCode) {
                 response.Code = 400;
             }
 			return response;
@@ -564,7 +570,7 @@ namespace DorbeLia.API
 			// "*" is the If-Match value, so the edit ignores concurrent changes and overwrites the
 			// item.
 			var pres = await SharePointREST.Client.SharePointClient.UpdateItem(ListNames.Camplaints, complaintId.ToString(), bJson, "*");
-            if(!pres.IsSuccessStatusCode) {
+            if(pres == null || !pres.IsSuccessStatusCode) {
                 response.Code = 400;
             }
 	
@@ -853,9 +859,8 @@ namespace DorbeLia.API
                 return false;
             }
             var complaint = res.Data as Complaint;
-            // Only the presence of a FOCRequested value is checked, so a stored false also counts
-            // as true here.
-            return (complaint.FOCRequested.HasValue);
+            // Only a stored true value counts as FOC requested.
+            return (complaint.FOCRequested == true);
         }
     }
 }
