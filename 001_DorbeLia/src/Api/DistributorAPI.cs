@@ -104,6 +104,8 @@ namespace DorbeLia.Api
 					});
 
 				var distributor = response.First;
+				if (distributor == null)
+					return;
 				countryName = distributor.CountryName;
 			}
 
@@ -137,7 +139,9 @@ namespace DorbeLia.Api
 
 					// The server row is updated before the session copy, and the session is saved
 					// only after both fields are set.
-					await SharePointClient.UpdateItem(DISTRIBUTORS_TABLE, currentUser.ID, JSON, "*");
+					var updateResponse = await SharePointClient.UpdateItem(DISTRIBUTORS_TABLE, currentUser.ID, JSON, "*");
+					if (updateResponse == null || !updateResponse.IsSuccessStatusCode)
+						return;
 
 					SessionManager.CurrentUser.ReportingFK = sap.ReportingToId;
 					SessionManager.CurrentUser.CountryName = countryName;
@@ -194,8 +198,8 @@ namespace DorbeLia.Api
 			{
 				// Keeps partners inside a box of plus or minus proximity degrees around the
 				// position; a square in degrees, not a radius.
-				filter += $" and Latitude ge {position.Latitude - proximity} and Latitude le {position.Latitude + proximity} and "
-							+ $"Longitude ge {position.Longitude - proximity} and Longitude le {position.Longitude + proximity}";
+				filter += FormattableString.Invariant($" and Latitude ge {position.Latitude - proximity} and Latitude le {position.Latitude + proximity} and ")
+							+ FormattableString.Invariant($"Longitude ge {position.Longitude - proximity} and Longitude le {position.Longitude + proximity}");
 			}
 
 
@@ -483,9 +487,9 @@ namespace DorbeLia.Api
                 await SharePointClient.UpdateItem(DISTRIBUTORS_TABLE, distributor.Id.ToString(), json, "*");
 
             WebResponse webResponse = new WebResponse();
-            webResponse.Code = Response.IsSuccessStatusCode ? 0 : 400;
+            webResponse.Code = (Response != null && Response.IsSuccessStatusCode) ? 0 : 400;
 
-            if (Response.IsSuccessStatusCode)
+            if (webResponse.IsSuccess)
             {
                 webResponse = await GetDistributorByID(distributor.Id);
             }
