@@ -107,7 +107,7 @@ namespace DorbeLia.Api
 
         public static async Task<WebResponse> QueryMobileNumber(String mobilenumber)
         {
-            var response = await GenericListAPI.QueryList<ServiceEngineer>("Service Engineer", $"MobileNumber eq {mobilenumber}");
+            var response = await GenericListAPI.QueryList<ServiceEngineer>("Service Engineer", $"MobileNumber eq '{mobilenumber?.Replace("'", "''")}'");
             if (response.IsSuccess)
             {
                 var list = response.Data as List<ServiceEngineer>;
@@ -122,7 +122,7 @@ namespace DorbeLia.Api
 
         public static async Task<WebResponse> ValidateUser(String mobilenumber)
         {
-            var response = await GenericListAPI.QueryList<ServiceEngineer>("Service Engineer", $"MobileNumber eq {mobilenumber}");
+            var response = await GenericListAPI.QueryList<ServiceEngineer>("Service Engineer", $"MobileNumber eq '{mobilenumber?.Replace("'", "''")}'");
             if (response.IsSuccess)
             {
                 var list = response.Data as List<ServiceEngineer>;
@@ -166,7 +166,7 @@ namespace DorbeLia.Api
         {
             String Data = JSONHelper.BuildListItem("ServiceEngineer", new { Is_Active = false });
             var httpResponse = await SharePointClient.UpdateItem("Service Engineer", seID, Data, "*");
-            return new WebResponse() { Code = httpResponse.IsSuccessStatusCode ? 0 : 400 };
+            return new WebResponse() { Code = (httpResponse != null && httpResponse.IsSuccessStatusCode) ? 0 : 400 };
         }
 
         public static async Task<WebResponse> GetMyServiceEngineers()
@@ -213,9 +213,9 @@ namespace DorbeLia.Api
             var httpResponse = await SharePointClient.UpdateItem("Service Engineer", engineer.Id, data, "*");
 
             var response = new WebResponse();
-            response.Code = httpResponse.IsSuccessStatusCode ? 0 : 400;
+            response.Code = (httpResponse != null && httpResponse.IsSuccessStatusCode) ? 0 : 400;
 
-            if (httpResponse.IsSuccessStatusCode)
+            if (response.IsSuccess)
             {
                 response= await EngineerAPI.GetByID(int.Parse(engineer.Id));
             }
