@@ -87,6 +87,9 @@ namespace Dorbelia.Api
                     break;
             }
 
+            if (response == null)
+                response = new WebResponse { Code = 400 };
+
             if (!response.IsSuccess || userID == -1)
             {
                 response.VerificationStatus = VerificationStatus.NotVerified;
