@@ -355,8 +355,8 @@ namespace Dorbelia.Api
 			HttpResponseMessage res = await SharePointClient.UpdateItem("Customer And Products", product.Id.GetValueOrDefault().ToString(), itemToUpdate);
 
 
-			// Calls IsSuccessStatusCode without a null check, unlike the other update methods.
-			if (!res.IsSuccessStatusCode)
+			// A null response, like an error status, yields code 400.
+			if (res == null || !res.IsSuccessStatusCode)
 			{
 				response.Code = 400;
 			}
