@@ -28,6 +28,7 @@ namespace Dorbelia.Api
             var user = SessionManager.CurrentUser;
             var userId = user.ID;
             var webresponse = new WebResponse();
+            webresponse.Code = 400;
             // The name is the role prefix, the user ID, a UTC timestamp and the extension of the
             // original path. For example, a customer with ID 42 uploading "a.jpg" gets
             // "cu42-yyyyMMdd_HH_mm_ss.jpg".
@@ -49,8 +50,8 @@ namespace Dorbelia.Api
                 var response = await SharePointClient.UpdateItem("User Profile Pictures", gid, itemBuild, "*");
                 // A Code of 0 means success and 400 means failure. Data is filled only when the
                 // upload, the metadata update and the profile update all succeed.
-                webresponse.Code = response.IsSuccessStatusCode ? 0 : 400;
-                if (response.IsSuccessStatusCode)
+                webresponse.Code = (response != null && response.IsSuccessStatusCode) ? 0 : 400;
+                if (webresponse.IsSuccess)
                 {
                     var profileResponse = await UpdateProfile((dynamic)new
                     {
@@ -111,7 +112,7 @@ namespace Dorbelia.Api
 
             // The session user's ID is used as the list item ID in the role's list.
             var result = await SharePointClient.UpdateItem(list, userId, itemJSON, "*");
-            response.Code = result.IsSuccessStatusCode ? 0 : 400;
+            response.Code = (result != null && result.IsSuccessStatusCode) ? 0 : 400;
             return response;
 
         }
@@ -264,6 +265,7 @@ namespace Dorbelia.Api
             }
             if (verified == null || !verified.IsSuccess)
             {
+                verified = verified ?? new WebResponse { Code = 400 };
                 verified.VerificationStatus = VerificationStatus.NotVerified;
                 return verified;
             }
