@@ -34,6 +34,7 @@ namespace Dorbelia.DetailPanel
         public async System.Threading.Tasks.Task LoadComment()
         {
             List<Comment> comments = new List<Comment>();
+            Comment = null;
             WebResponse response = await CommentAPI.GetLastComment(Complaint.Id);
             if (response.IsSuccess && response.Data != null)
             {
@@ -44,8 +45,8 @@ namespace Dorbelia.DetailPanel
                 }
                 if (comments.Any())
                 {
-                    // Comment is never cleared here, so a failed or empty fetch leaves any comment
-                    // from an earlier load in place.
+                    // Comment is cleared at the start of each load, so a failed or empty fetch
+                    // leaves no comment from an earlier load in place.
                     Comment = comments[0];
                 }                
             }             
