@@ -32,6 +32,7 @@ namespace Dorbelia.DetailPanel
 
             if (response.IsSuccess)
             {
+                IsVisible = true;
                 FOC = response.Data as FOC;
                 ReasonLabel.Text = FOC.FOCReason;
                 DescriptionLabel.Text = FOC.FOCDescription;
