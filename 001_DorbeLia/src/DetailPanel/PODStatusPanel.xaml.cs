@@ -31,7 +31,7 @@ namespace Dorbelia.DetailPanel
 
         private void PODPicker_SelectedIndexChanged(object sender, EventArgs e)
         {
-            if (AllPODStatus != null && PODPicker.SelectedIndex < AllPODStatus.Length)
+            if (AllPODStatus != null && PODPicker.SelectedIndex >= 0 && PODPicker.SelectedIndex < AllPODStatus.Length)
             {
                 var podStatus = PODStatus.ResolveSPName(AllPODStatus[PODPicker.SelectedIndex]);
                 // Save is enabled only when the chosen status differs from the complaint's stored
