@@ -62,7 +62,7 @@ namespace Dorbelia.DetailPanel
 		/// <summary>
 		/// Prefixes each loaded number with its dialling code, e.g. code 44 and "7700 900123" give
 		/// "(+44) 7700 900123". The Contains check keeps a number that already holds that prefix
-		/// from getting it twice. MobileNumber must not be null here.
+		/// from getting it twice. A null MobileNumber is left as it is.
 		/// </summary>
 		void CountryCodeAdding()
 		{
@@ -70,25 +70,25 @@ namespace Dorbelia.DetailPanel
 			if (Customer != null)
 			{
 				countryCode = "(+" + CountryUtil.GetCountryCode(Customer.CountryName) + ") ";
-				if (!Customer.MobileNumber.Contains(countryCode))
+				if (Customer.MobileNumber != null && !Customer.MobileNumber.Contains(countryCode))
 					Customer.MobileNumber = countryCode + Customer.MobileNumber;
 			}
 			if (SE != null)
 			{
 				countryCode = "(+" + CountryUtil.GetCountryCode(SE.CountryName) + ") ";
-				if (!SE.MobileNumber.Contains(countryCode))
+				if (SE.MobileNumber != null && !SE.MobileNumber.Contains(countryCode))
 					SE.MobileNumber = countryCode + SE.MobileNumber;
 			}
 			if (RSE != null)
 			{
 				countryCode = "(+" + CountryUtil.GetCountryCode(RSE.CountryName) + ") ";
-				if (!RSE.MobileNumber.Contains(countryCode))
+				if (RSE.MobileNumber != null && !RSE.MobileNumber.Contains(countryCode))
 					RSE.MobileNumber = countryCode + RSE.MobileNumber;
 			}
 			if (Distributor != null)
 			{
 				countryCode = "(+" + CountryUtil.GetCountryCode(Distributor.CountryName) + ") ";
-				if (!Distributor.MobileNumber.Contains(countryCode))
+				if (Distributor.MobileNumber != null && !Distributor.MobileNumber.Contains(countryCode))
 					Distributor.MobileNumber = countryCode + Distributor.MobileNumber;
 			}
 		}
