@@ -82,7 +82,14 @@ namespace Dorbelia.DetailPanel
             }
 
             State = PanelState.Loading;
-            WebResponse response = await TimeLineAPI.LoadTimeline(Complaint.Id);
+            Complaint requested = Complaint;
+            WebResponse response = await TimeLineAPI.LoadTimeline(requested.Id);
+            if (requested != Complaint)
+            {
+                State = PanelState.Completed;
+                await LoadTimeline();
+                return;
+            }
             bool isCustomer = SessionManager.CurrentUser.Role == Role.Customer;
             if (response.IsSuccess)
             {
