@@ -119,7 +119,7 @@ namespace Dorbelia
 
         void LoadAllCountries()
         {
-            // The dialog is disposed only by the state or city callbacks, on the paths they reach.
+            // The dialog is disposed by the country, state or city callbacks, on the paths they reach.
             dialog = UIUtils.ShowProgressDialog(AppStrings.Updating_profile);
             FillEntries();
             RegionCache.GetAllCountries(OnCountriesLoaded);
@@ -132,6 +132,10 @@ namespace Dorbelia
             if (RegionCache.COUNTRIESLIST.Count > 0)
             {
                 LoadStates(DistributorReferance.CountryName);
+            }
+            else
+            {
+                dialog.Dispose();
             }
             return false;
         }
@@ -157,6 +161,10 @@ namespace Dorbelia
                 this.StatePicker.SelectedItem = State = DistributorReferance.State;
                 LoadCities(DistributorReferance.State);
             }
+            else
+            {
+                dialog.Dispose();
+            }
             return false;
         }
 
@@ -174,13 +182,17 @@ namespace Dorbelia
 
         public bool OnCityLoaded(bool success)
         {
-            // When no cities come back the dialog is left open.
+            // The dialog is closed whether or not cities come back.
             if (RegionCache.CITIES.Count > 0)
             {
                 CityPicker.ItemsSource = RegionCache.CitiesNameList;
-                // The stored city may be absent from the list. The picker then shows no selection,
-                // but City still holds the stored value.
-                this.CityPicker.SelectedItem = City = DistributorReferance.City;
+                // The stored city is selected only for the stored state. It may be absent from the
+                // list; the picker then shows no selection, but City still holds the stored value.
+                this.CityPicker.SelectedItem = City = State == DistributorReferance.State ? DistributorReferance.City : null;
+                dialog.Dispose();
+            }
+            else
+            {
                 dialog.Dispose();
             }
             return false;
