@@ -18,7 +18,7 @@ namespace Dorbelia
         public bool CancelFileOpenAction { get; set; }
 
         /// <summary>
-        /// Holds the path from the last call, shared by all the methods here.
+        /// Holds the path from the last view or share call.
         /// </summary>
         private string DownloadLocation;
 
@@ -38,18 +38,18 @@ namespace Dorbelia
                 return;
             }
 
-            DownloadLocation = DownloadHelper.GetFileLocation(downloadLink);
+            var downloadLocation = DownloadHelper.GetFileLocation(downloadLink);
 
             // An existing file is reused without downloading again, so a changed server file is
             // not fetched.
-            if (!IsDownloaded(DownloadLocation))
+            if (!IsDownloaded(downloadLocation))
             {
                 var attachmentFile = await FileApi.DownloadFile(downloadLink);
                 // A failed or empty response saves nothing, so the next call tries again.
                 if (attachmentFile.IsSuccess && attachmentFile.Data != null)
                 {
                     // The cast assumes the response data is a byte array.
-                    DownloadHelper.SaveFile(DownloadLocation, (byte[])attachmentFile.Data);
+                    DownloadHelper.SaveFile(downloadLocation, (byte[])attachmentFile.Data);
                 }
                 else
                 {
@@ -59,7 +59,7 @@ namespace Dorbelia
             }
             if (!CancelFileOpenAction)
             {
-                DownloadHelper.OpenFile(DownloadLocation);
+                DownloadHelper.OpenFile(downloadLocation);
             }
         }
 
