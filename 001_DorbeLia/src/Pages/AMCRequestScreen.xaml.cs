@@ -1,6 +1,7 @@
 using System;
 using Acr.UserDialogs;
 using Dorbelia.Api;
+using Dorbelia.Translations;
 using Dorbelia.Utils;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -70,10 +71,20 @@ namespace Dorbelia.Pages
             }
 
             var loadingDialog = UIUtils.ShowProgressDialog("Loading");
-            await AMCApi.RequestAMC(ProductId, Quantity, Description);
-            // Dispose is reached only when RequestAMC completes without throwing, because it is
-            // not in a finally block.
-            loadingDialog.Dispose();
+            try
+            {
+                await AMCApi.RequestAMC(ProductId, Quantity, Description);
+            }
+            catch (Exception)
+            {
+                UIUtils.ShortToast(AppStrings.Server_Error);
+                return;
+            }
+            finally
+            {
+                // Dispose runs whether or not RequestAMC throws, because it is in a finally block.
+                loadingDialog.Dispose();
+            }
             UIUtils.ShortToast("Done");
             await Navigation.PopAsync();
         }
