@@ -84,9 +84,9 @@ namespace Dorbelia.Pages
             // setter already toggles visibility, and the extra assignments repeat it.
             MessagingCenter.Subscribe<Dorbelia.UI.DistributorCell, int>(this, "LocationIconClicked", (s,e) =>
             {
+                IsListMode = false;
                 AspMapView.SelectedId = e;
                 AspMapView.Refresh();
-                IsListMode = false;
                 ListLayout.IsVisible = false;
                 AspMapView.IsVisible = true;
             });
@@ -265,7 +265,7 @@ namespace Dorbelia.Pages
             {
                 DistributorsListSource.Clear();
             }
-            if (SelectedDistributorId == null)
+            if (SelectedDistributor != null)
             {
                 // A row picked in the list is remembered as the selection before the selectable
                 // items are rebuilt, so it stays marked after "show more".
