@@ -58,7 +58,7 @@ namespace Dorbelia.Pages
                 Validation = () => {
                     // For example, "abc" shows the length error, and "abcdef" against "abcdeg"
                     // shows the repeat error.
-                    PasswordTicker2.IsVisible = Password2.Length < 6 || !Password.Equals(Password2);
+                    PasswordTicker2.IsVisible = Password2.Length < 6 || !string.Equals(Password, Password2);
                     if (PasswordTicker2.IsVisible) {
                         PasswordTicker2.Text = Password2.Length < 6 ? PasswordLengthError : AppStrings.Repeat_Password_Error;
                     }
@@ -111,6 +111,8 @@ namespace Dorbelia.Pages
             // empty list the form stays inert and the submit button stays disabled.
             if (RegionCache.COUNTRIESLIST.Count > 0){                
                 InitListeners();
+            } else {
+                dialog.Dispose();
             }
             return false;
         }
@@ -127,20 +129,20 @@ namespace Dorbelia.Pages
         }
 
         public bool OnStatesLoaded(bool success) {
-            // The dialog is disposed only when states arrive. With an empty result the picker
+            // The dialog is disposed whether or not states arrive. With an empty result the picker
             // keeps its old items.
             if (RegionCache.STATES.Count > 0)
             {
                 StatePicker.ItemsSource = RegionCache.StatesNameList;
-                dialog.Dispose();
             }         
+            dialog.Dispose();
             return false;
         }
 
         private void LoadCities(string stateName)
         {
 
-            // Same reuse rule as LoadStates. OnCityLoaded closes the dialog only when at least one
+            // Same reuse rule as LoadStates. OnCityLoaded closes the dialog whether or not any
             // city arrives.
             if (!dialog.IsShowing)
             {
@@ -154,8 +156,8 @@ namespace Dorbelia.Pages
             if (RegionCache.CITIES.Count > 0)
             {
                 CityPicker.ItemsSource = RegionCache.CitiesNameList;
-                dialog.Dispose();
             }
+            dialog.Dispose();
             return false;
         }
         
@@ -458,8 +460,8 @@ namespace Dorbelia.Pages
         void StatePicker_SelectedIndexChanged(System.Object sender, System.EventArgs e)
         {
             State = StatePicker.SelectedItem as string;
-            // Selecting a state reloads the city list, but City keeps its previous value until a
-            // new city is picked.
+            // Selecting a state reloads the city list and clears City until a new city is picked.
+            City = null;
             LoadCities(State);
         }
 
