@@ -91,13 +91,12 @@ namespace Dorbelia.Pages
             get { return _mobile; }
             set
             {
-                // Equals is called on _mobile, which starts as an empty string; assigning null
-                // later stores null and the next set would then throw.
-                if (_mobile.Equals(value)) { return; }
+                // string.Equals is used so a null stored number compares safely.
+                if (string.Equals(_mobile, value)) { return; }
                 _mobile = value;
 
-                // Only a null number hides the save button; length is not checked here.
-                bool valid = MobileNumber != null;
+                // A null or empty number hides the save button; length is not checked here.
+                bool valid = !string.IsNullOrEmpty(MobileNumber);
                 MobileNumberTicker.IsVisible = !valid;
                 SaveButton.IsEnabled = valid;
             }
