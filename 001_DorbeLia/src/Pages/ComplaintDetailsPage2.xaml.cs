@@ -342,6 +342,7 @@ namespace Dorbelia.Pages
 				await productInfoPanel.InitializePumpDetailPanel();
 
 				ActionItemsPanel.Complaint = Complaint;
+				ActionItemsPanel.StatusChanged -= ActionItemsPanel_StatusChanged;
 				ActionItemsPanel.StatusChanged += ActionItemsPanel_StatusChanged;
 
 				if (user.Role == Role.ASP || user.Role == Role.Distributor)
@@ -375,6 +376,7 @@ namespace Dorbelia.Pages
 				{
 					PODPanel.IsVisible = true;
 					PODPanel.Complaint = Complaint;
+					PODPanel.StatusChanged -= ActionItemsPanel_StatusChanged;
 					PODPanel.StatusChanged += ActionItemsPanel_StatusChanged;
 				}
 				else
