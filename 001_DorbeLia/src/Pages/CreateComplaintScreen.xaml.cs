@@ -235,19 +235,19 @@ namespace Dorbelia.Pages
                     SelectedPosition = await LocationUtil.GetCurrentUserLocation();
                 }
 
-                else if (SelectedPosition == LocationUtil.EMPTY_POSITION & userLocationPresent)
+                if (SelectedPosition == LocationUtil.EMPTY_POSITION & userLocationPresent)
                 {
                     UserLocationType = LocationUtil.LOCATION_TYPE.USER_LOCATION;
                     SelectedPosition = new Position((double)User.Latitude, (double)User.Longitude);
                 }
 
-                else if (SelectedPosition == LocationUtil.EMPTY_POSITION && !string.IsNullOrEmpty(CityEntry.Text))
+                if (SelectedPosition == LocationUtil.EMPTY_POSITION && !string.IsNullOrEmpty(CityEntry.Text))
                 {
                     UserLocationType = LocationUtil.LOCATION_TYPE.CITY_WIDE_LOCATION;
                     SelectedPosition = await LocationUtil.GeocodeCity(CityEntry.Text);
                 }
 
-                else if (SelectedPosition == LocationUtil.EMPTY_POSITION)
+                if (SelectedPosition == LocationUtil.EMPTY_POSITION)
                 {
                     UserLocationType = LocationUtil.LOCATION_TYPE.DEFAULT_LOCATION;
                     SelectedPosition = LocationUtil.DEFAULT_POSITION;
