@@ -306,6 +306,7 @@ namespace Dorbelia.Pages
         {
             SelectedType = SelectedAttachmentType.IMAGE;
             AttachmentImageHolder.IsVisible = true;
+            AttachmentImage.IsVisible = true;
             AttachmentFileName.IsVisible = false;
             // The method group is passed rather than one opened stream, so each image load gets a
             // fresh stream from the media file. The stream handed to the upload is separate from
