@@ -178,7 +178,13 @@ namespace Dorbelia.Pages
                 {
                     // Spares can only be attached after the request is saved, because each call
                     // needs the saved FOC returned by RequestFoc.
-                    await FOCApi.AddSpareToFOC(spare, SavedFoc, this.complaint);
+                    var spareResponse = await FOCApi.AddSpareToFOC(spare, SavedFoc, this.complaint);
+                    if (!spareResponse.IsSuccess)
+                    {
+                        dialog.Dispose();
+                        UIUtils.ShortToast(AppStrings.FOC_Failed);
+                        return;
+                    }
                 }
 
                 // Sent before leaving the page so that subscribers can reload the complaint's FOC
