@@ -153,9 +153,9 @@ namespace Dorbelia.Pages
         /// and country checks. ValidateMobileNumber also shows or hides MobileTicker, so this call
         /// changes the UI.
         /// </summary>
-        void enableSubmitButton() => SubmitButton.IsEnabled = RolePicker.Items[RolePicker.SelectedIndex] switch
+        void enableSubmitButton() => SubmitButton.IsEnabled = PickerRoles.Customer.DisplayNameEquals(RolePicker.Items[RolePicker.SelectedIndex]) switch
         {
-            "Customer" => (string.IsNullOrEmpty(Email) || CommonUtils.IsEmailAddress(Email)),
+            true => (string.IsNullOrEmpty(Email) || CommonUtils.IsEmailAddress(Email)),
             _ => !string.IsNullOrEmpty(Email) && CommonUtils.IsEmailAddress(Email),
         } && MobileNumber != null && ValidateMobileNumber() && CountryName != null;
 
@@ -232,7 +232,7 @@ namespace Dorbelia.Pages
             if (string.IsNullOrEmpty(Email))
             {
                 // For "Customer" an empty email is allowed, so no error is shown.
-                EmailTicker.IsVisible = currentRole != "Customer";
+                EmailTicker.IsVisible = !PickerRoles.Customer.DisplayNameEquals(currentRole);
                 EmailTicker.Text = AppStrings.AlertEmailEmpty;
             }
             else
