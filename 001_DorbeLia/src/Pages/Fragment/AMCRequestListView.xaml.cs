@@ -308,7 +308,7 @@ namespace Dorbelia.Pages.Fragment
 
 			// Reaching the last row triggers the next page; the async void handler lets exceptions
 			// from LoadMore escape to the UI thread.
-			if (AMCRequests != null && AMCRequests.LastOrDefault() == item)
+			if (!IsBusy && AMCRequests != null && AMCRequests.LastOrDefault() == item)
 			{
 				await LoadMore();
 			}
