@@ -236,9 +236,9 @@ namespace Dorbelia.Pages.Fragment
         private async void ComplaintListView_ItemAppearing(object sender, ItemVisibilityEventArgs e)
         {
             var item = e.Item as Complaint;
-            // Paging is triggered only when the last collected item scrolls into view; repeated
-            // appearances of that item may request the same next page again.
-            if (Complaints != null && Complaints.LastOrDefault() == item)
+            // Paging is triggered only when the last collected item scrolls into view; appearances
+            // while a page is still being fetched are ignored.
+            if (State != PageState.AsyncLoading && Complaints != null && Complaints.LastOrDefault() == item)
             {
                 await LoadMore();
             }
