@@ -292,9 +292,9 @@ namespace Dorbelia.Pages.Fragment
         async void SpareListView_ItemAppearing(object sender, ItemVisibilityEventArgs e)
         {
             var item = e.Item as SpareItem;
-            // Reaching the last row requests the next page; the State setter drops the request if
-            // a load is still running.
-            if (SpareList != null && SpareList.LastOrDefault() == item)
+            // Reaching the last row requests the next page; the request is skipped if a load is
+            // still running.
+            if (!IsBusy && SpareList != null && SpareList.LastOrDefault() == item)
             {
                 await LoadMore();
             }
