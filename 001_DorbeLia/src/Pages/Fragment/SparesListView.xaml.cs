@@ -150,10 +150,12 @@ namespace Dorbelia.Pages.Fragment
 
         async Task LoadSpareList()
         {
-            // The query is replaced by the result of BatchHelper.Enroll, and LoadMore later reads
-            // its PageToken for the next page.
-            PreparedQuery = await BatchHelper.Enroll<SpareItem>(PreparedQuery);
-            ListResponse<SpareItem> response = await SharePointBroker.QueryList<SpareItem>(PreparedQuery);
+            // BatchHelper.Enroll sets the query's PageToken in place, and LoadMore later reads it
+            // for the next page.
+            SPQuery query = PreparedQuery;
+            await BatchHelper.Enroll<SpareItem>(query);
+            ListResponse<SpareItem> response = await SharePointBroker.QueryList<SpareItem>(query);
+            if (query != PreparedQuery) return; // a ForceLoad replaced the query meanwhile
             await HandleListResponse(response);
         }
 
@@ -191,8 +193,8 @@ namespace Dorbelia.Pages.Fragment
 
         async Task LoadMore()
         {
-            // Pages are always chained from PreparedQuery's token, so every call here builds from
-            // that same token rather than from the page just fetched.
+            // Pages are always chained from PreparedQuery's token; QueryList moves that token's
+            // entry on to the page just fetched, so each call builds the following page.
             SPQuery nextQuery = BatchHelper.GetNextQuery(PreparedQuery.PageToken);
             if (nextQuery != null)
             {
@@ -201,6 +203,7 @@ namespace Dorbelia.Pages.Fragment
                 if (SpareList != null && SpareList.Count > 0)
                     State = PageState.AsyncLoading;
                 ListResponse<SpareItem> response = await SharePointBroker.QueryList<SpareItem>(nextQuery);
+                if (nextQuery != PreparedQuery) return; // a ForceLoad replaced the query meanwhile
                 await HandleListResponse(response);
             }
             else
@@ -255,9 +258,9 @@ namespace Dorbelia.Pages.Fragment
         private async void SpareListView_ItemAppearing(object sender, ItemVisibilityEventArgs e)
         {
             SpareItem item = e.Item as SpareItem;
-            // Reaching the last item triggers the next page; the state guard drops this while a
+            // Reaching the last item triggers the next page; the busy guard drops this while a
             // load is already running.
-            if (SpareList != null && SpareList.LastOrDefault() == item)
+            if (!IsBusy && SpareList != null && SpareList.LastOrDefault() == item)
             {
                 await LoadMore();
             }
@@ -302,6 +305,7 @@ namespace Dorbelia.Pages.Fragment
         {
             // A null query is accepted here and passed on to BatchHelper.Enroll as is.
             PreparedQuery = query;
+            IsBusy = false;
             State = PageState.NeedRefresh;
             await LoadProductsOnDemand();
         }      
