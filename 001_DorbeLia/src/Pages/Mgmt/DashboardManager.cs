@@ -224,7 +224,7 @@ namespace Dorbelia.Pages.Mgmt {
 
             // A complaint is flagged here when it is still Assigned at escalation level 1 or still
             // In Progress at level 2, and it has not been escalated.
-            var ToBeEscalatedQuery = $"RSEIDId eq {userID} and ((EscalationLevel eq 1 and CurrentStatus eq 'Assigned') or (EscalationLevel eq 2 and CurrentStatus eq 'In Progress')) and Escalated eq 'No' and CurrentStatus ne 'Resolved' and CurrentStatus ne 'Closed'";
+            var ToBeEscalatedQuery = $"RSEIDId eq {userID} and ((EscalationLevel eq 1 and CurrentStatus eq 'Assigned') or (EscalationLevel eq 2 and CurrentStatus eq 'In Progress')) and Escalated eq 0 and CurrentStatus ne 'Resolved' and CurrentStatus ne 'Closed'";
             var PotentialForEscalationTile = new SummaryItem()
             {
                 Icon = "ic_potential_escalation.png",
