@@ -249,7 +249,7 @@ namespace Dorbelia.Pages.Mgmt
             var product = e.Item as Product;
             // Reaching the last row asks for the next page, which gives paging as the user
             // scrolls.
-            if (ProductsList != null && ProductsList.LastOrDefault() == product)
+            if (!IsBusy && ProductsList != null && ProductsList.LastOrDefault() == product)
             {
                 await LoadMore();
             }
