@@ -183,9 +183,9 @@ namespace Dorbelia.Pages
                 
                 if (!webResponse.IsSuccess)
                 {
-                    // On failure State stays Loading and IsBusy stays true, so the full-screen
-                    // indicator remains and later NeedRefresh requests are ignored by the State
-                    // setter.
+                    // On failure the page moves to Error, which hides the indicator, shows the
+                    // message and clears IsBusy so later requests can run.
+                    State = RSEPage.PageState.Error;
                     return;
                 }
 
