@@ -158,7 +158,8 @@ namespace Dorbelia.Pages.RSEPage
             var current = e.Item as Complaint;
             // The next page is requested only when the last row scrolls into view and the server
             // returned a next link. A null link means the last page has been loaded.
-            if (Complaints != null && Complaints.Last() == current && NextOdataLink != null)
+            if (Complaints != null && Complaints.Last() == current && NextOdataLink != null &&
+                State != PageState.AsyncLoading)
             {
                 State = PageState.NeedRefresh;
                 await LoadPaginatedList();
@@ -175,7 +176,8 @@ namespace Dorbelia.Pages.RSEPage
                 var response = await ComplaintAPI.ExecuteNextReqest(NextOdataLink);
                 if (!response.IsSuccess)
                 {
-                    State = PageState.Error;
+                    UIUtils.ShortToast(AppStrings.Server_Error);
+                    State = PageState.Completed;
                     return;
                 }
 
