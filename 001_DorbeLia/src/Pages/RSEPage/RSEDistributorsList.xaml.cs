@@ -72,14 +72,16 @@ namespace Dorbelia.Pages.RSEPage
                         break;
                     case PageState.Completed:
                         LoadingIndicator.IsVisible = false;
+                        DistListView.IsVisible = true;
+                        EmptyView.IsVisible = false;
                         DistListView.ItemsSource = this.DistributorList;
                         break;
                     case PageState.Error:
                         LoadingIndicator.IsVisible = false;
                         UIUtils.ShortToast(AppStrings.Server_Error);
                         break;
-                    // Empty hides the list and shows the message; Completed does not reverse this,
-                    // so the list stays hidden after a later non-empty load.
+                    // Empty hides the list and shows the message; Completed reverses this,
+                    // so the list is shown again after a later non-empty load.
                     case PageState.Empty:
                         LoadingIndicator.IsVisible = false;
                         DistListView.IsVisible = false;
@@ -97,9 +99,9 @@ namespace Dorbelia.Pages.RSEPage
 
         private async Task LoadOnDemand()
         {
-            // Only NeedRefresh starts a fetch; after Completed, Empty or Error, returning to the
+            // NeedRefresh or Empty starts a fetch; after Completed or Error, returning to the
             // page does not reload unless pull-to-refresh sets NeedRefresh again.
-            if (State == PageState.NeedRefresh)
+            if (State == PageState.NeedRefresh || State == PageState.Empty)
             {
                 State = PageState.Loading;
                 await LoadDistributors();
