@@ -41,13 +41,13 @@ namespace Dorbelia.Pages
                 {
                     comments = "";
                 }
-                else if (RatingPicker.SelectedIndex == OTHER_INDEX)
+                else if (RatingPicker.IsVisible && RatingPicker.SelectedIndex == OTHER_INDEX)
                 {
                     // Free text for "other" gets the reason prefixed. For example, typing "late"
                     // gives Feedback_other_bad + " - late".
                     comments = AppStrings.Feedback_other_bad + " - " + value;
                 }
-                else if (RatingPicker.SelectedIndex == ProblemNotSolved_Index)
+                else if (RatingPicker.IsVisible && RatingPicker.SelectedIndex == ProblemNotSolved_Index)
                 {
                     comments = AppStrings.Feedback_not_solved + " - " + value;
                 }
@@ -209,9 +209,11 @@ namespace Dorbelia.Pages
                 {
                     SubmitButton.IsEnabled = true;
                     RatingCommentEntry.IsVisible = false;
-                    // Selecting the first reason runs the picker handler. That handler writes the
-                    // reason into the editor, which sets Comments through the binding.
+                    // Selecting the first reason runs the picker handler only if the index changes,
+                    // so the reason is also written into the editor here; that sets Comments through
+                    // the binding.
                     RatingPicker.SelectedIndex = 0;
+                    RatingCommentEntry.Text = RatingOptions[0];
                     RatingPicker.IsVisible = true;
                 }
                 else
