@@ -53,8 +53,10 @@ namespace Dorbelia.Pages
 
         private void LoadAllCountries()
         {
-        // Opened here and closed by OnStatesLoaded or OnCityLoaded, whichever ends the load chain.
+        // Opened here and closed by whichever callback ends the load chain. The fields are
+        // filled once here, so later city loads do not overwrite what the user typed.
         dialog = UIUtils.ShowProgressDialog(AppStrings.Updating_profile);
+            FillProfile();
             RegionCache.GetAllCountries(OnCountriesLoaded);
         }
 
@@ -65,6 +67,10 @@ namespace Dorbelia.Pages
             if (RegionCache.COUNTRIESLIST.Count > 0)
             {
                 LoadStates(Profile.CountryName);
+            }
+            else
+            {
+                dialog.Dispose();
             }
 
             // The callbacks always return false. What that value means to RegionCache is decided
@@ -82,8 +88,7 @@ namespace Dorbelia.Pages
             if (RegionCache.STATES.Count > 0)
             {
                 StatePicker.ItemsSource = RegionCache.StatesNameList;
-                // With no stored state, the chain ends here: FillProfile is never called and the
-                // fields stay empty.
+                // With no stored state, the chain ends here and no city is selected.
                 if(Profile.State == null)
                 {
                     dialog.Dispose();
@@ -95,6 +100,10 @@ namespace Dorbelia.Pages
                 StatePicker.SelectedItem = State = Profile.State;
                 LoadCities(Profile.State);
 
+            }
+            else
+            {
+                dialog.Dispose();
             }
 
             return false;
@@ -113,15 +122,14 @@ namespace Dorbelia.Pages
 
         public bool OnCityLoaded(bool success)
         {
-            // FillProfile runs only once cities arrive. If the city list is empty, the fields stay
-            // unfilled and the progress dialog stays open.
+            // The stored city is selected only for the stored state. The progress dialog is closed
+            // whether or not cities arrive.
             if (RegionCache.CITIES.Count > 0)
             {
                 CityPicker.ItemsSource = RegionCache.CitiesNameList;
-                CityPicker.SelectedItem = City = Profile.City;
-                FillProfile();
-                dialog.Dispose();
+                CityPicker.SelectedItem = City = State == Profile.State ? Profile.City : null;
             }
+            dialog.Dispose();
 
             return false;
         }
