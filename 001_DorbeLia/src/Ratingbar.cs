@@ -47,6 +47,7 @@ namespace Dorbelia
             {
                 this._ratingbarSize = value;
                 this.addChildren();
+                this.SetRating(this._rating);
             }
         }
 
