@@ -133,7 +133,7 @@ namespace Dorbelia.Pages
 			if(SummaryInfo.CellType == CellType.ESCALATED) {
 				ComplaintListView.ItemTemplate = new DataTemplate(() =>
 				{
-					return new SEComplaintListItem(FeedbackButtonClicked, 1); 
+					return new SEComplaintListItem(FeedbackButtonClicked, SEComplaintListItem.MODE_RSE_ESCALATED); 
 				});
 			}
 			else {

@@ -12,7 +12,7 @@ namespace Dorbelia.UI
 
         public const int MODE_DEFAULT = 0;
         public const int MODE_RSE_SELF = 1;
-        public const int MODE_RSE_ESCALATED = 1;
+        public const int MODE_RSE_ESCALATED = 2;
 
         private int mode;
 

@@ -139,10 +139,10 @@ namespace Dorbelia.Pages.RSEPage
             if (PageMode == RSEPageMode.ESCALATION_MODE)
                 ComplaintListView.ItemTemplate = new DataTemplate(() =>
                 {
-                    // Escalation rows get 1 as the second argument and all other modes get 0. Each
+                    // Escalation rows get MODE_RSE_ESCALATED as the second argument and all other modes get 0. Each
                     // row's feedback action opens the rating page for that complaint.
                     return new SEComplaintListItem(complaint => { FeedbackButtonClicked(complaint); },
-                        1);
+                        SEComplaintListItem.MODE_RSE_ESCALATED);
                 });
             else
                 ComplaintListView.ItemTemplate = new DataTemplate(() =>
