@@ -276,10 +276,10 @@ namespace Dorbelia {
 		private async Task<VerificationStatus> VerifyEmail() {
 			ShowHideEmailVerification(VerificationStatus.Checking);
 			VerificationStatus status = VerificationStatus.Checking;
-			if (!CommonUtils.IsEmailAddress(Email)) {
+			if (!CommonUtils.IsEmailAddress(Email.Trim())) {
 				status = VerificationStatus.InvalidContent;
 			} else {
-				status = await AvailabilityChecker.IsEmailAvailable(Email);
+				status = await AvailabilityChecker.IsEmailAvailable(Email.Trim());
 			}
 			ShowHideEmailVerification(status);
 			return status;
