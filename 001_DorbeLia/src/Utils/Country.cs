@@ -79,7 +79,7 @@ namespace Dorbelia.Utils
             {
                 Name = "Maldives",
                 DisplayName = AppStrings.CountryMaldives,
-                Code = "880",
+                Code = "960",
                 MobileLength = 7
             }
         };
