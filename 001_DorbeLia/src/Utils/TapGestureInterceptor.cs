@@ -65,6 +65,12 @@ namespace Dorbelia.Utils
                 {
                     TapCounter++;
                     LastTapTime = DateTime.Now;
+                    if (TapCounter == NumberOfTaps)
+                    {
+                        TapCounter = 0;
+                        TapCallback?.Invoke();
+                        return;
+                    }
                     EachTapCallback?.Invoke();
                     return;
                 }
