@@ -20,6 +20,9 @@ namespace Dorbelia.Droid.Renderer
                 SetNativeControl(radiobutton);
             }
 
+            if (e.NewElement == null)
+                return;
+
             // Copies the checked state and text from the new element onto the native control.
             Control.Checked = e.NewElement.Checked;
             Control.Text = e.NewElement.Text;
