@@ -363,6 +363,20 @@ namespace Android.OS
     {
     }
 
+    public enum BuildVersionCodes
+    {
+        P = 28
+    }
+
+    public static class Build
+    {
+        public static class VERSION
+        {
+            // The stand-in device reports Android 9.
+            public static BuildVersionCodes SdkInt => BuildVersionCodes.P;
+        }
+    }
+
     public static class Process
     {
         public static int MyPid()

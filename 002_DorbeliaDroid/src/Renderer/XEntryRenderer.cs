@@ -32,7 +32,7 @@ namespace Dorbelia.Droid.Renderer
                 var d = ContextCompat.GetDrawable(Context, Resource.Drawable.entry_line);
                 Control.Background = d;
 
-                if (base_entry.UseTextColorForCursor)
+                if (base_entry.UseTextColorForCursor && Build.VERSION.SdkInt <= BuildVersionCodes.P)
                 {
                     // Setting the private TextView field "mCursorDrawableRes" to 0 through JNI
                     // makes the cursor take the text colour. This depends on that internal field
