@@ -434,17 +434,17 @@ namespace Dorbelia.Pages
                 UserLocationType = LocationUtil.LOCATION_TYPE.CURRENT_LOCATION;
                 SelectedPosition = await LocationUtil.GetCurrentUserLocation();
             }
-            else if (SelectedPosition == LocationUtil.EMPTY_POSITION && locationUpdated)
+            if (SelectedPosition == LocationUtil.EMPTY_POSITION && locationUpdated)
             {
                 UserLocationType = LocationUtil.LOCATION_TYPE.USER_LOCATION;
                 SelectedPosition = new Position((double)user.Latitude, (double)user.Longitude);
             }
-            else if (SelectedPosition == LocationUtil.EMPTY_POSITION && !string.IsNullOrEmpty(Complaint.CustomerId.City))
+            if (SelectedPosition == LocationUtil.EMPTY_POSITION && !string.IsNullOrEmpty(Complaint.CustomerId.City))
             {
                 UserLocationType = LocationUtil.LOCATION_TYPE.CITY_WIDE_LOCATION;
                 SelectedPosition = await LocationUtil.GeocodeCity(Complaint.CustomerId.City);
             }
-            else if (SelectedPosition == LocationUtil.EMPTY_POSITION)
+            if (SelectedPosition == LocationUtil.EMPTY_POSITION)
             {
                 UserLocationType = LocationUtil.LOCATION_TYPE.DEFAULT_LOCATION;
                 SelectedPosition = LocationUtil.DEFAULT_POSITION;
