@@ -165,7 +165,7 @@ namespace Dorbelia.Pages
 			var comp = e.Item as Complaint;
 			// Reaching the last item triggers the next batch; Last() runs only after the null
 			// check.
-			if(Complaints != null && Complaints.Last() == comp) 
+			if(State != PageState.AsyncLoading && Complaints != null && Complaints.Last() == comp) 
 				await LoadMore();
 		}
 
