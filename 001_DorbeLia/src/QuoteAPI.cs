@@ -54,7 +54,7 @@ namespace Dorbelia {
 
             // A missing Id becomes 0, which targets an item that need not exist.
             HttpResponseMessage serverResponse = await SharePointREST.Client.SharePointClient.UpdateItem("Purchase Details",purchaseDetails.Id.GetValueOrDefault().ToString(), item);
-            if (!serverResponse.IsSuccessStatusCode) {
+            if (serverResponse == null || !serverResponse.IsSuccessStatusCode) {
                 response.Code = (int)HttpStatusCode.BadRequest;                
             } else {
                 TimeLineAPI.LogQuoteStatus((int)purchaseDetails.ComplaintItemIDId, purchaseDetails.SparesCost, status, complaintOldStatus);               

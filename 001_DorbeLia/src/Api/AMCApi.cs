@@ -104,7 +104,7 @@ namespace Dorbelia.Api
             string requestItemString = JSONHelper.BuildListItem("Customer", requiredObj);
             // The "*" ETag overwrites the customer item regardless of its current version.
             var response = await SharePointClient.UpdateItem("Customer", SessionManager.CurrentUser.ID, requestItemString, "*");
-            if (response.IsSuccessStatusCode)
+            if (response != null && response.IsSuccessStatusCode)
             {
                 // The local session flag changes only after the server accepted the update, so
                 // both stay in step.

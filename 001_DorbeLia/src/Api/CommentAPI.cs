@@ -40,7 +40,7 @@ namespace Dorbelia.Api
             // change-log entry is posted and the caller gets code 400 with no data.
             HttpResponseMessage httpResponse = await SharePointClient.UpdateItem(COMPLAINT_TABLE.ListName, id.ToString(), json);
 
-            if (!httpResponse.IsSuccessStatusCode)
+            if (httpResponse == null || !httpResponse.IsSuccessStatusCode)
             {
                 response.Code = 400;
                 return response;

@@ -124,7 +124,7 @@ namespace DorbeLia.Api
 
 			var response = await SharePointClient.UpdateItem(CUSTOMER_TABLE, customer.Id.ToString(), json, "*");
 		
-			return new WebResponse{ Code = response.IsSuccessStatusCode ? 0 : 400 };
+			return new WebResponse{ Code = (response != null && response.IsSuccessStatusCode) ? 0 : 400 };
 		}
 
 		public static async Task<WebResponse> PostCustomer(Customer customer)
@@ -212,7 +212,7 @@ namespace DorbeLia.Api
 					Logger.WriteLine("Delta => " + json);
 					var post = await SharePointClient.UpdateItem(CUSTOMER_TABLE, customerId, json);
 
-					if (post.IsSuccessStatusCode)
+					if (post != null && post.IsSuccessStatusCode)
 					{
 						customer.Latitude = latitude;
 						customer.Longitude = longitude;

@@ -95,7 +95,7 @@ namespace Dorbelia.Api
 			var list_item = JSONHelper.BuildListItem("FOC", payload);
 			var request = await SharePointClient.UpdateItem("FOC", foc.Id.ToString(), list_item, etag);
 
-			if (request.IsSuccessStatusCode)
+			if (request != null && request.IsSuccessStatusCode)
 			{
 				// The workflow moves to ACCEPTED only when PromoteFOC set the final accepted
 				// status, and any other status is logged as a promotion step.
@@ -130,7 +130,7 @@ namespace Dorbelia.Api
 			// which sends the etag it read.
 			var request = await SharePointClient.UpdateItem("FOC", foc.Id.ToString(), list_item, "*");
 
-			if (request.IsSuccessStatusCode)
+			if (request != null && request.IsSuccessStatusCode)
 			{
                     await WorkFlowAPI.UpdateFOCState((int)foc.ComplaintItemIDId, FOCStatus.REJECTED);
                     TimeLineAPI.LogFOCApproval(complaint.Id, foc.Revision, complaint.CurrentStatus, false, description);

@@ -16,8 +16,8 @@ namespace Dorbelia.Api
 
             var response = await SharePointREST.Client.SharePointClient.UpdateItem("Management", management.Id.ToString(), payload.ToString(), "*");
             WebResponse webResponse = new WebResponse();
-            webResponse.Code = response.IsSuccessStatusCode ? 0 : 400;
-            if (response.IsSuccessStatusCode)
+            webResponse.Code = (response != null && response.IsSuccessStatusCode) ? 0 : 400;
+            if (webResponse.IsSuccess)
             {
                 webResponse = await DorbeLia.API.GenericListAPI.GetOne<Dorbelia.Model.Management>("Management", new SPQuery { Filter = $"Id eq {management.Id}" });
             }

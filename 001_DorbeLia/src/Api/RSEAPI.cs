@@ -51,12 +51,12 @@ namespace Dorbelia.Api
 
             WebResponse wr = new WebResponse()
             {
-                Code = x.IsSuccessStatusCode ? 0 : 400
+                Code = (x != null && x.IsSuccessStatusCode) ? 0 : 400
             };
 
             // On success the stored record is fetched again, so the caller gets the server's copy
             // rather than the submitted object; on failure only code 400 comes back, with no data.
-            if (x.IsSuccessStatusCode)
+            if (wr.IsSuccess)
             {
                 wr = await GenericListAPI.GetOne<RSE>(Table.RSE, new SPQuery { Filter = $"Id eq {rse.Id}" });
 
