@@ -55,6 +55,10 @@ namespace Dorbelia.Tests
                     app.Type("[Address line 1]", "12 Lake Road");
                     app.Type("[Address line 2]", "Gokulam");
                     app.Type("[Pin code]", "570002");
+                    app.Do("pick " + app.Find("Karnataka", "picker") + " Maharashtra");
+                    app.Find("12 Lake Road");
+                    app.Find("(Submit) (disabled)");
+                    app.Do("pick " + app.Find("Maharashtra", "picker") + " Karnataka");
                     app.Tap("Submit", "button");
                     Assert.Contains("[toast] " + AppStrings.Profile_update_success, app.Screen.Lines);
                     app.Find("Gokulam, Bengaluru");

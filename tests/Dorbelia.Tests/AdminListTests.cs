@@ -94,8 +94,9 @@ namespace Dorbelia.Tests
                 app.Type("[Last name]", "Das");
                 app.Type("[Mobile number]", "9000000001");
                 app.Type("[Email]", "arun.das@example.com");
-                app.Type("[Password]", "secret1");
                 app.Type("[Retype password]", "secret1");
+                app.Type("[Password]", "secret1");
+                app.Find(AppStrings.Repeat_Password_Error);
                 app.Tap("Create account", "button");
                 Assert.Equal(string.Format(AppStrings.AlertMobileNumberAlreadyRegistered, "9000000001"), app.Screen.Dialog.Message);
                 Assert.Null(Rows.Get("Service Engineer", "Email eq 'arun.das@example.com'"));

@@ -11,6 +11,7 @@ using Dorbelia.Utils;
 using Dorbelia.Utils.Extensions;
 using Newtonsoft.Json.Linq;
 using SharePointREST.Client;
+using Xamarin.Forms.Maps;
 using Xunit;
 
 namespace Dorbelia.Tests
@@ -145,6 +146,27 @@ namespace Dorbelia.Tests
                     Assert.Equal("Assigned", (string)Seed.Get("status changes", "ComplaintItemIDId eq " + request["Id"])["NewStatus"]);
                     Assert.IsType<ComplaintsListPage>(app.Screen.Page);
                     app.Find((string)request["ComplaintID"], "row");
+                }
+            }
+        }
+
+        [Fact]
+        public void Without_a_fix_a_saved_location_or_a_known_city_the_partner_map_opens_at_the_default_position()
+        {
+            using (var seed = new Seed())
+            {
+                var mobile = seed.Customer(out int customer);
+                var unplaced = new JObject { ["__metadata"] = new JObject { ["type"] = "SP.Data.CustomerListItem" }, ["Latitude"] = null, ["Longitude"] = null, ["City"] = "Shillong" };
+                Assert.True(SharePointClient.UpdateItem("Customer", customer.ToString(), unplaced.ToString()).Result.IsSuccessStatusCode);
+                using (var app = new AppSession(sp))
+                {
+                    app.SignIn(mobile, Seed.Password);
+                    app.Do("gps off");
+                    app.Do("toolbar Create");
+                    app.Tap("btn_location_normal.png");
+                    var map = Assert.IsType<ASPMapPage>(app.Screen.Page);
+                    var at = (Position)typeof(ASPMapPage).GetField("position", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(map);
+                    Assert.Equal((LocationUtil.DEFAULT_POSITION.Latitude, LocationUtil.DEFAULT_POSITION.Longitude), (at.Latitude, at.Longitude));
                 }
             }
         }

@@ -104,12 +104,14 @@ namespace Dorbelia.Tests
             }
         }
 
-        [Fact]
-        public void Resolving_without_a_marked_visit_or_an_FOC_is_refused()
+        [Theory]
+        [InlineData(null)]
+        [InlineData(false)]
+        public void Resolving_without_a_marked_visit_or_an_FOC_is_refused(bool? focRequested)
         {
             using (var seed = new Seed())
             {
-                var request = Request(seed, "In Progress");
+                var request = Request(seed, "In Progress", extra: focRequested.HasValue ? new { FOCRequested = focRequested.Value } : null);
                 using (var app = Open(sp, Engineer, request))
                 {
                     Assert.Contains("[toast] " + AppStrings.Resolve_Before_MarkMyVisit, app.Tap("(" + AppStrings.Resolve + ")", "button"));
@@ -193,8 +195,10 @@ namespace Dorbelia.Tests
             }
         }
 
-        [Fact]
-        public void Customer_rating_at_the_low_threshold_needs_a_reason_and_keeps_the_request_open()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void Customer_rating_at_the_low_threshold_needs_a_reason_and_keeps_the_request_open(bool raisedAfterTheReason)
         {
             using (var seed = new Seed())
             {
@@ -205,13 +209,18 @@ namespace Dorbelia.Tests
                     Stars(app, DorbeliaConfiguration.LOW_RATING_THRESHOLD);
                     app.Do("pick " + app.Find(AppStrings.Feedback_delayed, "picker") + " " + AppStrings.Feedback_not_solved);
                     app.Find("(Submit) (disabled)", "button");
+                    if (raisedAfterTheReason)
+                    {
+                        Stars(app, 5);
+                    }
                     app.Type(AppStrings.PlaceholderDescription, "Still trips");
                     app.Tap("Submit", "button");
-                    Assert.Equal(string.Format(AppStrings.Dear_x, "Asha Rao") + "\n" + AppStrings.Tu_3, app.Screen.Dialog.Message);
+                    Assert.Equal(string.Format(AppStrings.Dear_x, "Asha Rao") + "\n" + (raisedAfterTheReason ? AppStrings.Tu_5 : AppStrings.Tu_3), app.Screen.Dialog.Message);
                     app.Do("cancel");
                 }
                 var row = Row(request);
-                Assert.Equal(("Resolved", 2, AppStrings.Feedback_not_solved + " - Still trips"), ((string)row["CurrentStatus"], (int)row["ServiceEngineerRating"], (string)row["ServiceEngineerRatingComments"]));
+                Assert.Equal(raisedAfterTheReason ? ("Closed", 5, "Still trips") : ("Resolved", 2, AppStrings.Feedback_not_solved + " - Still trips"),
+                    ((string)row["CurrentStatus"], (int)row["ServiceEngineerRating"], (string)row["ServiceEngineerRatingComments"]));
             }
         }
 

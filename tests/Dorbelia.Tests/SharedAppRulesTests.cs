@@ -1,4 +1,5 @@
 using Dorbelia.Session;
+using Dorbelia.Utils;
 using Xunit;
 
 namespace Dorbelia.Tests
@@ -11,6 +12,12 @@ namespace Dorbelia.Tests
             Assert.Equal(Role.Team_Support, SessionManager.GetManagementRole("Team Support"));
             Assert.Equal(Role.Regional_Service_Manager, SessionManager.GetManagementRole("Regional Service Manager"));
             Assert.Equal(Role.Management, SessionManager.GetManagementRole("Managing Director"));
+        }
+
+        [Fact]
+        public void The_Maldives_dial_with_their_own_country_code()
+        {
+            Assert.Equal("960", CountryUtil.GetCountryCode("Maldives"));
         }
     }
 }
