@@ -83,7 +83,7 @@ namespace Dorbelia.Api
             {
                 // Any unsuccessful status is reported as 400 with ServerError, whatever the server
                 // sent.
-                result.Code = 400;
+                result.Code = WebResponse.CODE_FAILURE;
                 result.VerificationStatus = VerificationStatus.ServerError;
             }
 

@@ -42,7 +42,7 @@ namespace Dorbelia.Api
 
             if (httpResponse == null || !httpResponse.IsSuccessStatusCode)
             {
-                response.Code = 400;
+                response.Code = WebResponse.CODE_FAILURE;
                 return response;
             }
 
@@ -82,7 +82,7 @@ namespace Dorbelia.Api
             }
             else
             {
-                response.Code = 400;
+                response.Code = WebResponse.CODE_FAILURE;
             }
 
             return response;

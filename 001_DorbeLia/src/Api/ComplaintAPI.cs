@@ -90,7 +90,7 @@ namespace DorbeLia.API
             // means "no region could be resolved", not an authentication failure.
             if (complaint.RegionIDId == null)
             {
-                response.Code = 401;
+                response.Code = WebResponse.CODE_RETRY;
                 return response;
             }
             
@@ -109,7 +109,7 @@ namespace DorbeLia.API
             // A null result from Post is reported as an internal error. It is checked separately
             // because IsSuccessStatusCode below would throw on null.
             if (postRes == null) {
-                response.Code = 400;
+                response.Code = WebResponse.CODE_FAILURE;
                 response.Message = AppStrings.ResponseInternalError;
                 return response;
             } 
@@ -124,7 +124,7 @@ namespace DorbeLia.API
                 response.Message = AppStrings.ResponseRequestCreated;
             }
             else {
-                response.Code = 400;
+                response.Code = WebResponse.CODE_FAILURE;
                 response.Message = "Error Code: "+ postRes.StatusCode;
             }
             
@@ -243,18 +243,18 @@ namespace DorbeLia.API
                     var flagRes = await SharePointREST.Client.SharePointClient.UpdateItem(ListNames.Camplaints, (complaint.Id).ToString(), ajson);
                     if (flagRes == null || !flagRes.IsSuccessStatusCode)
                     {
-                        response.Code = 400;
+                        response.Code = WebResponse.CODE_FAILURE;
                     }
 				}
 				else
 				{
-					response.Code = 400;
+					response.Code = WebResponse.CODE_FAILURE;
 				}
 
 			}
 			else {
                 // An upload failure sets Code 400.
-                response.Code = 400;
+                response.Code = WebResponse.CODE_FAILURE;
                 Utils.Logger.WriteLine("Addres status "+uploadRes);
                 Utils.Logger.WriteLine("Addres reason "+uploadRes?.ReasonPhrase);
 			}
@@ -314,7 +314,7 @@ namespace DorbeLia.API
 			// rejected here.
 			if (user.Role != Role.Distributor)
 			{
-                return new WebResponse() { Code = 400 };
+                return new WebResponse() { Code = WebResponse.CODE_FAILURE };
 			}
 			
 			complaintQuery = "DistributorIDId eq " + user.ID + " and AssignedToRole eq 'Distributor'" +
@@ -489,7 +489,7 @@ namespace DorbeLia.API
             
 			var res = await SharePointREST.Client.SharePointClient.UpdateItem(ListNames.Camplaints,complaintId,bJson);
 			if(res == null || !res.IsSuccessStatusCode) {
-                response.Code = 400;
+                response.Code = WebResponse.CODE_FAILURE;
             } else if(isCustomerLogin && rating>DorbeliaConfiguration.LOW_RATING_THRESHOLD) {
                 await Dorbelia.Api.WorkFlowAPI.CloseComplaint(int.Parse(complaintId), oldStatus, null);
             }
@@ -509,7 +509,7 @@ namespace DorbeLia.API
             Utils.Logger.WriteLine("Delta => " + uJson);
 				
             var res = await SharePointREST.Client.SharePointClient.UpdateItem(ListNames.Camplaints,complaintId.ToString(),uJson);
-            return new WebResponse() { Code = (res != null && res.IsSuccessStatusCode) ? 0 : 400 };
+            return new WebResponse() { Code = (res != null && res.IsSuccessStatusCode) ? WebResponse.CODE_SUCCESS : WebResponse.CODE_FAILURE };
         }
 
 		/// <summary>
@@ -529,7 +529,7 @@ namespace DorbeLia.API
 				    };
             string uJson = JSONHelper.BuildListItem(ListNames.Camplaints, docs);
             var res = await SharePointREST.Client.SharePointClient.UpdateItem(ListNames.Camplaints,id.ToString(),uJson);
-            return new WebResponse() { Code = (res != null && res.IsSuccessStatusCode) ? 0 : 400 };
+            return new WebResponse() { Code = (res != null && res.IsSuccessStatusCode) ? WebResponse.CODE_SUCCESS : WebResponse.CODE_FAILURE };
         }
 
         public static async Task<WebResponse> UpdateComplaint(Complaint complaint)
@@ -553,7 +553,7 @@ namespace DorbeLia.API
             Utils.Logger.WriteLine("Delta => " + json);
 			var pres = await SharePointREST.Client.SharePointClient.UpdateItem(ListNames.Camplaints,complaint.Id.ToString(),json);
             if(pres == null || !pres.IsSuccessStatusCode) {
-                response.Code = 400;
+                response.Code = WebResponse.CODE_FAILURE;
             }
 			return response;
        }
@@ -571,7 +571,7 @@ namespace DorbeLia.API
 			// item.
 			var pres = await SharePointREST.Client.SharePointClient.UpdateItem(ListNames.Camplaints, complaintId.ToString(), bJson, "*");
             if(pres == null || !pres.IsSuccessStatusCode) {
-                response.Code = 400;
+                response.Code = WebResponse.CODE_FAILURE;
             }
 	
 			return response;
@@ -826,7 +826,7 @@ namespace DorbeLia.API
         public static async Task<WebResponse> DeleteComplaintFile(int? DocumentId)
         {
             WebResponse response = new WebResponse();
-			response.Code = 400;
+			response.Code = WebResponse.CODE_FAILURE;
             var user = SessionManager.CurrentUser;
             JObject newJson = new JObject();
             // The cast throws when DocumentId is null. "*" deletes regardless of the item's
@@ -834,7 +834,7 @@ namespace DorbeLia.API
             HttpResponseMessage delRes = await SharePointREST.Client.SharePointClient.DeleteItem("Complaint Documents", (int)DocumentId,"*");
 			if (delRes != null && delRes.IsSuccessStatusCode)
 			{
-				response.Code = 0;
+				response.Code = WebResponse.CODE_SUCCESS;
 			}
             return response;
         }

@@ -124,7 +124,7 @@ namespace DorbeLia.Api
 
 			var response = await SharePointClient.UpdateItem(CUSTOMER_TABLE, customer.Id.ToString(), json, "*");
 		
-			return new WebResponse{ Code = (response != null && response.IsSuccessStatusCode) ? 0 : 400 };
+			return new WebResponse{ Code = (response != null && response.IsSuccessStatusCode) ? WebResponse.CODE_SUCCESS : WebResponse.CODE_FAILURE };
 		}
 
 		public static async Task<WebResponse> PostCustomer(Customer customer)
@@ -142,14 +142,14 @@ namespace DorbeLia.Api
 				}
 				else
 				{
-					response.Code = 400;
+					response.Code = WebResponse.CODE_FAILURE;
 				}
 				return response;
 			}
 			catch (Exception ex)
 			{
 				Logger.WriteLine("Network error " + ex.Message);
-				response.Code = 400;
+				response.Code = WebResponse.CODE_FAILURE;
 				return response;
 			}
 		}
@@ -200,7 +200,7 @@ namespace DorbeLia.Api
 		public static async Task<WebResponse> UpdateLatLongIfNotAvailable(string customerId, double latitude, double longitude)
 		{
 			var response = new WebResponse();
-			response.Code = 400;
+			response.Code = WebResponse.CODE_FAILURE;
 			var wr = await GetCustomerByID(Int32.Parse(customerId));
 			if (wr.IsSuccess && wr.Data != null)
 			{
@@ -217,7 +217,7 @@ namespace DorbeLia.Api
 						customer.Latitude = latitude;
 						customer.Longitude = longitude;
 						response.Data = customer;
-						response.Code = 0;
+						response.Code = WebResponse.CODE_SUCCESS;
 					}
 				}
 			}

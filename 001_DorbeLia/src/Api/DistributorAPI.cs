@@ -450,7 +450,7 @@ namespace DorbeLia.Api
 
 			if (Response == null)
 			{
-				response.Code = 400;
+				response.Code = WebResponse.CODE_FAILURE;
 				response.Message = Dorbelia.Translations.AppStrings.ResponseInternalError;
 			}
 			else
@@ -466,7 +466,7 @@ namespace DorbeLia.Api
 			}
 			else
 			{
-				response.Code = 400;
+				response.Code = WebResponse.CODE_FAILURE;
 				response.Message = "Error Code: " + Response.StatusCode.ToString();
 
 			}
@@ -487,7 +487,7 @@ namespace DorbeLia.Api
                 await SharePointClient.UpdateItem(DISTRIBUTORS_TABLE, distributor.Id.ToString(), json, "*");
 
             WebResponse webResponse = new WebResponse();
-            webResponse.Code = (Response != null && Response.IsSuccessStatusCode) ? 0 : 400;
+            webResponse.Code = (Response != null && Response.IsSuccessStatusCode) ? WebResponse.CODE_SUCCESS : WebResponse.CODE_FAILURE;
 
             if (webResponse.IsSuccess)
             {

@@ -74,7 +74,7 @@ namespace DorbeLia.Api
             var httpResponse = await SharePointClient.Post("Service Engineer", postdata,true);
             if (httpResponse == null)
             {
-                response.Code = 400;
+                response.Code = WebResponse.CODE_FAILURE;
                 response.Message = AppStrings.ResponseInternalError;
                 return response;
             }
@@ -166,7 +166,7 @@ namespace DorbeLia.Api
         {
             String Data = JSONHelper.BuildListItem("ServiceEngineer", new { Is_Active = false });
             var httpResponse = await SharePointClient.UpdateItem("Service Engineer", seID, Data, "*");
-            return new WebResponse() { Code = (httpResponse != null && httpResponse.IsSuccessStatusCode) ? 0 : 400 };
+            return new WebResponse() { Code = (httpResponse != null && httpResponse.IsSuccessStatusCode) ? WebResponse.CODE_SUCCESS : WebResponse.CODE_FAILURE };
         }
 
         public static async Task<WebResponse> GetMyServiceEngineers()
@@ -213,7 +213,7 @@ namespace DorbeLia.Api
             var httpResponse = await SharePointClient.UpdateItem("Service Engineer", engineer.Id, data, "*");
 
             var response = new WebResponse();
-            response.Code = (httpResponse != null && httpResponse.IsSuccessStatusCode) ? 0 : 400;
+            response.Code = (httpResponse != null && httpResponse.IsSuccessStatusCode) ? WebResponse.CODE_SUCCESS : WebResponse.CODE_FAILURE;
 
             if (response.IsSuccess)
             {

@@ -52,7 +52,7 @@ namespace Dorbelia.Api
 			{
 				// Any failed post is reported as 400 with ServerError, whatever status SharePoint
 				// returned.
-				response.Code = 400;
+				response.Code = WebResponse.CODE_FAILURE;
 				response.VerificationStatus = VerificationStatus.ServerError;
 			}
 
@@ -113,7 +113,7 @@ namespace Dorbelia.Api
 			}
 			else
 			{
-				result.Code = 400;
+				result.Code = WebResponse.CODE_FAILURE;
 			}
 			
 			return result;
@@ -137,7 +137,7 @@ namespace Dorbelia.Api
             }
 			else
 			{
-				result.Code = 400;
+				result.Code = WebResponse.CODE_FAILURE;
 			}
 			
 			return result;
@@ -161,7 +161,7 @@ namespace Dorbelia.Api
 			
 			if (!request.IsSuccessStatusCode)
 			{
-				response.Code = 400;
+				response.Code = WebResponse.CODE_FAILURE;
 			}
 
 			return response;

@@ -31,7 +31,7 @@ namespace DorbeLia.API {
 					var complaintItems = responseJObject["value"].ToObject<List<T>>();
 
 					response.Message = typeof(T)?.ToString() + " fetched successfully";
-					response.Code = 0;
+					response.Code = WebResponse.CODE_SUCCESS;
 					response.Data = complaintItems;
 				} else {
 					response.Code = (int)HttpStatusCode.BadRequest;
@@ -68,7 +68,7 @@ namespace DorbeLia.API {
                     var obj = responseJObject["value"].ToObject<List<T>>();
 
                     response.Message = typeof(T)?.ToString() + " fetched successfully";
-                    response.Code = 0;
+                    response.Code = WebResponse.CODE_SUCCESS;
                     response.Data = obj;
 
                     // When the server pages results it sends odata.nextLink; only the relative
@@ -108,7 +108,7 @@ namespace DorbeLia.API {
                 if (serverResponse.IsSuccessStatusCode) {
                     var result = await serverResponse.Content.ReadAsStringAsync();
 
-                    response.Code = 0;
+                    response.Code = WebResponse.CODE_SUCCESS;
                     response.Data = int.Parse(result);
                 } else {
                     response.Code = (int)HttpStatusCode.BadRequest;

@@ -16,7 +16,7 @@ namespace Dorbelia.Api
 
             var response = await SharePointREST.Client.SharePointClient.UpdateItem("Management", management.Id.ToString(), payload.ToString(), "*");
             WebResponse webResponse = new WebResponse();
-            webResponse.Code = (response != null && response.IsSuccessStatusCode) ? 0 : 400;
+            webResponse.Code = (response != null && response.IsSuccessStatusCode) ? WebResponse.CODE_SUCCESS : WebResponse.CODE_FAILURE;
             if (webResponse.IsSuccess)
             {
                 webResponse = await DorbeLia.API.GenericListAPI.GetOne<Dorbelia.Model.Management>("Management", new SPQuery { Filter = $"Id eq {management.Id}" });

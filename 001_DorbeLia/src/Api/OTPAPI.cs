@@ -88,7 +88,7 @@ namespace Dorbelia.Api
             }
 
             if (response == null)
-                response = new WebResponse { Code = 400 };
+                response = new WebResponse { Code = WebResponse.CODE_FAILURE };
 
             if (!response.IsSuccess || userID == -1)
             {
@@ -116,7 +116,7 @@ namespace Dorbelia.Api
                 return response;
             }
 
-            response.Code = 400;
+            response.Code = WebResponse.CODE_FAILURE;
             response.VerificationStatus = VerificationStatus.ServerError;
 
             return response;
@@ -170,7 +170,7 @@ namespace Dorbelia.Api
             if (!otpMatches)
             {
                 bool expired = otps.Any(r => r.OTP == otp);
-                response.Code = 400;
+                response.Code = WebResponse.CODE_FAILURE;
                 response.VerificationStatus = expired ? VerificationStatus.Expired : VerificationStatus.Mismatch;
                 return response;
             }

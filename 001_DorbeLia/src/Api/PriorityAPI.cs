@@ -42,7 +42,7 @@ namespace Dorbelia.Api
             {
                 return new WebResponse
                 {
-                    Code = 0,
+                    Code = WebResponse.CODE_SUCCESS,
                     Data = priorityEntry
                 };
             }

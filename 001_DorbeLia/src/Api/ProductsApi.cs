@@ -112,7 +112,7 @@ namespace Dorbelia.Api
 			else
 			{
 				// An upload that fails, or gives no response, yields code 400 with no Data.
-				response.Code = 400;
+				response.Code = WebResponse.CODE_FAILURE;
 			}
 
 			return response;
@@ -130,7 +130,7 @@ namespace Dorbelia.Api
 			// error status.
 			if (postResponse == null)
 			{
-				response.Code = 400;
+				response.Code = WebResponse.CODE_FAILURE;
 				response.Message = AppStrings.ResponseInternalError;
 				return response;
 			}
@@ -149,7 +149,7 @@ namespace Dorbelia.Api
 			}
 			else
 			{
-				response.Code = 400;
+				response.Code = WebResponse.CODE_FAILURE;
 				response.Message = "Error Code: " + postResponse.StatusCode.ToString();
 			}
 
@@ -285,7 +285,7 @@ namespace Dorbelia.Api
 
 			if (insertResponse == null)
 			{
-				response.Code = 400;
+				response.Code = WebResponse.CODE_FAILURE;
 				response.Message = AppStrings.ResponseInternalError;
 				return response;
 			}
@@ -302,7 +302,7 @@ namespace Dorbelia.Api
 			}
 			else
 			{
-				response.Code = 400;
+				response.Code = WebResponse.CODE_FAILURE;
 				response.Message = "Error Code: " + insertResponse.StatusCode.ToString();
 			}
 
@@ -319,7 +319,7 @@ namespace Dorbelia.Api
 
 			if (res == null)
 			{
-				response.Code = 400;
+				response.Code = WebResponse.CODE_FAILURE;
 				response.Message = AppStrings.ResponseInternalError;
 				return response;
 			}
@@ -331,7 +331,7 @@ namespace Dorbelia.Api
 			}
 			else
 			{
-				response.Code = 400;
+				response.Code = WebResponse.CODE_FAILURE;
 				response.Message = "Error Code: " + res.StatusCode.ToString();
 			}
 
@@ -358,7 +358,7 @@ namespace Dorbelia.Api
 			// A null response, like an error status, yields code 400.
 			if (res == null || !res.IsSuccessStatusCode)
 			{
-				response.Code = 400;
+				response.Code = WebResponse.CODE_FAILURE;
 			}
 
 			return response;

@@ -28,7 +28,7 @@ namespace Dorbelia.Api
             var user = SessionManager.CurrentUser;
             var userId = user.ID;
             var webresponse = new WebResponse();
-            webresponse.Code = 400;
+            webresponse.Code = WebResponse.CODE_FAILURE;
             // The name is the role prefix, the user ID, a UTC timestamp and the extension of the
             // original path. For example, a customer with ID 42 uploading "a.jpg" gets
             // "cu42-yyyyMMdd_HH_mm_ss.jpg".
@@ -50,7 +50,7 @@ namespace Dorbelia.Api
                 var response = await SharePointClient.UpdateItem("User Profile Pictures", gid, itemBuild, "*");
                 // A Code of 0 means success and 400 means failure. Data is filled only when the
                 // upload, the metadata update and the profile update all succeed.
-                webresponse.Code = (response != null && response.IsSuccessStatusCode) ? 0 : 400;
+                webresponse.Code = (response != null && response.IsSuccessStatusCode) ? WebResponse.CODE_SUCCESS : WebResponse.CODE_FAILURE;
                 if (webresponse.IsSuccess)
                 {
                     var profileResponse = await UpdateProfile((dynamic)new
@@ -59,7 +59,7 @@ namespace Dorbelia.Api
                         // was uploaded.
                         ProfilePicture = EndPoints.ProfileImageRoot + fileName
                     });
-                    webresponse.Code = profileResponse.IsSuccess ? 0 : 400;
+                    webresponse.Code = profileResponse.IsSuccess ? WebResponse.CODE_SUCCESS : WebResponse.CODE_FAILURE;
                     if (profileResponse.IsSuccess)
                     {
                         webresponse.Data = EndPoints.ProfileImageRoot + fileName;
@@ -106,13 +106,13 @@ namespace Dorbelia.Api
                     break;
                 // A role not listed here fails with 400 and sends no request.
                 default:
-                    response.Code = 400;
+                    response.Code = WebResponse.CODE_FAILURE;
                     return response;
             }
 
             // The session user's ID is used as the list item ID in the role's list.
             var result = await SharePointClient.UpdateItem(list, userId, itemJSON, "*");
-            response.Code = (result != null && result.IsSuccessStatusCode) ? 0 : 400;
+            response.Code = (result != null && result.IsSuccessStatusCode) ? WebResponse.CODE_SUCCESS : WebResponse.CODE_FAILURE;
             return response;
 
         }
@@ -265,7 +265,7 @@ namespace Dorbelia.Api
             }
             if (verified == null || !verified.IsSuccess)
             {
-                verified = verified ?? new WebResponse { Code = 400 };
+                verified = verified ?? new WebResponse { Code = WebResponse.CODE_FAILURE };
                 verified.VerificationStatus = VerificationStatus.NotVerified;
                 return verified;
             }

@@ -51,7 +51,7 @@ namespace Dorbelia.Api
 
             WebResponse wr = new WebResponse()
             {
-                Code = (x != null && x.IsSuccessStatusCode) ? 0 : 400
+                Code = (x != null && x.IsSuccessStatusCode) ? WebResponse.CODE_SUCCESS : WebResponse.CODE_FAILURE
             };
 
             // On success the stored record is fetched again, so the caller gets the server's copy
