@@ -38,7 +38,7 @@ namespace SharePointREST.List
                 // A null reply from the client counts as a failure, not an exception.
                 if (res == null)
                 {
-                    response.Code = 400;
+                    response.Code = WebResponse.CODE_FAILURE;
                     response.Message = "Internal Error";
 
                     return response;
@@ -51,7 +51,7 @@ namespace SharePointREST.List
                     List<T> Items = res1["value"].ToObject<List<T>>();
 
                     response.Message = typeof(T)?.ToString() + " fetched successfully";
-                    response.Code = 0;
+                    response.Code = WebResponse.CODE_SUCCESS;
                     response.Data = Items;
 
                     // With no next link, nextQuery stays null, and UpdateNext reads that as the
@@ -70,7 +70,7 @@ namespace SharePointREST.List
                 else
                 {
                     var res2 = await res.Content.ReadAsStringAsync();
-                    response.Code = 400;
+                    response.Code = WebResponse.CODE_FAILURE;
                     // On HTTP failure Data holds the raw body string, so Items (an "as" cast to
                     // List<T>) is null there.
                     response.Data = res2;
@@ -79,7 +79,7 @@ namespace SharePointREST.List
             }
             catch (Exception)
             {
-                response.Code = 400;
+                response.Code = WebResponse.CODE_FAILURE;
                 response.Message = "Internal Error";
 
                 return response;

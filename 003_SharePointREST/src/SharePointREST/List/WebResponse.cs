@@ -15,7 +15,7 @@ namespace SharePointREST.List
 
         public static WebResponse FAILURE_DEFAULT = new WebResponse
         {
-            Code = 400,
+            Code = CODE_FAILURE,
         };
 
         public object Data { get; set; }
