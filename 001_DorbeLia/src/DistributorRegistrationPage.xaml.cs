@@ -278,7 +278,7 @@ namespace Dorbelia
             // Create mode also requires a picked map location here, so a new profile can't be
             // submitted without coordinates. Edit mode skips all password and location checks
             // because those fields are hidden.
-            bool passwordValid = EditMode || (RetypePassword?.Length > 5 && Password?.Length > 5 && RetypePassword.Equals(Password) && TapArgs != null);
+            bool passwordValid = EditMode || (RetypePassword?.Length >= Constants.PASSWORD_MIN && Password?.Length >= Constants.PASSWORD_MIN && RetypePassword.Equals(Password) && TapArgs != null);
 
             // Every text field must be non-empty, Address2 included, and the e-mail must pass
             // CommonUtils.IsEmailAddress. A null field counts as empty because a null-conditional
@@ -305,7 +305,7 @@ namespace Dorbelia
                 {
                     // A null password leaves the hint hidden, because a null-conditional
                     // comparison is false.
-                    if (Password?.Length <= 5)
+                    if (Password?.Length < Constants.PASSWORD_MIN)
                     {
                         PasswordHint.IsVisible = true;
                     }

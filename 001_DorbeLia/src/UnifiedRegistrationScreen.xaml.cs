@@ -190,7 +190,7 @@ namespace Dorbelia {
 					// The hint uses the same limit as EnableRequestService: 5 characters or fewer
 					// is too short. A null password shows no hint, because the comparison lifts to
 					// false.
-					if (Password?.Length <= 5) {
+					if (Password?.Length < Constants.PASSWORD_MIN) {
 						PasswordHint.IsVisible = true;
 					}
 				}
@@ -224,7 +224,7 @@ namespace Dorbelia {
 			// characters and equal, the mobile number is valid for the selected country, the
 			// e-mail is empty or well-formed after trimming, and both names are non-empty.
 			// Availability results are not part of this check.
-			bool isEnable = RetypePassword?.Length > 5 && Password?.Length > 5
+			bool isEnable = RetypePassword?.Length >= Constants.PASSWORD_MIN && Password?.Length >= Constants.PASSWORD_MIN
 				&& RetypePassword.Equals(Password) && CountryUtil.ValidateMobile(CountryName, MobileNumber)
 				&& (Email == null ||Email.Equals("") ||CommonUtils.IsEmailAddress(Email.Trim()))
 				&& CustomerName?.Length > 0

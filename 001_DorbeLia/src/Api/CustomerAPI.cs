@@ -61,7 +61,7 @@ namespace DorbeLia.Api
 		{
 			string safeKeyword = EscapeLiteral(keyword);
 			string filter1 = "substringof('" + safeKeyword + "',First_Name) or substringof('" + safeKeyword + "',LastName)";
-			if (CommonUtils.IsNumber(keyword) && keyword.Length == 10)
+			if (CommonUtils.IsNumber(keyword) && keyword.Length == Dorbelia.Utils.Constants.MOBILE_NO_MIN)
 			{
 				filter1 = "substringof('" + safeKeyword + "',MobileNumber)";
 			}

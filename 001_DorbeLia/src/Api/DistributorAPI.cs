@@ -300,7 +300,7 @@ namespace DorbeLia.Api
 			var rseId = SessionManager.CurrentUser.ID;
 			var escapedKeyword = EscapeODataValue(keyword);
             var filter = $"RSEIDId eq {rseId} and substringof('{escapedKeyword}',DistributorName)";
-            if (CommonUtils.IsNumber(keyword) && keyword.Length == 10)
+            if (CommonUtils.IsNumber(keyword) && keyword.Length == Constants.MOBILE_NO_MIN)
                 filter = $"RSEIDId eq {rseId} and substringof('{escapedKeyword}',ContactNumber)";
             else if (CommonUtils.IsEmailAddress(keyword))
                 filter = $"RSEIDId eq {rseId} and substringof('{escapedKeyword}',Email)";

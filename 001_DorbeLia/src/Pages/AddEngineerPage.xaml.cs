@@ -48,7 +48,7 @@ namespace Dorbelia.Pages
 
             PasswordStatus = new EntryStatus() {
                 Validation = () => {
-                    PasswordTicker.IsVisible = Password.Length < 6;
+                    PasswordTicker.IsVisible = Password.Length < Constants.PASSWORD_MIN;
                     // Whether the repeat matches depends on both fields, so changing the first
                     // password also re-checks the second.
                     PasswordStatus2.CheckAndInvoke();
@@ -58,9 +58,9 @@ namespace Dorbelia.Pages
                 Validation = () => {
                     // For example, "abc" shows the length error, and "abcdef" against "abcdeg"
                     // shows the repeat error.
-                    PasswordTicker2.IsVisible = Password2.Length < 6 || !string.Equals(Password, Password2);
+                    PasswordTicker2.IsVisible = Password2.Length < Constants.PASSWORD_MIN || !string.Equals(Password, Password2);
                     if (PasswordTicker2.IsVisible) {
-                        PasswordTicker2.Text = Password2.Length < 6 ? PasswordLengthError : AppStrings.Repeat_Password_Error;
+                        PasswordTicker2.Text = Password2.Length < Constants.PASSWORD_MIN ? PasswordLengthError : AppStrings.Repeat_Password_Error;
                     }
                 }
             };
@@ -310,7 +310,7 @@ namespace Dorbelia.Pages
                                           && !string.IsNullOrEmpty(this.LastName) 
                                           && !string.IsNullOrEmpty(this.Password)                                      
                                           && CountryUtil.ValidateMobile(this.Country, this.MobileNumber)
-                                          && this.Password.Length >= 6
+                                          && this.Password.Length >= Constants.PASSWORD_MIN
                                           && string.Equals(this.Password, this.Password2)
                                           && !string.IsNullOrEmpty(this.State)
                                           && !string.IsNullOrEmpty(this.City)

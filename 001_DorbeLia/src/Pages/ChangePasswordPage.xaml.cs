@@ -107,9 +107,9 @@ namespace Dorbelia.Pages
 			PasswordStatus = new EntryStatus {
 				Validation = () => {
 					// if shorter than 6 characters or is the same as old password, display error
-					PasswordTicker.IsVisible = Password.Length < 6 || Password.Equals(OldPassword);
+					PasswordTicker.IsVisible = Password.Length < Constants.PASSWORD_MIN || Password.Equals(OldPassword);
 					if (PasswordTicker.IsVisible) {
-						PasswordTicker.Text = Password.Length < 6 ? PasswordLengthError : AppStrings.Password_same_error;
+						PasswordTicker.Text = Password.Length < Constants.PASSWORD_MIN ? PasswordLengthError : AppStrings.Password_same_error;
 					}
 					// The confirmation depends on the first new password, so it is checked again
 					// whenever that one is.
@@ -120,16 +120,16 @@ namespace Dorbelia.Pages
 			Password2Status = new EntryStatus {
 				Validation = () => {
 					// if password are mismatch, display error
-					Password2Ticker.IsVisible = (Password2.Length < 6 || !Password.Equals(Password2));
+					Password2Ticker.IsVisible = (Password2.Length < Constants.PASSWORD_MIN || !Password.Equals(Password2));
 					if (Password2Ticker.IsVisible)
-						Password2Ticker.Text = Password2.Length < 6 ? PasswordLengthError : AppStrings.Repeat_Password_Error;
+						Password2Ticker.Text = Password2.Length < Constants.PASSWORD_MIN ? PasswordLengthError : AppStrings.Repeat_Password_Error;
 				}
 			};
 
 			OldPasswordStatus = new EntryStatus {
 				Validation = () => {
 					// if shorter than 6 characters, display error
-					OldPasswordTicker.IsVisible = OldPassword.Length < 6;
+					OldPasswordTicker.IsVisible = OldPassword.Length < Constants.PASSWORD_MIN;
 					// The text is set even when the ticker stays hidden, which replaces any text
 					// left from an earlier rejected submit.
 					OldPasswordTicker.Text = PasswordLengthError;
@@ -146,8 +146,8 @@ namespace Dorbelia.Pages
             // "> 5" means at least 6 characters. A null field gives false here, so the button
             // stays disabled. These rules match the tickers' rules, so the button enables only
             // when no ticker would show an error.
-            SubmitButton.IsEnabled = OldPassword?.Length > 5 && Password?.Length > 5 
-			                         && !Password.Equals( OldPassword ) && Password2?.Length > 5 && Password2.Equals( Password );
+            SubmitButton.IsEnabled = OldPassword?.Length >= Constants.PASSWORD_MIN && Password?.Length >= Constants.PASSWORD_MIN 
+			                         && !Password.Equals( OldPassword ) && Password2?.Length >= Constants.PASSWORD_MIN && Password2.Equals( Password );
         }
 
         async void SubmitButton_Clicked(object sender, EventArgs e)

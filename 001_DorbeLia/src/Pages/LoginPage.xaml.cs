@@ -76,7 +76,7 @@ namespace Dorbelia.Pages
                     // Mobile_Length_Error text. It is a fixed check that ignores the selected
                     // country, and updateLoginButton runs afterwards and may overwrite this
                     // visibility.
-                    UserNameTicker.IsVisible = Email == null || Email.Length != 10;
+                    UserNameTicker.IsVisible = Email == null || Email.Length != Constants.MOBILE_NO_MIN;
                 }
 
                 updateLoginButton();
@@ -93,7 +93,7 @@ namespace Dorbelia.Pages
                 {
                     // Six characters is the minimum password length, the same value used in
                     // PasswordTicker's text and in the login checks.
-                    PasswordTicker.IsVisible = (Password == null || Password.Length < 6);
+                    PasswordTicker.IsVisible = (Password == null || Password.Length < Constants.PASSWORD_MIN);
                 }
 
             };
@@ -151,7 +151,7 @@ namespace Dorbelia.Pages
             // The same checks that enable LoginButton are repeated here because
             // PasswordEntry.Completed calls this handler directly, even while the button is
             // disabled.
-            if ((country != null && Password?.Length >= 6 && CountryUtil.ValidateMobile(country, Email)))
+            if ((country != null && Password?.Length >= Constants.PASSWORD_MIN && CountryUtil.ValidateMobile(country, Email)))
             {
                 await LogIn(Email, Password, country);
             }
@@ -191,7 +191,7 @@ namespace Dorbelia.Pages
                 // when the password changes.
                 if (CheckUsername)
                 {
-                    UserNameTicker.IsVisible = Email == null || Email.Length != 10;
+                    UserNameTicker.IsVisible = Email == null || Email.Length != Constants.MOBILE_NO_MIN;
                 }
             }
         }
@@ -211,7 +211,7 @@ namespace Dorbelia.Pages
 
                 if (CheckPassword)
                 {
-                    PasswordTicker.IsVisible = (Password == null || Password.Length < 6);
+                    PasswordTicker.IsVisible = (Password == null || Password.Length < Constants.PASSWORD_MIN);
                 }
 
                 updateLoginButton();
@@ -230,7 +230,7 @@ namespace Dorbelia.Pages
             // With no country selected, both the button state and the ticker are left unchanged.
             if (countryPicker.SelectedIndex >= 0) {
                 bool isMobile = IsMobileNumberEntered();
-                LoginButton.IsEnabled = (isMobile && Password?.Length >= 6);
+                LoginButton.IsEnabled = (isMobile && Password?.Length >= Constants.PASSWORD_MIN);
 
                 if (isMobile)
                 {

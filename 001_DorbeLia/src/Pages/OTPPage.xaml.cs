@@ -91,7 +91,7 @@ namespace Dorbelia.Pages
 				{
 					// The code is checked only for a length of exactly 4. The numeric keyboard
 					// does not stop other characters.
-					OTPTicker.IsVisible = OTP == null || 4 != OTP.Length;
+					OTPTicker.IsVisible = OTP == null || Constants.OTP_LENGTH != OTP.Length;
 					if (OTPTicker.IsVisible)
 					{
 						OTPTicker.Text = AppStrings.Invalid_OTP;
@@ -103,7 +103,7 @@ namespace Dorbelia.Pages
 			{
 				Validation = () =>
 				{
-					PasswordTicker.IsVisible = Password.Length < 6;
+					PasswordTicker.IsVisible = Password.Length < Constants.PASSWORD_MIN;
 					if (PasswordTicker.IsVisible)
 					{
 						PasswordTicker.Text = PasswordLengthError;
@@ -119,10 +119,10 @@ namespace Dorbelia.Pages
 			{
 				Validation = () =>
 				{
-					Password2Ticker.IsVisible = Password2.Length < 6 || !Password2.Equals(Password);
+					Password2Ticker.IsVisible = Password2.Length < Constants.PASSWORD_MIN || !Password2.Equals(Password);
 					if (Password2Ticker.IsVisible)
 					{
-						Password2Ticker.Text = Password2.Length < 6 ? PasswordLengthError : AppStrings.Repeat_Password_Error;
+						Password2Ticker.Text = Password2.Length < Constants.PASSWORD_MIN ? PasswordLengthError : AppStrings.Repeat_Password_Error;
 					}
 				}
 			};
@@ -137,7 +137,7 @@ namespace Dorbelia.Pages
             // These are the same rules the tickers show: a 4-character code, and two equal
             // passwords of at least 6 characters. A null OTP makes the result false, so the button
             // stays disabled.
-            SubmitButton.IsEnabled = OTP?.Length==4 && Password?.Length>5 && Password2?.Length>5 && Password2.Equals(Password);
+            SubmitButton.IsEnabled = OTP?.Length==Constants.OTP_LENGTH && Password?.Length>=Constants.PASSWORD_MIN && Password2?.Length>=Constants.PASSWORD_MIN && Password2.Equals(Password);
         }
 		async void SubmitButton_Clicked(object sender, EventArgs e)
 		{

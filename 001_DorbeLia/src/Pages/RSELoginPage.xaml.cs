@@ -42,7 +42,7 @@ namespace Dorbelia.Pages
 			EmailStatus = new EntryStatus{ Validation = () => EmailTicker.IsVisible = !CommonUtils.IsEmailAddress(Email) };
 			// Null password (nothing typed yet) gives a null comparison, so the ticker stays
 			// hidden until text exists.
-			PasswordStatus = new EntryStatus { Validation = () => PasswordTicker.IsVisible = Password?.Length < 6 };
+			PasswordStatus = new EntryStatus { Validation = () => PasswordTicker.IsVisible = Password?.Length < Constants.PASSWORD_MIN };
 			EmailEntry.Unfocused += (o, e) => EmailStatus?.MarkFocusChange();
 			PasswordEntry.Unfocused += (o, e) => PasswordStatus?.MarkFocusChange();
 
@@ -77,7 +77,7 @@ namespace Dorbelia.Pages
 		void EnableLogin()
 		{
 			// Same 6-character minimum as the ticker; keep both numbers in step.
-			LoginButton.IsEnabled = CommonUtils.IsEmailAddress(Email) && Password?.Length >= 6;
+			LoginButton.IsEnabled = CommonUtils.IsEmailAddress(Email) && Password?.Length >= Constants.PASSWORD_MIN;
 		}
 		async void OnClickLogin(object sender, EventArgs e)
 		{

@@ -164,7 +164,7 @@ namespace Dorbelia.Pages.RSEPage
 
             // An all-digit entry is taken as a mobile number and must have exactly 10 digits.
             // "98765" is rejected here, while "9876543210" passes.
-            if (CommonUtils.IsNumber(searchText) && searchText.Length != 10)
+            if (CommonUtils.IsNumber(searchText) && searchText.Length != Constants.MOBILE_NO_MIN)
             {
                 UIUtils.ShortToast(AppStrings.AlertInvalidMobileNo);
                 return false;
