@@ -60,7 +60,7 @@ namespace DorbeLia.API
             // that lenient JSON form.
             cJson.Append("{'__metadata':{'type':'SP.Data.ComplaintDocumentsListItem'},'Comments':'Merge request body'}");
 
-            var cRes = await SharePointREST.Client.SharePointClient.Post("Complaint Documents", cJson.ToString(), true);
+            var cRes = await SharePointREST.Client.SharePointClient.Post(ListNames.CampaintDocs, cJson.ToString(), true);
             Utils.Logger.WriteLine("Result: " + cRes);
         }
 
@@ -379,7 +379,7 @@ namespace DorbeLia.API
             SPQuery query = new SPQuery()
 			{
 				Filter = complaintQuery,
-				Top = 10,
+				Top = CUST_PAGINATION_SIZE,
 				OrderBy = new[] { "Created desc" }
 			};
 
@@ -396,7 +396,7 @@ namespace DorbeLia.API
 			// does not return it.
 			complaintQuery += "&$select=LinkFilename,*";
              Utils.Logger.WriteLine("Complaint file list query " + complaintQuery);
-            return await GenericListAPI.QueryList<ComplaintDocument>("Complaint Documents", complaintQuery);
+            return await GenericListAPI.QueryList<ComplaintDocument>(ListNames.CampaintDocs, complaintQuery);
         }
 
 
@@ -439,9 +439,9 @@ namespace DorbeLia.API
 	            OrderBy = new[] { "Created desc" }
             };
             
-			// This method and GetRSESelfIssues query the list titled "Complaint" rather than
-			// ListNames.Camplaints.
-			var listTitle = "Complaint";
+			// This method and GetRSESelfIssues query ListNames.Camplaints ("Complaint"), the same
+			// list as the other complaint queries here, passing it through a local listTitle.
+			var listTitle = ListNames.Camplaints;
             return await GenericListAPI.QueryList<Complaint>(listTitle,query);
         }
 
@@ -593,7 +593,7 @@ namespace DorbeLia.API
 				Top = RSE_PAGINATION_SIZE,
                 OrderBy = new[] { "Created desc" }
 			};
-			var listTitle = "Complaint";
+			var listTitle = ListNames.Camplaints;
             return await GenericListAPI.QueryList<Complaint>(listTitle, query);
 		}
 		
@@ -831,7 +831,7 @@ namespace DorbeLia.API
             JObject newJson = new JObject();
             // The cast throws when DocumentId is null. "*" deletes regardless of the item's
             // current version.
-            HttpResponseMessage delRes = await SharePointREST.Client.SharePointClient.DeleteItem("Complaint Documents", (int)DocumentId,"*");
+            HttpResponseMessage delRes = await SharePointREST.Client.SharePointClient.DeleteItem(ListNames.CampaintDocs, (int)DocumentId,"*");
 			if (delRes != null && delRes.IsSuccessStatusCode)
 			{
 				response.Code = WebResponse.CODE_SUCCESS;
