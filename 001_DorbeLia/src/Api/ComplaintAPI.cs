@@ -388,9 +388,8 @@ namespace DorbeLia.API
 
         public static async Task<WebResponse> GetComplaintDocuments(int complaintId)
         {
-            string complaintQuery = "";
             var user = SessionManager.CurrentUser;
-            complaintQuery = "ComplaintItemIDId eq " + complaintId.ToString();
+            string complaintQuery = "ComplaintItemIDId eq " + complaintId.ToString();
 			// $select is appended to the filter string, so this relies on GenericListAPI placing
 			// the string last in the query URL. LinkFilename is requested explicitly because "*"
 			// does not return it.
@@ -600,7 +599,6 @@ namespace DorbeLia.API
 		public static async Task<WebResponse> GetDistributorIssues()
 		{
 			var user = SessionManager.CurrentUser;
-			var uid = user.ID;
             string complaintQuery = "";
 			// Management and any other role fall to the unscoped default, which covers every
 			// region.
@@ -827,8 +825,6 @@ namespace DorbeLia.API
         {
             WebResponse response = new WebResponse();
 			response.Code = WebResponse.CODE_FAILURE;
-            var user = SessionManager.CurrentUser;
-            JObject newJson = new JObject();
             // The cast throws when DocumentId is null. "*" deletes regardless of the item's
             // current version.
             HttpResponseMessage delRes = await SharePointREST.Client.SharePointClient.DeleteItem(ListNames.CampaintDocs, (int)DocumentId,"*");

@@ -248,26 +248,23 @@ namespace Dorbelia.Api
 
 		public static async Task<WebResponse> GetProduct(string productName)
 		{
-			string query = "";
 			// Despite the parameter name, the value is matched exactly against ProductCode. A null
 			// becomes an empty quoted literal.
-			query = "ProductCode eq " + "'" + productName?.Replace("'", "''") + "'";
+			string query = "ProductCode eq " + "'" + productName?.Replace("'", "''") + "'";
 
 			Logger.WriteLine("Complaint file list query " + query);
 			return await GenericListAPI.QueryList<Product>("Products", query, null);
 		}
 		public static async Task<WebResponse> GetProductById(int id)
 		{
-			string query = "";
-			query = "Id eq " + id.ToString();
+			string query = "Id eq " + id.ToString();
 
 			Logger.WriteLine("Complaint file list query " + query);
 			return await GenericListAPI.QueryList<Product>("Products", query, null);
 		}
 		public static async Task<ListResponse<Product>> GetProductById2(int id)
 		{
-			string query = "";
-			query = "Id eq " + id.ToString();
+			string query = "Id eq " + id.ToString();
 
 			return await SharePointBroker.QueryList<Product>(new SPQuery
 			{

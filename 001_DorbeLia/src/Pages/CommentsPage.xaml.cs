@@ -71,7 +71,6 @@ namespace Dorbelia.Pages
                 BackgroundColor = Color.FromHex("#F5F5F5"),
             };
 
-            var accessUsr = SessionManager.CurrentUser;
             // The editor and Send button are added only for open complaints when comment access is
             // granted. Otherwise the footer may still be shown, but empty at idle height.
             if (!ComplaintStatus.Closed.Equals(Complaint.CurrentStatus) && Config.AccessControl.CanComment)
