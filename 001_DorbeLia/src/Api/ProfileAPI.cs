@@ -40,11 +40,11 @@ namespace Dorbelia.Api
                 // The upload response carries the list item behind the new file. Its Id is needed
                 // to attach Role and UserName to that item.
                 string gid = JObject.Parse(rs)["ListItemAllFields"]["Id"].ToString();
-                string itemBuild = JSONHelper.BuildListItem("UserProfilePictures", (dynamic)(new
+                string itemBuild = JSONHelper.BuildListItem("UserProfilePictures", new
                 {
                     Role = UserRoles.MyRole(),
                     UserName = userId
-                }));
+                });
                 // Passing "*" as the match value overwrites the item whatever its current version
                 // is.
                 var response = await SharePointClient.UpdateItem("User Profile Pictures", gid, itemBuild, "*");
@@ -53,7 +53,7 @@ namespace Dorbelia.Api
                 webresponse.Code = (response != null && response.IsSuccessStatusCode) ? WebResponse.CODE_SUCCESS : WebResponse.CODE_FAILURE;
                 if (webresponse.IsSuccess)
                 {
-                    var profileResponse = await UpdateProfile((dynamic)new
+                    var profileResponse = await UpdateProfile(new
                     {
                         // The profile stores the public URL, built from the same file name that
                         // was uploaded.
@@ -148,7 +148,7 @@ namespace Dorbelia.Api
         {
             var response = new WebResponse();
             //Do save availability
-            response = await UpdateProfile((dynamic)new
+            response = await UpdateProfile(new
             {
                 IsAvailable = isAvailable
             });
@@ -204,7 +204,7 @@ namespace Dorbelia.Api
             // profile untouched.
             if (!string.IsNullOrEmpty(platform))
             {
-                await UpdateProfile((dynamic)new
+                await UpdateProfile(new
                 {
                     Platform = DataMap.GetCurrentPlatform(),
                     PNSTag = platform
@@ -285,7 +285,7 @@ namespace Dorbelia.Api
             switch (user.Role)
             {
                 case Role.Customer:
-                    string itemBuild = JSONHelper.BuildListItem("Customer", (dynamic)new
+                    string itemBuild = JSONHelper.BuildListItem("Customer", new
                     {
                         Password = newPassword
                     });
@@ -294,14 +294,14 @@ namespace Dorbelia.Api
                     break;
                 case Role.Distributor:
                 case Role.ASP:
-                    string itemBuild3 = JSONHelper.BuildListItem("Distributors", (dynamic)new
+                    string itemBuild3 = JSONHelper.BuildListItem("Distributors", new
                     {
                         Password = newPassword
                     });
                     result = await SharePointClient.UpdateItem("Distributors", user.ID, itemBuild3, "*");
                     break;
                 case Role.SE:
-                    string itemBuild1 = JSONHelper.BuildListItem("ServiceEngineer", (dynamic)new
+                    string itemBuild1 = JSONHelper.BuildListItem("ServiceEngineer", new
                     {
                         Password = newPassword
                     });
@@ -310,14 +310,14 @@ namespace Dorbelia.Api
                 case Role.Regional_Service_Manager:
                 case Role.Management:
                 case Role.Team_Support:
-                    string itemBuild2 = JSONHelper.BuildListItem("Management", (dynamic)new
+                    string itemBuild2 = JSONHelper.BuildListItem("Management", new
                     {
                         Password = newPassword
                     });
                     result = await SharePointClient.UpdateItem("Management", user.ID, itemBuild2, "*");
                     break;
                 case Role.RSE:
-                    string itemBuild5 = JSONHelper.BuildListItem("RSE", (dynamic)new
+                    string itemBuild5 = JSONHelper.BuildListItem("RSE", new
                     {
                         Password = newPassword
                     });
