@@ -73,9 +73,9 @@ namespace DorbeLia.Api
 				return null;
 
 			string Response_COntent = await Response.Content.ReadAsStringAsync();
-			var Pictures = JObject.Parse(Response_COntent)["value"].ToObject<List<Distributor>>();
+			var Distributors = JObject.Parse(Response_COntent)["value"].ToObject<List<Distributor>>();
 
-			return Pictures;
+			return Distributors;
 		}
 
 		/// <summary>
@@ -180,8 +180,8 @@ namespace DorbeLia.Api
 				return null;
 
             string Response_COntent = await Response.Content.ReadAsStringAsync();
-            var Pictures = JObject.Parse(Response_COntent)["value"].ToObject<List<Distributor>>();
-            return Pictures;
+            var Distributors = JObject.Parse(Response_COntent)["value"].ToObject<List<Distributor>>();
+            return Distributors;
         }
 
 
@@ -215,8 +215,8 @@ namespace DorbeLia.Api
 				return null;
 
             string Response_COntent = await Response.Content.ReadAsStringAsync();
-            var Pictures = JObject.Parse(Response_COntent)["value"].ToObject<List<Distributor>>();
-            return Pictures;
+            var Distributors = JObject.Parse(Response_COntent)["value"].ToObject<List<Distributor>>();
+            return Distributors;
 		}
 
 		
