@@ -189,12 +189,8 @@ namespace Dorbelia
                 // The stored city is selected only for the stored state. It may be absent from the
                 // list; the picker then shows no selection, but City still holds the stored value.
                 this.CityPicker.SelectedItem = City = State == DistributorReferance.State ? DistributorReferance.City : null;
-                dialog.Dispose();
             }
-            else
-            {
-                dialog.Dispose();
-            }
+            dialog.Dispose();
             return false;
         }
 
