@@ -64,7 +64,7 @@ namespace Dorbelia.Pages {
 			DistributorMapIcon.GestureRecognizers.Add(tapGestureRecognizer);
 
 			EmailEntry.Unfocused += (sender, e) => {
-				if (e.IsFocused==false && Email.Length > 0) {
+				if (e.IsFocused==false && Email?.Length > 0) {
 					if (CommonUtils.IsEmailAddress(Email) == false) {
 						EmailHint.IsVisible = true;
 					}
@@ -98,11 +98,15 @@ namespace Dorbelia.Pages {
 			// This runs in both modes, so the stored or passed email fills the entry. Through the
 			// OneWayToSource binding it also sets Email.
 			EmailEntry.Text = CustomerReferance.Email;
+			// The profile is copied into the entries once, so a later state change keeps what the
+			// user typed.
+			if (EditMode) {
+				FillInProfile();
+			}
 
 			// The lookups chain as countries, then states for the customer's country, then cities
 			// for the customer's state. Each callback starts the next step only when its list is
-			// non-empty. The progress dialog opened here is disposed only when that chain reaches
-			// its end.
+			// non-empty, and disposes the progress dialog opened here where the chain ends.
 			LoadAllCountries();
 			CompanyNamePicker.Items.Add(AppStrings.Home);
 			CompanyNamePicker.Items.Add(AppStrings.Corporate);
@@ -122,6 +126,8 @@ namespace Dorbelia.Pages {
 		{
 			if (RegionCache.COUNTRIESLIST.Count > 0) {
 				LoadStates(CustomerReferance.CountryName);
+			} else {
+				dialog.Dispose();
 			}
 			return false;
 		}
@@ -147,6 +153,8 @@ namespace Dorbelia.Pages {
 				// cities as well, so cities may be requested twice.
 				StatePicker.SelectedItem = State = CustomerReferance.State;
 				LoadCities(CustomerReferance.State);
+			} else {
+				dialog.Dispose();
 			}
 
 			return false;
@@ -164,19 +172,13 @@ namespace Dorbelia.Pages {
 
 		public Boolean OnCityLoaded(bool success)
 		{
+			// The stored city is selected only for the stored state. The progress dialog is closed
+			// whether or not cities arrive.
 			if (RegionCache.CITIES.Count > 0) {
 				CityPicker.ItemsSource = RegionCache.CitiesNameList;
-				CityPicker.SelectedItem = City = CustomerReferance.City;
-
-				// Profile fields are copied into the entries only after cities arrive. The entries
-				// are bound OneWayToSource, so setting their Text also fills the backing
-				// properties that enableRegisterButton checks.
-				if (EditMode) {
-					FillInProfile();
-				}
-
-				dialog.Dispose();
+				CityPicker.SelectedItem = City = State == CustomerReferance.State ? CustomerReferance.City : null;
 			}
+			dialog.Dispose();
 
 			return false;
 		}
@@ -184,7 +186,9 @@ namespace Dorbelia.Pages {
 		private void FillInProfile()
 		{
 			// The company-type picker is hidden in edit mode. This leaves its rules out of
-			// enableRegisterButton, and the entry shows the saved company name.
+			// enableRegisterButton, and the entry shows the saved company name. The entries are
+			// bound OneWayToSource, so setting their Text also fills the backing properties that
+			// enableRegisterButton checks.
 			CompanyNamePicker.IsVisible = false;
 			FirstNameEntry.Text = CustomerReferance.First_Name;
 			LastNameEntry.Text = CustomerReferance.LastName;
@@ -304,9 +308,10 @@ namespace Dorbelia.Pages {
 			CustomerReferance.AddressLine1 = Address1;
 			CustomerReferance.AddressLine2 = Address2;
 			CustomerReferance.Email = Email;
-			// An empty CompanyName means the Home type, so the picker's item text is stored as the
-			// company name instead.
-			CustomerReferance.CompanyName = CompanyName == "" ? CompanyNamePicker.SelectedItem.ToString() : CompanyName; ;
+			// On registration an empty CompanyName means the Home type, so the picker's item text is
+			// stored as the company name instead. In edit mode the picker is hidden and the entry's
+			// text is stored as it is.
+			CustomerReferance.CompanyName = CompanyName == "" && CompanyNamePicker.IsVisible ? CompanyNamePicker.SelectedItem.ToString() : CompanyName; ;
 			CustomerReferance.LocationName = LocationName;
 			CustomerReferance.City = City;
 			CustomerReferance.State = State;

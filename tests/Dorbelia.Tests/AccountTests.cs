@@ -84,25 +84,58 @@ namespace Dorbelia.Tests
             }
         }
 
-        [Fact]
-        public void Customer_edits_their_profile()
+        /// <summary>Without an e-mail or a company name; the e-mail is left untouched, the typed address stays through a change of state.</summary>
+        [Theory]
+        [InlineData("Rao Farms")]
+        [InlineData("")]
+        public void Customer_edits_their_profile(string company)
         {
-            using (var app = new AppSession(sp))
+            Update("Customer", "Customer", 1, new { Email = (string)null, CompanyName = "" });
+            try
             {
-                OpenProfile(app, "9000000001", "customer1");
-                app.Do("toolbar Edit");
-                app.Type("[Company name]", "Rao Farms");
-                try
+                using (var app = new AppSession(sp))
                 {
+                    OpenProfile(app, "9000000001", "customer1");
+                    app.Do("toolbar Edit");
+                    app.Do("tap " + app.Find("[Email]"));
+                    app.Type("[Company name]", company);
+                    app.Type("[Address line 1]", "14 Hill Road");
+                    app.Do("pick " + app.Find("Karnataka", "picker") + " Maharashtra");
+                    app.Find("14 Hill Road");
+                    app.Find("(Submit) (disabled)");
+                    app.Do("pick " + app.Find("Maharashtra", "picker") + " Karnataka");
                     app.Tap("Submit", "button");
                     Assert.Contains("[toast] " + AppStrings.Profile_update_success, app.Screen.Lines);
                     Assert.IsType<ProfilePage>(app.Screen.Page);
-                    Assert.Equal("Rao Farms", (string)Rows.Get("Customer", "Id eq 1")["CompanyName"]);
+                    Assert.DoesNotContain(app.Screen.Lines, l => l.StartsWith("[crash]"));
+                    var row = Rows.Get("Customer", "Id eq 1");
+                    Assert.Equal((company, "14 Hill Road", "Karnataka", "Bengaluru"), ((string)row["CompanyName"] ?? "", (string)row["AddressLine1"], (string)row["State"], (string)row["City"]));
                 }
-                finally
+            }
+            finally
+            {
+                Update("Customer", "Customer", 1, new { CompanyName = (string)null, Email = "asha.rao@example.com", AddressLine1 = "12 Residency Road" });
+            }
+        }
+
+        [Fact]
+        public void A_customer_in_a_country_without_states_finds_their_profile_filled_in_to_edit()
+        {
+            int id = Rows.Post("Customer", "Customer", new { First_Name = "Karma", LastName = "Test", MobileNumber = "17000024", CountryName = "Bhutan", Password = Rows.Secret1, AddressLine1 = "2 Norzin Lam", Is_Active = true });
+            try
+            {
+                using (var app = new AppSession(sp))
                 {
-                    Update("Customer", "Customer", 1, new { CompanyName = (string)null });
+                    app.Do("pick " + app.Find("India", "picker") + " Bhutan");
+                    OpenProfile(app, "17000024", "secret1");
+                    app.Do("toolbar Edit");
+                    app.Find("[Address line 1] 2 Norzin Lam", "entry");
+                    Assert.Equal("[progress] done", app.Screen.Lines.Last(l => l.StartsWith("[progress]")));
                 }
+            }
+            finally
+            {
+                Rows.Delete("Customer", id);
             }
         }
 
