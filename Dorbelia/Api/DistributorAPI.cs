@@ -69,7 +69,7 @@ namespace DorbeLia.Api
 			var Query = new SPQuery { Filter = filter, Top = 5000 };
 			HttpResponseMessage Response = await SharePointClient.Get(DISTRIBUTORS_TABLE, Query);
 
-			if (!Response.IsSuccessStatusCode)
+			if (Response == null || !Response.IsSuccessStatusCode)
 				return null;
 
 			string Response_COntent = await Response.Content.ReadAsStringAsync();

@@ -14,6 +14,7 @@ using Dorbelia.Translations;
 using Dorbelia.Utils;
 using Newtonsoft.Json.Linq;
 using SharePointREST.Client;
+using SharePointREST.Config;
 using Xamarin.Forms;
 using Xunit;
 
@@ -333,6 +334,30 @@ namespace Dorbelia.Tests
                 var row = Row(request);
                 Assert.Equal(("Asha R", "7 Palace Road", "570004", "9000000001", "Assigned"),
                     ((string)row["ContactPersonName"], (string)row["AddressLine1"], (string)row["Pincode"], (string)row["ContactPersonMobileNumber"], (string)row["CurrentStatus"]));
+            }
+        }
+
+        [Fact]
+        public void The_requests_location_opens_on_the_map_when_the_partners_cannot_be_fetched()
+        {
+            using (var seed = new Seed())
+            {
+                var request = Request(seed);
+                using (var app = Open(Distributor, request, "Unassigned"))
+                {
+                    Configuration.TenantUrl = "https://localhost:1";
+                    try
+                    {
+                        TapAfter(app, AppStrings.Customer_Contact_Title, "()");
+                    }
+                    finally
+                    {
+                        sp.UseServiceAccount();
+                    }
+                    Assert.IsType<LocationPage>(app.Screen.Page);
+                    Assert.DoesNotContain(app.Screen.Lines, l => l.StartsWith("[crash]"));
+                    Assert.Equal("[progress] done", app.Screen.Lines.Last(l => l.StartsWith("[progress]")));
+                }
             }
         }
 
