@@ -206,11 +206,12 @@ namespace Dorbelia.Api
 
             var matrix = await FOCMatrix.GetFOCMatrix();
 
-            // For chain approvers the request closes when some slab for this approver's level has
-            // a maximum covering the cost, so no higher level is needed.
+            // For chain approvers the request closes when a slab of the request's type for this
+            // approver's level has a maximum covering the cost, so no higher level is needed.
             finalApproval |= (!(user.RoleTitle == "Managing Director" 
                                 || user.RoleTitle == "Chief Finance Officer")) 
                                 && (matrix.Any(slab => (slab.ApproverRole == currAppr || slab.ApproverRole == user.RoleTitle)
+                                && slab.ServiceNature == FOCType.SelectFOCType(foc.FOCReason).SPName
                                 && foc.FOCCost <= slab.Max));
 
             if (finalApproval)

@@ -198,6 +198,20 @@ namespace Dorbelia.Tests
                 Assert.Equal((null, l1, l2, l3, null), (goodwill.DorbeliaEngineerId, goodwill.L1ApproverId, goodwill.L2ApproverId, goodwill.L3ApproverId, goodwill.MDId));
                 var broken = await Assert.ThrowsAsync<FOCHierarchyException>(() => FOCMatrix.FetchFOCUsers(new FOCDraft { FocType = FOCType.WARRANTY, Amount = 60000 }));
                 Assert.EndsWith(FOCHierarchyException.ERROR_MG + "1", broken.Message);
+
+                // A goodwill slab of L2 reaching further does not close a warranty FOC at L2.
+                seed.Post("Foc Approval Matrix", new { ServiceNature = "Commercial Goodwill", Min = 50000, Max = 80000, ApproverRole = "L2Approver" });
+                FOCMatrix.FOC_MATRIX.Clear();
+                try
+                {
+                    SignIn(l2, "Management");
+                    var payload = await FOCMatrix.PromoteFOC(new FOC { FOCReason = "Warranty", FOCCost = 60000, CurrentApprover = "L2Approver" }, "Fine at L2");
+                    Assert.Equal(("L3Approver", null), ((string)payload["CurrentApprover"], (string)payload["FOCApprovalStatus"]));
+                }
+                finally
+                {
+                    FOCMatrix.FOC_MATRIX.Clear();
+                }
             }
         }
 
