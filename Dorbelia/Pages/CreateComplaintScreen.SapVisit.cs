@@ -123,9 +123,8 @@ namespace Dorbelia.Pages
 
            /// <summary>
            /// Shows the info box when the selected request type's description equals the cached
-           /// requestTypeMapping. The cast on the next lines assumes ItemsSource holds
-           /// visitReasonEntityWrapper objects, but the pickers are filled through Items, not
-           /// ItemsSource.
+           /// requestTypeMapping. The picker is filled through Items in the order of _requestTypes,
+           /// so the selected index also indexes that list.
            /// </summary>
            private void RequestServicePicker_SelectedIndexChanged(object sender, EventArgs e)
             {
@@ -135,7 +134,7 @@ namespace Dorbelia.Pages
 
             foreach (visitReasonEntityWrapper requestTypes in _requestTypes)
             {
-                var visResTrans = (visitReasonEntityWrapper)RequestServicePicker.ItemsSource[RequestServicePicker.SelectedIndex];
+                var visResTrans = _requestTypes[RequestServicePicker.SelectedIndex];
                 if (visResTrans.visRes.description== DataCache.Instance.requestTypeMapping)
                 {
                     infoBox.IsVisible = true;
@@ -145,17 +144,14 @@ namespace Dorbelia.Pages
         }
         /// <summary>
         /// Loads the product types and then chains into loading country and request type. Reaching
-        /// the else branch means partnerRespone is null, yet that branch still reads
-        /// partnerRespone.visitServiceEntities; the resulting exception is caught below and causes
-        /// a retry.
+        /// the else branch means partnerRespone is null, so the cached regionCode is kept there.
         /// </summary>
         private async void PopulateMachineTypes()
         {
             try
             {
-                // The body runs on a worker thread. UI updates inside the if branch are posted to
-                // the main thread. The else branch sets ItemsSource directly from the worker
-                // thread.
+                // The body runs on a worker thread. UI updates in both branches are posted to the
+                // main thread.
                 await Task.Run(async () =>
                 {
                     if (IsReadOnlyMode == true)
@@ -238,31 +234,39 @@ namespace Dorbelia.Pages
                     else
                     {
                         _machineTypes = DataCache.Instance.machineTypes;
-
-
-                        MachineTypePicker.ItemsSource = _machineTypes.Select(
+                        // The list is built here, so a missing cache still throws into the retry
+                        // below.
+                        var machineTypeNames = _machineTypes.Select(
                             tt =>
                                 tt.description).ToList();
+
+                        Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
+                        {
+                        MachineTypePicker.ItemsSource = machineTypeNames;
                         if (_selectedMachineType != null)
                             MachineTypePicker.SelectedItem = _selectedMachineType.description;
 
-                        DataCache.Instance.regionCode = partnerRespone.visitServiceEntities.First().usage;
+                        DataCache.Instance.regionCode = partnerRespone?.visitServiceEntities.First().usage ?? DataCache.Instance.regionCode;
                         this.PopulateAndSelectCountry();
                         this.PopulateRequestTypes();
-
+                        });
                     }
                 });
             }
             catch (Exception e)
             {
                 // Retries up to five times, 500 ms apart, with the counter shared across calls.
-                // When the retries run out, the failure is dropped silently and the loading dialog
-                // is left as it was.
+                // When the retries run out, the loading dialog is hidden and the failure shown.
                 if (machineTypeRetry > 0)
                 {
                     await Task.Delay(500);
                     machineTypeRetry--;
                     PopulateMachineTypes();
+                }
+                else
+                {
+                    UserDialogs.Instance.HideLoading();
+                    UserDialogs.Instance.Alert(Constants.UnableToMakeRequest);
                 }
             }
         }
@@ -459,10 +463,13 @@ namespace Dorbelia.Pages
             }
             ServiceRequestHint.IsVisible = false;
             ServiceRequestHint.Text = "";
-            // The machine picker holds description strings, so casting SelectedItem to type_plant
-            // on the next line throws. This line also throws when _selectedMachineType is null.
-            MachineTypePicker.SelectedItem = _selectedMachineType.description;
-            _selectedMachineType = (type_plant)MachineTypePicker.SelectedItem;
+            // The machine picker holds the descriptions of _machineTypes in order, so the selected
+            // index finds the type. A new request has none chosen yet.
+            if (_selectedMachineType != null)
+            {
+                MachineTypePicker.SelectedItem = _selectedMachineType.description;
+                _selectedMachineType = _machineTypes.ElementAt(MachineTypePicker.SelectedIndex);
+            }
 
         }
         /// <summary>
@@ -738,11 +745,13 @@ namespace Dorbelia.Pages
         {
             UserDialogs.Instance.ShowLoading(Constants.Submitting);
             Visit visit = new Visit();
-            // The pickers are filled through Items, so ItemsSource may be null here, and this cast
-            // assumes it holds ALLANDFOO items.
-            var countryItem = (ALLANDFOO)CountryPicker.ItemsSource[CountryPicker.SelectedIndex];
+            // The pickers are filled through Items. The outlet's own country, when known, is item 0
+            // and stands for an empty DomainValue; the regional countries follow in the order of
+            // the cached list.
+            int outletOffset = DataCache.Instance.outletCountry != "" ? 1 : 0;
+            var countryItem = CountryPicker.SelectedIndex < outletOffset ? new ALLANDFOO { DomainValue = "" } : DataCache.Instance.regionalCountries.ElementAt(CountryPicker.SelectedIndex - outletOffset);
             bool isEditMode = this.IsEditMode;
-            _selectedMachineType = (type_plant)MachineTypePicker.SelectedItem;
+            _selectedMachineType = _machineTypes.ElementAt(MachineTypePicker.SelectedIndex);
             if (isEditMode)
             {
                 if(DataCache.Instance.currentSelectedComplaint.visState==null)
@@ -758,14 +767,13 @@ namespace Dorbelia.Pages
             }
             else
             {
-                // An empty DomainValue means the outlet's own country is used. An empty outlet
-                // country is also passed through unchanged; any other case uses the selected
-                // item's DomainValue.
+                // An empty DomainValue means the outlet's own country is used; any other case uses
+                // the selected item's DomainValue.
                 if (DataCache.Instance.outletCountry != null && countryItem.DomainValue =="")
                 {
                     visit.country = DataCache.Instance.outletCountry;
                 }
-                 else  if (DataCache.Instance.outletCountry == "")
+                 else  if (DataCache.Instance.outletCountry == "" && countryItem.DomainValue == "")
                 {
                     visit.country = DataCache.Instance.outletCountry;
                 }
@@ -778,7 +786,7 @@ namespace Dorbelia.Pages
             }
 
             visit.machineType = _selectedMachineType.id;
-            var visResTrans = (visitReasonEntityWrapper)RequestServicePicker.ItemsSource[RequestServicePicker.SelectedIndex];
+            var visResTrans = _requestTypes[RequestServicePicker.SelectedIndex];
             var visitReasonEntity = visResTrans.visRes;
             visit.serviceType = visitReasonEntity.partnerFunctionType;
             // Internal distributors send serviceNature "1"; all others send "00004".
@@ -812,7 +820,7 @@ namespace Dorbelia.Pages
                     getaspResponse = await ServiceManager.CheckForAspAccountAssignmentsave(countryItem.DomainValue);
                 }
             }
-            visResTrans = (visitReasonEntityWrapper)RequestServicePicker.ItemsSource[RequestServicePicker.SelectedIndex];
+            visResTrans = _requestTypes[RequestServicePicker.SelectedIndex];
             // The last argument picks the category code. When the selected type matches
             // requestTypeMapping, the shorter call is used with no code. Otherwise "Service
             // Requests" selects 15000035 and any other mapping selects 15000036.
